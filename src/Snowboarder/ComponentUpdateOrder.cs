@@ -1,0 +1,10 @@
+namespace Snowboarder
+{
+    enum ComponentUpdateOrder
+    {
+        /// <summary>
+        /// The member order gives the update order.
+        /// </summary>
+        InputDispatcher,
+    }
+}

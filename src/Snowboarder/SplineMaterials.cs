@@ -1,0 +1,12 @@
+namespace Snowboarder
+{
+    public enum SplineMaterials
+    {
+        /// <summary>
+        /// The surface type of a track spline.
+        /// </summary>
+        Snow,
+        Metal,
+        Wood
+    }
+}
