@@ -250,12 +250,15 @@ namespace Box2DX.Dynamics
         internal override bool SolvePositionConstraints()
         {
             float angularError = 0.0f;
-            if (_EnableLimit && _LimitState != LimitState.Inactive && _AngularMass > 0.0f)
+            // The limit is judged on the angle now, so a joint that passed it during this step is
+            // pulled back at once.
+            LimitState state = _EnableLimit ? NewLimitState(Angle, _LowerAngle, _UpperAngle, AngularSlop) : LimitState.Inactive;
+            if (state != LimitState.Inactive && _AngularMass > 0.0f)
             {
                 float angle = Angle, c = 0.0f;
-                if (_LimitState == LimitState.Equal)
+                if (state == LimitState.Equal)
                     c = Clamp(angle - _LowerAngle, -MaxAngularCorrection, MaxAngularCorrection);
-                else if (_LimitState == LimitState.AtLower)
+                else if (state == LimitState.AtLower)
                     c = Clamp(angle - _LowerAngle + AngularSlop, -MaxAngularCorrection, 0.0f);
                 else
                     c = Clamp(angle - _UpperAngle - AngularSlop, 0.0f, MaxAngularCorrection);
@@ -375,18 +378,19 @@ namespace Box2DX.Dynamics
         {
             float translation = Rows();
             float linearError = 0.0f;
-            if (_EnableLimit && _LimitState != LimitState.Inactive)
+            LimitState state = _EnableLimit ? NewLimitState(translation, _Lower, _Upper, LinearSlop) : LimitState.Inactive;
+            if (state != LimitState.Inactive)
             {
                 float c;
-                if (_LimitState == LimitState.Equal)
+                if (state == LimitState.Equal)
                     c = Clamp(translation - _Lower, -MaxLinearCorrection, MaxLinearCorrection);
-                else if (_LimitState == LimitState.AtLower)
+                else if (state == LimitState.AtLower)
                     c = Clamp(translation - _Lower + LinearSlop, -MaxLinearCorrection, 0.0f);
                 else
                     c = Clamp(translation - _Upper - LinearSlop, 0.0f, MaxLinearCorrection);
                 linearError = System.Math.Abs(c);
                 ApplyRowPosition(_Axis, _A1, _A2, -_AxialMass * c);
-                translation = Rows();
+                Rows();
             }
             V r1, r2;
             Arms(out r1, out r2);
