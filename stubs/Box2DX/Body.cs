@@ -33,6 +33,9 @@ namespace Box2DX.Dynamics
         internal object UserData;
         internal Shape ShapeList;
         internal List<Joint> Joints = new List<Joint>();
+        /// <summary>Bounds of all shapes; kept between steps for a static body until it changes.</summary>
+        internal AABB Bounds;
+        internal bool BoundsValid;
 
         internal Body(BodyDef def, World world)
         {
@@ -61,6 +64,7 @@ namespace Box2DX.Dynamics
                 s.Next = ShapeList;
                 ShapeList = s;
             }
+            BoundsValid = false;
             return shapes.Count > 0 ? shapes[0] : null;
         }
 
@@ -100,6 +104,7 @@ namespace Box2DX.Dynamics
             InvI = mass > 0.0f && inertia > 0.0f ? 1.0f / inertia : 0.0f;
             LocalCenter = localCenter;
             C = origin + Xf.Rot(localCenter);
+            BoundsValid = false;
             if (IsStatic)
             {
                 LinearVelocity = V.Zero;
@@ -124,6 +129,7 @@ namespace Box2DX.Dynamics
             Angle = angle;
             Xf = new XForm(position.V, angle);
             C = Xf.Apply(LocalCenter);
+            BoundsValid = false;
         }
 
         /// <summary>A force at a world point, applied over the next step.</summary>

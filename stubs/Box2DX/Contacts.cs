@@ -15,9 +15,8 @@ namespace Box2DX.Dynamics
         internal Shape Shape1, Shape2;
         internal Manifold Manifold;
         internal float Friction, Restitution;
-        /// <summary>The world normal, shape 1 to shape 2, for this step's velocity solve.</summary>
-        internal V Normal;
-        internal V[] R1 = new V[2], R2 = new V[2];
+        /// <summary>Each point's world normal (shape 1 to shape 2) and arms from the centres, for this step's velocity solve.</summary>
+        internal V[] Normals = new V[2], R1 = new V[2], R2 = new V[2];
 
         internal Body Body1 { get { return Shape1.Body; } }
         internal Body Body2 { get { return Shape2.Body; } }
@@ -58,7 +57,7 @@ namespace Box2DX.Dynamics
             ContactPoint cp = new ContactPoint();
             V normal, point;
             float separation;
-            c.Manifold.WorldPoint(i, c.Body1.Xf, c.Body2.Xf, out normal, out point, out separation);
+            c.Manifold.Points[i].World(c.Body1.Xf, c.Body2.Xf, out normal, out point, out separation);
             cp.Shape1 = c.Shape1;
             cp.Shape2 = c.Shape2;
             cp.Position = Vec2.From(point);
@@ -84,18 +83,17 @@ namespace Box2DX.Dynamics
         internal void Collide()
         {
             List<Body> bodies = _World.Bodies;
-            AABB[] bounds = new AABB[bodies.Count];
-            for (int i = 0; i < bodies.Count; ++i)
+            foreach (Body b in bodies)
             {
-                bool any = false;
-                for (Shape s = bodies[i].ShapeList; s != null; s = s.Next)
+                if (b.IsStatic && b.BoundsValid) continue;
+                for (Shape s = b.ShapeList; s != null; s = s.Next)
                 {
-                    s.ComputeAABB(out s.Bounds, bodies[i].Xf);
-                    if (!any) bounds[i] = s.Bounds;
-                    any = true;
-                    bounds[i].LowerBound = Vec2.From(V.Min(bounds[i].LowerBound.V, s.Bounds.LowerBound.V));
-                    bounds[i].UpperBound = Vec2.From(V.Max(bounds[i].UpperBound.V, s.Bounds.UpperBound.V));
+                    s.ComputeAABB(out s.Bounds, b.Xf);
+                    if (s == b.ShapeList) b.Bounds = s.Bounds;
+                    b.Bounds.LowerBound = Vec2.From(V.Min(b.Bounds.LowerBound.V, s.Bounds.LowerBound.V));
+                    b.Bounds.UpperBound = Vec2.From(V.Max(b.Bounds.UpperBound.V, s.Bounds.UpperBound.V));
                 }
+                b.BoundsValid = true;
             }
 
             Dictionary<long, Contact> found = new Dictionary<long, Contact>();
@@ -106,7 +104,7 @@ namespace Box2DX.Dynamics
                 {
                     Body b1 = bodies[i], b2 = bodies[j];
                     if ((b1.IsStatic && b2.IsStatic) || b1.ShapeList == null || b2.ShapeList == null) continue;
-                    if (!bounds[i].Overlaps(ref bounds[j]) || Joined(b1, b2)) continue;
+                    if (!b1.Bounds.Overlaps(ref b2.Bounds) || Joined(b1, b2)) continue;
                     for (Shape sa = b1.ShapeList; sa != null; sa = sa.Next)
                     {
                         for (Shape sb = b2.ShapeList; sb != null; sb = sb.Next)
@@ -211,15 +209,15 @@ namespace Box2DX.Dynamics
                     ManifoldPoint mp = c.Manifold.Points[i];
                     V point;
                     float separation;
-                    c.Manifold.WorldPoint(i, b1.Xf, b2.Xf, out c.Normal, out point, out separation);
-                    V tangent = VMath.Right(c.Normal);
+                    mp.World(b1.Xf, b2.Xf, out c.Normals[i], out point, out separation);
+                    V normal = c.Normals[i], tangent = VMath.Right(normal);
                     c.R1[i] = point - b1.C;
                     c.R2[i] = point - b2.C;
-                    mp.NormalMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], c.Normal);
+                    mp.NormalMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], normal);
                     mp.TangentMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], tangent);
-                    float vn = V.Dot(RelativeVelocity(c, i), c.Normal);
+                    float vn = V.Dot(RelativeVelocity(c, i), normal);
                     mp.VelocityBias = vn < -VelocityThreshold ? -c.Restitution * vn : 0.0f;
-                    Apply(c, i, mp.NormalImpulse * c.Normal + mp.TangentImpulse * tangent);
+                    Apply(c, i, mp.NormalImpulse * normal + mp.TangentImpulse * tangent);
                 }
             }
         }
@@ -228,10 +226,10 @@ namespace Box2DX.Dynamics
         {
             foreach (Contact c in _Solving)
             {
-                V tangent = VMath.Right(c.Normal);
                 for (int i = 0; i < c.Manifold.PointCount; ++i)
                 {
                     ManifoldPoint mp = c.Manifold.Points[i];
+                    V normal = c.Normals[i], tangent = VMath.Right(normal);
                     V dv = RelativeVelocity(c, i);
                     float maxFriction = c.Friction * mp.NormalImpulse;
                     float old = mp.TangentImpulse;
@@ -240,8 +238,8 @@ namespace Box2DX.Dynamics
 
                     dv = RelativeVelocity(c, i);
                     old = mp.NormalImpulse;
-                    mp.NormalImpulse = System.Math.Max(old - mp.NormalMass * (V.Dot(dv, c.Normal) - mp.VelocityBias), 0.0f);
-                    Apply(c, i, (mp.NormalImpulse - old) * c.Normal);
+                    mp.NormalImpulse = System.Math.Max(old - mp.NormalMass * (V.Dot(dv, normal) - mp.VelocityBias), 0.0f);
+                    Apply(c, i, (mp.NormalImpulse - old) * normal);
                 }
             }
         }
@@ -265,7 +263,7 @@ namespace Box2DX.Dynamics
                 {
                     V normal, point;
                     float separation;
-                    c.Manifold.WorldPoint(i, Current(b1), Current(b2), out normal, out point, out separation);
+                    c.Manifold.Points[i].World(Current(b1), Current(b2), out normal, out point, out separation);
                     minSeparation = System.Math.Min(minSeparation, separation);
                     V r1 = point - b1.C, r2 = point - b2.C;
                     float correction = Joint.Clamp(Baumgarte * (separation + LinearSlop), -MaxLinearCorrection, 0.0f);

@@ -2,50 +2,66 @@
 // This file covers the narrow phase: the contact manifold of a shape pair (polygon-polygon by
 // separating axes and clipping, polygon-circle, and polygons or circles against one-sided edges),
 // up to two points, each kept in body coordinates so the solver can re-measure it.
+using System.Collections.Generic;
 using Box2DX.Common;
 using V = System.Numerics.Vector2;
 
 namespace Box2DX.Collision
 {
+    /// <summary>
+    /// One touching point: an incident point (a vertex, or a circle's centre) in its own body's
+    /// coordinates against a reference plane (a face, or a vertex's direction) in the other's.
+    /// </summary>
     internal class ManifoldPoint
     {
-        /// <summary>The incident point (a vertex, or a circle's centre) in its own body's coordinates.</summary>
-        internal V LocalPoint;
-        internal uint Key;
-        internal float NormalImpulse, TangentImpulse;
-        internal float NormalMass, TangentMass, VelocityBias;
-    }
-
-    /// <summary>
-    /// The touching points of a shape pair against one reference face (or vertex): a plane given
-    /// in the reference body's coordinates, and incident points given in the other body's.
-    /// </summary>
-    internal class Manifold
-    {
         internal bool RefIsShape1;
-        internal V LocalNormal, LocalPlanePoint;
+        internal V LocalNormal, LocalPlanePoint, LocalPoint;
         /// <summary>Radius of the incident shape (circles); its surface lies this far inside the point.</summary>
         internal float IncRadius;
-        internal ManifoldPoint[] Points = new ManifoldPoint[2];
-        internal int PointCount;
-
-        internal void AddPoint(V localPoint, uint key)
-        {
-            ManifoldPoint p = new ManifoldPoint();
-            p.LocalPoint = localPoint;
-            p.Key = key;
-            Points[PointCount++] = p;
-        }
+        internal uint Key;
+        internal float Separation;
+        internal float NormalImpulse, TangentImpulse;
+        internal float NormalMass, TangentMass, VelocityBias;
 
         /// <summary>World normal pointing from shape 1 to shape 2, the contact point and the separation (negative when overlapping).</summary>
-        internal void WorldPoint(int i, XForm xf1, XForm xf2, out V normal, out V point, out float separation)
+        internal void World(XForm xf1, XForm xf2, out V normal, out V point, out float separation)
         {
             XForm refXf = RefIsShape1 ? xf1 : xf2, incXf = RefIsShape1 ? xf2 : xf1;
             V n = refXf.Rot(LocalNormal);
-            V p = incXf.Apply(Points[i].LocalPoint);
+            V p = incXf.Apply(LocalPoint);
             separation = V.Dot(p - refXf.Apply(LocalPlanePoint), n) - IncRadius;
             point = p - IncRadius * n;
             normal = RefIsShape1 ? n : -n;
+        }
+    }
+
+    internal class Manifold
+    {
+        internal ManifoldPoint[] Points = new ManifoldPoint[2];
+        internal int PointCount;
+        private List<ManifoldPoint> _Candidates = new List<ManifoldPoint>();
+
+        internal void Add(bool refIsShape1, V localNormal, V localPlanePoint, V localPoint, float incRadius, uint key, float separation)
+        {
+            ManifoldPoint p = new ManifoldPoint();
+            p.RefIsShape1 = refIsShape1;
+            p.LocalNormal = localNormal;
+            p.LocalPlanePoint = localPlanePoint;
+            p.LocalPoint = localPoint;
+            p.IncRadius = incRadius;
+            p.Key = key;
+            p.Separation = separation;
+            _Candidates.Add(p);
+        }
+
+        /// <summary>Keeps the two deepest candidates.</summary>
+        internal void Finish()
+        {
+            _Candidates.Sort((a, b) => a.Separation.CompareTo(b.Separation));
+            PointCount = System.Math.Min(2, _Candidates.Count);
+            for (int i = 0; i < PointCount; ++i)
+                Points[i] = _Candidates[i];
+            _Candidates = null;
         }
     }
 
@@ -66,6 +82,7 @@ namespace Box2DX.Collision
             }
             else if (s1 is CircleShape c1 && s2 is EdgeShape e)
                 CircleEdge(m, c1, xf1, e, xf2);
+            m.Finish();
             return m.PointCount > 0 ? m : null;
         }
 
@@ -141,12 +158,10 @@ namespace Box2DX.Collision
             if (!Clip(ref a, ref ka, ref b, ref kb, -t, -V.Dot(t, r1))) return;
             if (!Clip(ref a, ref ka, ref b, ref kb, t, V.Dot(t, r2))) return;
 
-            m.RefIsShape1 = !flip;
-            m.LocalNormal = rp.Normals[face];
-            m.LocalPlanePoint = rp.Vertices[face];
             uint faceKey = ((uint)face << 8) | (flip ? 0x10000u : 0u);
-            if (V.Dot(n, a - r1) <= 0.0f) m.AddPoint(ixf.Inverse(a), faceKey | ka);
-            if (V.Dot(n, b - r1) <= 0.0f) m.AddPoint(ixf.Inverse(b), faceKey | kb);
+            float sa = V.Dot(n, a - r1), sb = V.Dot(n, b - r1);
+            if (sa <= 0.0f) m.Add(!flip, rp.Normals[face], rp.Vertices[face], ixf.Inverse(a), 0.0f, faceKey | ka, sa);
+            if (sb <= 0.0f) m.Add(!flip, rp.Normals[face], rp.Vertices[face], ixf.Inverse(b), 0.0f, faceKey | kb, sb);
         }
 
         private static void PolygonCircle(Manifold m, PolygonShape p, XForm xf1, CircleShape circle, XForm xf2)
@@ -180,73 +195,73 @@ namespace Box2DX.Collision
                 plane = v2;
                 key |= 2;
             }
-            m.RefIsShape1 = true;
-            m.LocalNormal = normal;
-            m.LocalPlanePoint = plane;
-            m.IncRadius = r;
-            m.AddPoint(circle.LocalPosition, key);
+            m.Add(true, normal, plane, circle.LocalPosition, r, key, V.Dot(c - plane, normal) - r);
         }
 
-        /// <summary>Polygon vertices behind the edge's solid side and within its length; the two deepest.</summary>
+        /// <summary>
+        /// Polygon corners behind the edge's solid side and within its length, and chain vertices
+        /// inside the polygon (each edge owns its V2, and the chain's first edge its V1 too).
+        /// </summary>
         private static void PolygonEdge(Manifold m, PolygonShape p, XForm xf1, EdgeShape e, XForm xf2)
         {
             // One-sided: nothing when the polygon's centre is behind the edge.
-            V centroid = xf2.Inverse(xf1.Apply(p.Centroid));
-            if (V.Dot(centroid - e.V1, e.Normal) < 0.0f) return;
+            if (V.Dot(xf2.Inverse(xf1.Apply(p.Centroid)) - e.V1, e.Normal) < 0.0f) return;
             V d = e.V2 - e.V1;
             float dd = d.LengthSquared();
-            int first = -1, second = -1;
-            float firstS = 0.0f, secondS = 0.0f;
             for (int i = 0; i < p.Vertices.Length; ++i)
             {
                 V v = xf2.Inverse(xf1.Apply(p.Vertices[i]));
                 float s = V.Dot(v - e.V1, e.Normal), t = V.Dot(v - e.V1, d) / dd;
-                if (s >= 0.0f || t < 0.0f || t > 1.0f) continue;
-                if (first < 0 || s < firstS)
-                {
-                    second = first;
-                    secondS = firstS;
-                    first = i;
-                    firstS = s;
-                }
-                else if (second < 0 || s < secondS)
-                {
-                    second = i;
-                    secondS = s;
-                }
+                if (s < 0.0f && t >= 0.0f && t <= 1.0f)
+                    m.Add(false, e.Normal, e.V1, p.Vertices[i], 0.0f, (uint)i, s);
             }
-            m.RefIsShape1 = false;
-            m.LocalNormal = e.Normal;
-            m.LocalPlanePoint = e.V1;
-            if (first >= 0) m.AddPoint(p.Vertices[first], (uint)first);
-            if (second >= 0) m.AddPoint(p.Vertices[second], (uint)second);
+            // A chain vertex inside the polygon pushes on the nearest face that looks against the
+            // edge's normal (so a thin board is never pushed through).
+            V edgeNormal = xf2.Rot(e.Normal);
+            for (int k = e.HasPrev ? 1 : 0; k < 2; ++k)
+            {
+                V w = k == 0 ? e.V1 : e.V2;
+                V wl = xf1.Inverse(xf2.Apply(w));
+                int face = -1;
+                float best = float.MinValue, outside = float.MinValue;
+                for (int j = 0; j < p.Vertices.Length; ++j)
+                {
+                    float s = V.Dot(p.Normals[j], wl - p.Vertices[j]);
+                    outside = System.Math.Max(outside, s);
+                    if (s > best && V.Dot(xf1.Rot(p.Normals[j]), edgeNormal) < 0.0f)
+                    {
+                        best = s;
+                        face = j;
+                    }
+                }
+                if (outside < 0.0f && face >= 0)
+                    m.Add(true, p.Normals[face], p.Vertices[face], w, 0.0f, 0x100u | (uint)k, best);
+            }
         }
 
-        /// <summary>A circle on an edge's solid side; the chain's own ends also touch at their corners.</summary>
+        /// <summary>
+        /// A circle on an edge's solid side: against the face, or against a corner the edge owns
+        /// (its V2 where the chain bends away, and the chain's own ends).
+        /// </summary>
         private static void CircleEdge(Manifold m, CircleShape circle, XForm xf1, EdgeShape e, XForm xf2)
         {
             V c = xf2.Inverse(xf1.Apply(circle.LocalPosition));
             float r = circle.Radius;
             if (V.Dot(c - e.V1, e.Normal) < 0.0f) return;
-            V d = e.V2 - e.V1, normal = e.Normal, plane = e.V1;
+            V d = e.V2 - e.V1;
             float t = V.Dot(c - e.V1, d) / d.LengthSquared();
-            uint key = 0;
-            if (t < 0.0f || t > 1.0f)
+            if (t >= 0.0f && t <= 1.0f)
             {
-                if ((t < 0.0f && e.HasPrev) || (t > 1.0f && e.HasNext)) return;
-                plane = t < 0.0f ? e.V1 : e.V2;
-                float dist = V.Distance(c, plane);
-                if (dist >= r || dist == 0.0f) return;
-                normal = (c - plane) / dist;
-                key = t < 0.0f ? 1u : 2u;
-            }
-            else if (V.Dot(c - e.V1, e.Normal) >= r)
+                float s = V.Dot(c - e.V1, e.Normal) - r;
+                if (s < 0.0f) m.Add(false, e.Normal, e.V1, circle.LocalPosition, r, 0, s);
                 return;
-            m.RefIsShape1 = false;
-            m.LocalNormal = normal;
-            m.LocalPlanePoint = plane;
-            m.IncRadius = r;
-            m.AddPoint(circle.LocalPosition, key);
+            }
+            if (t < 0.0f && e.HasPrev) return;
+            if (t > 1.0f && e.HasNext && V.Dot(c - e.V2, e.V3 - e.V2) >= 0.0f) return;
+            V corner = t < 0.0f ? e.V1 : e.V2;
+            float dist = V.Distance(c, corner);
+            if (dist >= r || dist == 0.0f) return;
+            m.Add(false, (c - corner) / dist, corner, circle.LocalPosition, r, t < 0.0f ? 1u : 2u, dist - r);
         }
     }
 }

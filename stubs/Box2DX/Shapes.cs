@@ -148,8 +148,13 @@ namespace Box2DX.Collision
             {
                 int n = ed.VertexCount, edges = ed.IsALoop ? n : n - 1;
                 for (int i = 0; i < edges; ++i)
-                    shapes.Add(new EdgeShape(ed, body, ed.Vertices[i].V, ed.Vertices[(i + 1) % n].V,
-                        ed.IsALoop || i > 0, ed.IsALoop || i < edges - 1));
+                {
+                    EdgeShape e = new EdgeShape(ed, body, ed.Vertices[i].V, ed.Vertices[(i + 1) % n].V);
+                    e.HasPrev = ed.IsALoop || i > 0;
+                    e.HasNext = ed.IsALoop || i < edges - 1;
+                    if (e.HasNext) e.V3 = ed.Vertices[(i + 2) % n].V;
+                    shapes.Add(e);
+                }
             }
             return shapes;
         }
@@ -273,16 +278,15 @@ namespace Box2DX.Collision
     internal class EdgeShape : Shape
     {
         internal V V1, V2, Normal;
-        /// <summary>Whether a neighbouring edge of the chain joins at V1 / V2 (and so covers that corner).</summary>
+        /// <summary>Whether a neighbouring edge of the chain joins at V1 / V2, and the far end V3 of the next one.</summary>
         internal bool HasPrev, HasNext;
+        internal V V3;
 
-        internal EdgeShape(ShapeDef def, Body body, V v1, V v2, bool hasPrev, bool hasNext) : base(def, body)
+        internal EdgeShape(ShapeDef def, Body body, V v1, V v2) : base(def, body)
         {
             V1 = v1;
             V2 = v2;
             Normal = V.Normalize(VMath.Right(v2 - v1));
-            HasPrev = hasPrev;
-            HasNext = hasNext;
         }
 
         internal override void ComputeMass(out float mass, out V center, out float inertia)
