@@ -146,13 +146,18 @@ namespace Box2DX.Collision
                 shapes.Add(new CircleShape(cd, body));
             else if (def is EdgeChainDef ed)
             {
-                int n = ed.VertexCount, edges = ed.IsALoop ? n : n - 1;
+                // A vertex repeating the one before it would make an edge of no length: it is skipped.
+                List<V> v = new List<V>();
+                for (int i = 0; i < ed.VertexCount; ++i)
+                    if (v.Count == 0 || V.DistanceSquared(v[v.Count - 1], ed.Vertices[i].V) > 1e-12f)
+                        v.Add(ed.Vertices[i].V);
+                int n = v.Count, edges = ed.IsALoop ? n : n - 1;
                 for (int i = 0; i < edges; ++i)
                 {
-                    EdgeShape e = new EdgeShape(ed, body, ed.Vertices[i].V, ed.Vertices[(i + 1) % n].V);
+                    EdgeShape e = new EdgeShape(ed, body, v[i], v[(i + 1) % n]);
                     e.HasPrev = ed.IsALoop || i > 0;
                     e.HasNext = ed.IsALoop || i < edges - 1;
-                    if (e.HasNext) e.V3 = ed.Vertices[(i + 2) % n].V;
+                    if (e.HasNext) e.V3 = v[(i + 2) % n];
                     shapes.Add(e);
                 }
             }
