@@ -214,7 +214,8 @@ namespace Box2DX.Dynamics
                 _LimitState = LimitState.Inactive;
                 _LimitImpulse = 0.0f;
             }
-            if (!_EnableMotor) _MotorImpulse = 0.0f;
+            // The motor's last impulse is warm-started only as far as the present torque allows.
+            _MotorImpulse = _EnableMotor ? Clamp(_MotorImpulse, -_MaxMotorTorque * dt, _MaxMotorTorque * dt) : 0.0f;
             V r1, r2;
             Arms(out r1, out r2);
             ApplyPoint(_PivotImpulse, r1, r2, _MotorImpulse + _LimitImpulse);
@@ -343,7 +344,7 @@ namespace Box2DX.Dynamics
                 _LimitState = LimitState.Inactive;
                 _LimitImpulse = 0.0f;
             }
-            if (!_EnableMotor) _MotorImpulse = 0.0f;
+            _MotorImpulse = _EnableMotor ? Clamp(_MotorImpulse, -_MaxMotorForce * dt, _MaxMotorForce * dt) : 0.0f;
             ApplyRowImpulse(_Perp, _P1, _P2, _PerpImpulse);
             ApplyRowImpulse(V.Zero, 1.0f, 1.0f, _AngularImpulse);
             ApplyRowImpulse(_Axis, _A1, _A2, _MotorImpulse + _LimitImpulse);
