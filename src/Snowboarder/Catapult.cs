@@ -11,7 +11,6 @@ using Elnevo.Physics;
 using Elnevo.Graphics;
 using Elnevo.Scene;
 using Elnevo.Utilities;
-using Elnevo.Debug;
 
 namespace Snowboarder
 {
@@ -280,7 +279,7 @@ namespace Snowboarder
         {
             // Record layout: type tag, count, then for each keyframe its time, x, y and angle as
             // floats; loadReplay reads the same order.
-            writer.Write((int)ObjState.OST_CATAPULT);
+            writer.Write((int)ReplayObjectType.Catapult);
             writer.Write(_Keyframes.Count);
 
             foreach (var i in _Keyframes)
@@ -298,7 +297,7 @@ namespace Snowboarder
 
             // On a type mismatch the tag has already been read, and the keyframes are left as they
             // were.
-            if (type != (int)ObjState.OST_CATAPULT)
+            if (type != (int)ReplayObjectType.Catapult)
                 return false;
 
             int keyframes = reader.ReadInt32();

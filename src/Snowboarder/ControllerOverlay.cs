@@ -128,8 +128,8 @@ namespace Snowboarder
         {
             // Times below 0.1 are read as 0.1.
             time = Math.Max(time, 0.1f);
-            SortedList<float, ControllerKeyframe>.Enumerator start = _Keyframes.GetEnumerator();
-            SortedList<float, ControllerKeyframe>.Enumerator end = _Keyframes.GetEnumerator();
+            IEnumerator<KeyValuePair<float, ControllerKeyframe>> start = _Keyframes.GetEnumerator();
+            IEnumerator<KeyValuePair<float, ControllerKeyframe>> end = _Keyframes.GetEnumerator();
             float startTime = -1.0f;
             float endTime = -1.0f;
             // end stops at the first key not before time. start trails one step behind, so it ends

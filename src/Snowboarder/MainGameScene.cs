@@ -250,7 +250,7 @@ namespace Snowboarder
             }
             else if (_DebugON)
             {
-                ChaseCam cca = _ChaseCam;
+                SnowboarderCam cca = _ChaseCam;
                 cca.Enabled = true;
                 // Each frame the debug camera moves 10 percent toward the stick target, which
                 // smooths it.
@@ -1390,7 +1390,7 @@ namespace Snowboarder
         public void saveReplay(BinaryWriter writer)
         {
             // Write out the type
-            writer.Write((int)ReplayKeyframeType.TextKeyframes);
+            writer.Write((int)ReplayObjectType.ScreenTexts);
             writer.Write(_TextKeyframes.Count);
             foreach (KeyValuePair<float, List<TextKeyframe>> kvp in _TextKeyframes)
             {
@@ -1412,7 +1412,7 @@ namespace Snowboarder
                 }
             }
 
-            writer.Write((int)ReplayKeyframeType.PickupKeyframes);
+            writer.Write((int)ReplayObjectType.Pickups);
             writer.Write(_PickupKeyframes.Count);
             foreach (KeyValuePair<float, int> kvp in _PickupKeyframes)
             {
@@ -1429,7 +1429,7 @@ namespace Snowboarder
         {
             int objTypeFound = reader.ReadInt32();
             Console.WriteLine("objTypeFound: " + objTypeFound.ToString() + " filepos:" + reader.BaseStream.Position);
-            if (objTypeFound != (int)ReplayKeyframeType.TextKeyframes)
+            if (objTypeFound != (int)ReplayObjectType.ScreenTexts)
                 return false;
 
             int keyframeCount = reader.ReadInt32();
@@ -1471,7 +1471,7 @@ namespace Snowboarder
 
             objTypeFound = reader.ReadInt32();
             Console.WriteLine("objTypeFound: " + objTypeFound.ToString() + " filepos:" + reader.BaseStream.Position);
-            if (objTypeFound != (int)ReplayKeyframeType.PickupKeyframes)
+            if (objTypeFound != (int)ReplayObjectType.Pickups)
                 return false;
             keyframeCount = reader.ReadInt32();
             for (int i = 0; i < keyframeCount; i++)

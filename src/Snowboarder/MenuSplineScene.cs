@@ -7,7 +7,6 @@ using Elnevo.Utilities;
 using Elnevo.Input;
 using Elnevo.Scene;
 using Elnevo.Splines;
-using Elnevo.Collision;
 using Elnevo.Graphics;
 using Elnevo.Physics;
 

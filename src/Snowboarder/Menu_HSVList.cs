@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Elnevo.Input;
-using Elnevo.Managers;
 using Elnevo.Utilities;
 using Elnevo.Localization;
 

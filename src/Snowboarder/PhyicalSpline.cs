@@ -9,8 +9,6 @@ using Box2DX.Collision;
 using Box2DX.Common;
 using Box2DX.Dynamics;
 using Elnevo.Physics;
-using Elnevo.Serialization;
-using Elnevo.Debug;
 using Elnevo.Graphics;
 using Elnevo.Storage;
 using Elnevo.Splines;

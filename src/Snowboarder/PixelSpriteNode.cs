@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Elnevo.Scene;
-using Elnevo.Main;
 using Elnevo.Splines;
 using Elnevo.Graphics;
 using Elnevo.Messaging;

@@ -5,8 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Elnevo.Messaging;
 using Elnevo.Splines;
 using Elnevo.UI;
-using Snowboarder.GameLogic;
-using Object = Elnevo.Scene.Object;
 using Elnevo.Scene;
 using Elnevo.Input;
 using Elnevo.Utilities;
@@ -252,7 +250,7 @@ namespace Snowboarder
             {
                 return false;
             }
-            if (msg.MessageType == Message.MessageType.INPUT)
+            if (msg.MessageType == (int)MessageTypes.Input)
             {
                 Elnevo.Input.InputDispatcher.InputMessage imsg = (Elnevo.Input.InputDispatcher.InputMessage)msg;
                 if (imsg.Name == "DEBUG_RESET_CAM" && imsg.ValueBool == true)

@@ -59,7 +59,7 @@ namespace Snowboarder
                 new Vector2( 0.0f, 1.0f ) //head offset
             };            
 
-            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 BodyPart bp = new BodyPart( this );
                                
@@ -203,7 +203,7 @@ namespace Snowboarder
 
         public void update( float time )
         {
-            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 // Every part's sprite is written each update, so every BodyPartType needs a
                 // sprite, or this throws.
@@ -239,7 +239,7 @@ namespace Snowboarder
 
         public void drawNow( GraphicsDevice gd, GameTime gt, BasicEffect be, AABB2 camAABB, string techniqueName, float viewportHeight )
         {
-            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 _BodySprites[bodyPartIndex].drawNow( gd, gt, be, camAABB, techniqueName, viewportHeight );
             }
@@ -297,7 +297,7 @@ namespace Snowboarder
                 Vector2 pos = Position;
                 //Box2D alters physically bound sprite transforms, maintain local positions managed by Box2D
                 _AABB.clear();
-                for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+                for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
                 {
                     AABB2 worldAABB = _BodyParts[bodyPartIndex].WorldAABB;
                     worldAABB.Min = worldAABB.Min - pos;
@@ -337,7 +337,7 @@ namespace Snowboarder
 
         public void addForce( Vector2 force )
         {
-            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 BodyPart bodyPart = _BodyParts[bodyPartIndex];
                 Body body = bodyPart.PhysicsBody;
@@ -450,7 +450,7 @@ namespace Snowboarder
 
         private void unPhysicalize()
         {
-            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_COUNT; ++bodyPartIndex )
+            for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 _BodyParts[bodyPartIndex].unPhysicalize();
             }
@@ -574,7 +574,7 @@ namespace Snowboarder
         {
             float deviationAccumulator = 0.0f;
             int jointCount = 0;
-            for ( int i = 0; i < (int)BodyPartType.BP_COUNT; ++i )
+            for ( int i = 0; i < (int)BodyPartType.BP_SIZE; ++i )
             {
                 BodyPartType bpt = (BodyPartType)i;
                 if ( bpt == BodyPartType.BP_BODY || _BodyParts[i].PhysicsParentJoint == null )
@@ -639,7 +639,7 @@ namespace Snowboarder
             /// One slot per body part plus a final slot for the snowboard; keyframes taken without
             /// a snowboard leave that slot at zero.
             /// </summary>
-            public BasicTransform[] Transforms = new BasicTransform[(int)BodyPartType.BP_COUNT + 1];
+            public BasicTransform[] Transforms = new BasicTransform[(int)BodyPartType.BP_SIZE + 1];
         }
 
         public void addKeyframe( float currentTime, bool forced )
@@ -654,9 +654,9 @@ namespace Snowboarder
 			
 			if ( _Snowboard != null )
 			{
-				rk.Transforms[(int)BodyPartType.BP_COUNT].pos = Box2DHelpers.Vec2ToVector2(
+				rk.Transforms[(int)BodyPartType.BP_SIZE].pos = Box2DHelpers.Vec2ToVector2(
 					_Snowboard.PhysicsBody.GetPosition() );
-				rk.Transforms[(int)BodyPartType.BP_COUNT].angle = _Snowboard.PhysicsBody.GetAngle();
+				rk.Transforms[(int)BodyPartType.BP_SIZE].angle = _Snowboard.PhysicsBody.GetAngle();
 			}
 			
 			// Keyed by time, so recording twice at the same time keeps only the later frame. The
@@ -704,7 +704,7 @@ namespace Snowboarder
             // Equal keys give zero instead of dividing by zero.
             float delta = kLater - kEarlier > 0.0f ? ( time - kEarlier ) / ( kLater - kEarlier ) : 0.0f;
 
-            for ( int i = 0; i < (int)BodyPartType.BP_COUNT; ++i )
+            for ( int i = 0; i < (int)BodyPartType.BP_SIZE; ++i )
             {
                 _BodySprites[i].Position = Vector2.Lerp( earlier.Current.Value.Transforms[i].pos, 
                                                          later.Current.Value.Transforms[i].pos,
@@ -718,9 +718,9 @@ namespace Snowboarder
 
             if ( _BoardSprite != null )
             {
-                // Slot BP_COUNT, one past the body parts, holds the snowboard transform in every
+                // Slot BP_SIZE, one past the body parts, holds the snowboard transform in every
                 // keyframe.
-                int i = (int)BodyPartType.BP_COUNT;
+                int i = (int)BodyPartType.BP_SIZE;
                 _BoardSprite.Position = Vector2.Lerp( earlier.Current.Value.Transforms[i].pos,
                                                         later.Current.Value.Transforms[i].pos,
                                                         delta );
@@ -736,13 +736,13 @@ namespace Snowboarder
         public void saveReplay( BinaryWriter writer )
         {
             // The version written here must match the check in loadReplay; the layout is count,
-            // then per keyframe a time and BP_COUNT + 1 triples of X, Y, angle.
+            // then per keyframe a time and BP_SIZE + 1 triples of X, Y, angle.
             writer.Write((int)2);   // version number
             writer.Write( (int)_Keyframes.Count );
             foreach ( KeyValuePair<float, RagdollKeyframe> keyframe in _Keyframes )
             {
                 writer.Write( keyframe.Key );
-                for ( int i = 0; i <= (int)BodyPartType.BP_COUNT; ++i )
+                for ( int i = 0; i <= (int)BodyPartType.BP_SIZE; ++i )
                 {
                     writer.Write( keyframe.Value.Transforms[i].pos.X );
                     writer.Write( keyframe.Value.Transforms[i].pos.Y );
@@ -765,7 +765,7 @@ namespace Snowboarder
             {
                 RagdollKeyframe rk = new RagdollKeyframe();
                 float time = reader.ReadSingle();
-                for ( int i = 0; i <= (int)BodyPartType.BP_COUNT; ++i )
+                for ( int i = 0; i <= (int)BodyPartType.BP_SIZE; ++i )
                 {
                     rk.Transforms[i].pos.X = reader.ReadSingle();
                     rk.Transforms[i].pos.Y = reader.ReadSingle();
@@ -1152,12 +1152,12 @@ namespace Snowboarder
 
 		private Microsoft.Xna.Framework.Game _Game;
 		
-        private BodyPart[] _BodyParts = new BodyPart[(int)BodyPartType.BP_COUNT];
+        private BodyPart[] _BodyParts = new BodyPart[(int)BodyPartType.BP_SIZE];
 		private bool _BuildSnowboard = true;
         private Snowboard _Snowboard = null;
         private RevoluteJoint _SnowboardBindingLeft = null;
         private RevoluteJoint _SnowboardBindingRight = null;
-        private PixelSpriteNode[] _BodySprites = new PixelSpriteNode[(int)BodyPartType.BP_COUNT];
+        private PixelSpriteNode[] _BodySprites = new PixelSpriteNode[(int)BodyPartType.BP_SIZE];
         private PixelSpriteNode _BoardSprite = null;
         private int _BoardSpriteWidth;
         private int _BoardSpriteHeight;

@@ -21,7 +21,7 @@ namespace Snowboarder
         /// There is one entry per body part, indexed by the enum's integer value. Fresh poses start
         /// with value 0 and mask 0.
         /// </summary>
-        JointPose[] _JointPoses = new JointPose[(int)BodyPartType.BodyPartCount];
+        JointPose[] _JointPoses = new JointPose[(int)BodyPartType.BP_SIZE];
 
         // ------------------------------------------------------------------ //
         // Constructor
@@ -34,7 +34,7 @@ namespace Snowboarder
         public static RagdollPose operator- (RagdollPose left, RagdollPose right)
         {
             RagdollPose outPose = new RagdollPose();
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 float lval = left.getJointPoseValue((BodyPartType)j);
                 float rval = right.getJointPoseValue((BodyPartType)j);
@@ -50,7 +50,7 @@ namespace Snowboarder
         {
             // This writes into an existing result, so no pose is allocated per call. Result may be
             // the same object as left or right, since each joint is read before it is written.
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 float lval = left.getJointPoseValue((BodyPartType)j);
                 float rval = right.getJointPoseValue((BodyPartType)j);
@@ -62,7 +62,7 @@ namespace Snowboarder
         public static RagdollPose operator+ (RagdollPose left, RagdollPose right)
         {
             RagdollPose outPose = new RagdollPose();
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 float lval = left.getJointPoseValue((BodyPartType)j);
                 float rval = right.getJointPoseValue((BodyPartType)j);
@@ -96,14 +96,14 @@ namespace Snowboarder
 
         public void setAllMasks(float val)
         {
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 _JointPoses[j].Mask = val;
             }
         }
         public void multAllMasks(float val)
         {
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 _JointPoses[j].Mask *= val;
             }
@@ -111,7 +111,7 @@ namespace Snowboarder
 
         public static void interpPose(ref RagdollPose poseA, ref RagdollPose poseB, float a, ref RagdollPose poseOut)
         {
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 float a_val, a_mask;
                 poseA.getJointPose((BodyPartType)j, out a_val, out a_mask);
@@ -127,7 +127,7 @@ namespace Snowboarder
 
         public static void blendPose(ref RagdollPose poseA, ref RagdollPose poseB, ref RagdollPose poseOut)
         {
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 float a_val, a_mask;
                 poseA.getJointPose((BodyPartType)j, out a_val, out a_mask);
@@ -150,7 +150,7 @@ namespace Snowboarder
         public void debugPrint()
         {
             System.Console.WriteLine("-- RagdollPose --");
-            for (int i = 0; i < (int)BodyPartType.BodyPartCount; ++i)
+            for (int i = 0; i < (int)BodyPartType.BP_SIZE; ++i)
             {
                 System.Console.WriteLine(((BodyPartType)i).ToString() + "  angle:" + _JointPoses[i].Value);
             }
@@ -166,7 +166,7 @@ namespace Snowboarder
             XmlElement domRagdollElem = dom.CreateElement("RagdollPose");
 
             // store joint data:
-            for (int i = 0; i < (int)BodyPartType.BodyPartCount; ++i)
+            for (int i = 0; i < (int)BodyPartType.BP_SIZE; ++i)
             {
                 XmlElement elem = dom.CreateElement("JointPose");
                 elem.SetAttribute("part", ((BodyPartType)i).ToString());
@@ -218,7 +218,7 @@ namespace Snowboarder
         public RagdollPose Clone()
         {
             RagdollPose outPose = new RagdollPose();
-            for (int j = 0; j < (int)BodyPartType.BodyPartCount; ++j)
+            for (int j = 0; j < (int)BodyPartType.BP_SIZE; ++j)
             {
                 // Values are copied one by one, so the clone shares no array with the source.
                 outPose.setJointPose((BodyPartType)j, _JointPoses[j].Value, _JointPoses[j].Mask);

@@ -9,10 +9,8 @@ using Box2DX.Common;
 using Box2DX.Dynamics;
 using Elnevo.Graphics;
 using Elnevo.Scene;
-using Elnevo.Debug;
 using Elnevo.UI;
 using Elnevo.Input;
-using Elnevo.Assets;
 using Elnevo.Utilities;
 using Elnevo.Messaging;
 
@@ -231,7 +229,7 @@ namespace Snowboarder
             if (_World == null)
                 return false;
 
-            if (msg.MessageType == Message.MessageCode.MT_INPUT)
+            if (msg.MessageType == (int)MessageTypes.Input)
             {
                 InputDispatcher.InputMessage message = (InputDispatcher.InputMessage)msg;
 

@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Elnevo.Messaging;
 using Elnevo.Scene;
 using Elnevo.UI;
-using Snowboarder.GameLogic;
 using System.IO;
 
 namespace Snowboarder

@@ -6,6 +6,7 @@ using Box2DX.Common;
 using Elnevo;
 using Elnevo.Physics;
 using Elnevo.Graphics;
+using Elnevo.Utilities;
 
 namespace Snowboarder
 {

@@ -17,7 +17,6 @@ using Elnevo.Physics;
 using Elnevo.UI;
 using Elnevo.Splines;
 using Elnevo.Graphics;
-using Elnevo.Graphics.Sprites;
 using Elnevo.Messaging;
 using Elnevo.Threading;
 using Elnevo.Storage;
@@ -25,14 +24,6 @@ using Elnevo.Audio;
 
 namespace Snowboarder
 {
-    public enum GraphicMode
-    {
-        FourBit = 0,
-        EightBit,
-        SixteenBit,
-        ThrityTwoBit,
-    };
-
     /// <summary>
     /// This is the main type for your game
     /// </summary>

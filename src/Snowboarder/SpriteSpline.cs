@@ -3,10 +3,8 @@ using Elnevo.Graphics;
 using Elnevo.Scene;
 using Elnevo.Utilities;
 using Elnevo.Splines;
-using Elnevo.Animation;
 using Elnevo.Physics;
 using Elnevo.Messaging;
-using Elnevo.Logging;
 using Elnevo.Input;
 
 using Microsoft.Xna.Framework;

@@ -19,7 +19,6 @@ using Elnevo.Messaging;
 using Elnevo.Utilities;
 using Elnevo.Input;
 using Elnevo.Physics;
-using Elnevo.Content;
 using Elnevo.UI;
 
 
@@ -1194,7 +1193,7 @@ namespace Snowboarder
                 return false;
 
 
-            if (msg.MessageType == Message.InputType)
+            if (msg.MessageType == (int)MessageTypes.Input)
             {
                 InputDispatcher.InputMessage im = (InputDispatcher.InputMessage)msg;
 

@@ -15,7 +15,7 @@ namespace Elnevo.Graphics
         /// H may be any angle and is wrapped into [0, 360) first. S and V are not clamped here;
         /// out-of-range results are left to the Color constructor.
         /// </summary>
-        public static Color fromHSV(float H, float S, float V)
+        public static Color fromHSV(this float H, float S, float V)
         {
             while (H < 0) { H += 360; };
             while (H >= 360) { H -= 360; };
