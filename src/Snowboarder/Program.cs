@@ -8,9 +8,19 @@ namespace Snowboarder
         /// </summary>
         static void Main(string[] args)
         {
-            using (SnowboarderGame game = new SnowboarderGame())
+            try
             {
-                game.Run();
+                using (SnowboarderGame game = new SnowboarderGame())
+                {
+                    game.Run();
+                }
+            }
+            catch (System.Exception e)
+            {
+                using (ExceptionGame game = new ExceptionGame(e))
+                {
+                    game.Run();
+                }
             }
         }
     }
