@@ -63,7 +63,7 @@ namespace Snowboarder
         #region DrawableGameComponent Implementation
         public override void Initialize()
         {
-            this.EnabledChanged += new EventHandler(AvatarImporter_EnabledChanged);
+            this.EnabledChanged += new EventHandler<EventArgs>(AvatarImporter_EnabledChanged);
 
             // AvatarExpression is a struct, so each Add stores a copy and the single local can be
             // reused for every entry.
@@ -125,8 +125,8 @@ namespace Snowboarder
 
             _SB = new SpriteBatch( (Game.GraphicsDevice));
 
-            _AvatarRT = new RenderTarget2D(this.Game.GraphicsDevice, _RTSize, _RTSize, 1, 
-                 base.GraphicsDevice.PresentationParameters.BackBufferFormat);
+            _AvatarRT = new RenderTarget2D(this.Game.GraphicsDevice, _RTSize, _RTSize, false, 
+                 base.GraphicsDevice.PresentationParameters.BackBufferFormat, DepthFormat.Depth24Stencil8);
             // A separate depth buffer the same size as the render target is needed, because the
             // target can't use the back buffer's depth buffer when the sizes differ.
             _AvatarDB = new DepthStencilBuffer(this.Game.GraphicsDevice, _AvatarRT.Width, _AvatarRT.Height, DepthFormat.Depth24Stencil8);
@@ -196,7 +196,7 @@ namespace Snowboarder
             // The sampler state is set after Begin, because with SaveStateMode.None and deferred
             // sorting the setting stays in effect when the sprites are flushed. Point filtering
             // keeps the 32-pixel render target blocky when it is scaled up six times.
-            this.Game.GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+            this.Game.GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             _SB.Draw(oldImg, new Rectangle(0, 0, oldRT.Width, oldRT.Height), Color.White);
             _SB.Draw(_AvatarRT.GetTexture(), ScreenCoord.toRectangle(new ScreenCoord(0.4f, 0.4f), new ScreenCoord(0.4f, 0.4f, _RTSize * 6.0f, _RTSize * 6.0f)), Color.White);
             _SB.End();

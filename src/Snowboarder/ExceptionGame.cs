@@ -69,7 +69,7 @@ namespace Snowboarder
 
             _Font.begin();
             // Point filtering keeps enlarged glyphs sharp rather than blurred.
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.None;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             _Font.drawStringCentered("WE HAVE A PROBLEM", ScreenCoord.toScreen(new ScreenCoord(0.5f, 0.12f)), new Vector2(4, 4) * ScreenCoord.ResConvertFactor, Color.Black, true);
             // The text wraps at 0.8 of the screen width, starting from 0.1.
             _Font.drawStringWrap(_Exception.ToString(), ScreenCoord.toScreen(new ScreenCoord(0.1f, 0.15f)), Vector2.One, Color.Black, true, ScreenCoord.toScreen(new ScreenCoord(0.8f, 0.0f)).X, 0.8f);

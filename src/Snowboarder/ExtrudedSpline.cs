@@ -254,7 +254,7 @@ namespace Snowboarder
             // The declaration is made on first draw because the constructor does not hold the
             // device.
             if (_VertDecl == null)
-                _VertDecl = new VertexDeclaration(device, VertexPositionTextureNormalTangent.VertexElements);
+                _VertDecl = new VertexDeclaration(VertexPositionTextureNormalTangent.VertexElements);
 
             // Apply vertex declaration.
             device.VertexDeclaration = _VertDecl;
@@ -356,7 +356,7 @@ namespace Snowboarder
             int totalSamples = (_Spline.Points.Count) + ((_Spline.Points.Count - 1) * (_DivisionsPerSegment - 1));
 
             VertexPositionTextureNormalTangent[] verts = new VertexPositionTextureNormalTangent[totalSamples * 4];
-            _VertBuffer = new VertexBuffer(_View.GraphicsDevice, totalSamples * 4 * VertexPositionTextureNormalTangent.SizeInBytes, BufferUsage.None);
+            _VertBuffer = new VertexBuffer(_View.GraphicsDevice, new VertexDeclaration(VertexPositionTextureNormalTangent.VertexElements), totalSamples * 4, BufferUsage.None);
             // we sample at vertex level on the interstice of the specified division lines.
             // i.e if the curve had 10 divisions, we would sample at 0, 0.1, 0.2, ..., 1.0
             // and connect triangles accordingly.

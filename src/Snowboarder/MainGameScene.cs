@@ -388,14 +388,14 @@ namespace Snowboarder
             if (_GameRecording)
             {
                 // Samplers
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                 GraphicsDevice.RenderState.AlphaBlendEnable = true;
             }
             else
             {
                 Vector2 dialPos = ScreenCoord.toScreen(new ScreenCoord(0.75f, 0.75f));
 
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                 GraphicsDevice.RenderState.AlphaBlendEnable = true;
 
                 _SB.Draw(  _ReplayNumbers,
@@ -434,7 +434,7 @@ namespace Snowboarder
 
             _Font.begin();
 
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             if (_GameRecording)
             {
                 string scoreStr = _DisplayScore.ToString();

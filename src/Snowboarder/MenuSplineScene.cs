@@ -88,7 +88,7 @@ namespace Snowboarder
 	    _RagdollPoseBase.load(Elnevo.Utilities.FileFinder.getFullPathTo("Content/Ragdoll/POSE-BASE.pose"));
 
 	    _PB = new PixelBatch(_PixelEffect, GraphicsDevice.Viewport.Height);
-	    _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, 1, SurfaceFormat.Single);
+	    _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, false, SurfaceFormat.Single, DepthFormat.Depth24);
 	    _SunDB = new DepthStencilBuffer(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, DepthFormat.Depth24);
 
 	    _Skybox = new SkyBox(Game, "Textures/skybox1_bg", "Textures/skybox1_clouds", 500.0f);

@@ -70,7 +70,7 @@ namespace Snowboarder
         /// </summary>
         private Texture2D _buildParticleTexture()
         {
-            Texture2D te = new Texture2D(_Effect.GraphicsDevice,4,4,1,TextureUsage.None,SurfaceFormat.Color);
+            Texture2D te = new Texture2D(_Effect.GraphicsDevice,4,4,false,SurfaceFormat.Color);
             Color[] c = {
                             Color.TransparentWhite, Color.TransparentWhite, Color.TransparentWhite, Color.TransparentWhite,
                             Color.TransparentWhite, Color.White, Color.White, Color.TransparentWhite,
@@ -125,7 +125,7 @@ namespace Snowboarder
             {
                 // Created once on first use and reused; the device passed on later calls is not
                 // checked against it.
-                _VertDecl = new VertexDeclaration(device, VertPosUV4UV4ColNorm.VertexElements);
+                _VertDecl = new VertexDeclaration(VertPosUV4UV4ColNorm.VertexElements);
             }
             device.VertexDeclaration = _VertDecl;
             device.RenderState.PointSpriteEnable = false;

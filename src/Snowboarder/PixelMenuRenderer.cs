@@ -37,7 +37,7 @@ namespace Snowboarder
         public PixelMenuRenderer(Game game, GraphicsDevice device, InputDispatcher dispatch)
             : base(game, device, dispatch)
         {
-            _BackTex = new Texture2D(device, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            _BackTex = new Texture2D(device, 2, 2, false, SurfaceFormat.Color);
             Color[] pixels = { Color.White, Color.White, Color.White, Color.White };
             _BackTex.SetData(pixels);
 
@@ -169,7 +169,7 @@ namespace Snowboarder
 
             // Point magnification keeps the scaled bitmap font pixel-sharp. It is set after the
             // font's begin so that begin cannot override it.
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             // Each string is drawn twice: first a translucent black copy offset one scale-unit to
             // the right as a drop shadow, then the coloured text over it.
             _Font.drawString(m.getDisplayText(), cur + new Vector2(_TitleScale.X * ScreenCoord.ResConvertFactor.X, 0), _TitleScale * ScreenCoord.ResConvertFactor, new Color(0, 0, 0, 100));
@@ -261,7 +261,7 @@ namespace Snowboarder
             cur = pipCur;
 
             _SpriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None, Matrix.Identity);
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             for (int i = _StartElement; i < _StartElement + _MaxElements; i++)
             {
                 if (i >= m.ChildCount) break;

@@ -33,7 +33,7 @@ namespace Snowboarder
 
 			// A 2x2 white texture stretched and tinted to draw the dark background and the white
 			// border strips.
-			_BackTex = new Texture2D( GraphicsDevice, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color );
+			_BackTex = new Texture2D( GraphicsDevice, 2, 2, false, SurfaceFormat.Color );
 			Color[] _BackData = new[] { Color.White, Color.White, Color.White, Color.White };
 			_BackTex.SetData<Color>( _BackData );
 		}
@@ -78,7 +78,7 @@ namespace Snowboarder
 
 				_Font.begin();
 				// Point magnification keeps the scaled pixel font sharp instead of blurring it.
-				GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+				GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
 				// A black copy shifted right by 4 scaled pixels is drawn first, as a shadow under
 				// the white text.
 				_Font.drawStringWrap( text, ScreenCoord.toScreen( new ScreenCoord( .5f, .5f, -cutoffWidth * 0.5f, -height / 2f ) ) + new Vector2(4*ScreenCoord.ResConvertFactor.X, 0),

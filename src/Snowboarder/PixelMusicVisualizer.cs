@@ -28,7 +28,7 @@ namespace Snowboarder
             _SpriteBatch = new SpriteBatch(GraphicsDevice);
             // A 1x4 texture makes a vertical gradient: two white texels, then gray, then dark gray
             // at the bottom. It is stretched over each bar.
-            _LineTex = new Texture2D(GraphicsDevice, 1, 4, 1, TextureUsage.None, SurfaceFormat.Color);
+            _LineTex = new Texture2D(GraphicsDevice, 1, 4, false, SurfaceFormat.Color);
             Color[] lineData = new Color[]{
                 new Color(Color.White,1.0f),
                 new Color(Color.White,1.0f),
@@ -53,7 +53,7 @@ namespace Snowboarder
             
             // Point filtering keeps the four gradient texels as hard bands when one texel is
             // stretched over a whole bar.
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             for (int i = 0; i < _VisData.Frequencies.Count; ++i)
             {
                 // Bar i covers the slice [i/N, (i+1)/N) of the screen width. For example, with N =

@@ -95,7 +95,7 @@ namespace Snowboarder
 
             // Single-channel float target holding sun depth; its size must match the depth buffer
             // below because they are bound together.
-            _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, 1, SurfaceFormat.Single);
+            _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, false, SurfaceFormat.Single, DepthFormat.Depth24);
             _SunDB = new DepthStencilBuffer(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, DepthFormat.Depth24);
         }
 

@@ -94,7 +94,7 @@ namespace Snowboarder
 
             _PB = new PixelBatch(_PixelEffect, GraphicsDevice.Viewport.Height);
 
-            _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, 1, SurfaceFormat.Single);
+            _SunRT = new RenderTarget2D(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, false, SurfaceFormat.Single, DepthFormat.Depth24Stencil8);
             _SunDB = new DepthStencilBuffer(Game.GraphicsDevice, _SunBufferSize, _SunBufferSize, DepthFormat.Depth24Stencil8);
         }
 

@@ -87,7 +87,7 @@ namespace Snowboarder
         private Texture2D buildParticleTexture()
         {
             // 3x3 plus-shaped sprite: centre cross opaque white, corners transparent.
-            Texture2D result = new Texture2D(_Effect.GraphicsDevice, 3, 3, 1, TextureUsage.None, SurfaceFormat.Color);
+            Texture2D result = new Texture2D(_Effect.GraphicsDevice, 3, 3, false, SurfaceFormat.Color);
             Color[] data =
             {
                 Color.TransparentWhite, Color.White, Color.TransparentWhite,
@@ -196,7 +196,7 @@ namespace Snowboarder
             // Built lazily on the first draw because the device is only known here.
             if (_VertDecl == null)
             {
-                _VertDecl = new VertexDeclaration(device, VertPosUV4UV4ColNorm.VertexElements);
+                _VertDecl = new VertexDeclaration(VertPosUV4UV4ColNorm.VertexElements);
             }
 
             device.VertexDeclaration = _VertDecl;

@@ -279,8 +279,8 @@ namespace Snowboarder
                 GraphicsDevice,
                 screenWidth,
                 screenHeight,
-                1,
-                GraphicsDevice.PresentationParameters.BackBufferFormat);
+                false,
+                GraphicsDevice.PresentationParameters.BackBufferFormat, DepthFormat.Depth24Stencil8, 0, RenderTargetUsage.PreserveContents);
 
             // XNA needs a depth buffer at least as large as the render target bound with it, so
             // this one is built from gameRT's own size.
@@ -420,7 +420,7 @@ namespace Snowboarder
             spriteBatch = new SpriteBatch(GraphicsDevice);
             // Used only to draw the scene preview splines into the 160x120 target. Vertex colours
             // carry the rail and ground colours.
-            basicEffect = new BasicEffect(this.GraphicsDevice, null);
+            basicEffect = new BasicEffect(this.GraphicsDevice);
             basicEffect.VertexColorEnabled = true;
             basicEffect.LightingEnabled = false;
 
@@ -466,7 +466,7 @@ namespace Snowboarder
 
             // A 2x2 white texture lets spriteBatch draw solid rectangles in any tint, such as the
             // preview panel background and its borders.
-            _BackTex = new Texture2D(GraphicsDevice, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            _BackTex = new Texture2D(GraphicsDevice, 2, 2, false, SurfaceFormat.Color);
             Color[] data = { Color.White, Color.White, Color.White, Color.White };
             _BackTex.SetData(data);
 
@@ -691,8 +691,7 @@ namespace Snowboarder
                 // Point filtering keeps the pixel-art credits sharp when they are scaled to full
                 // screen.
                 spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None, Matrix.Identity);
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
-                GraphicsDevice.SamplerStates[0].MinFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                 
                 spriteBatch.Draw(creditsTex[currentCreditTex], new Rectangle(0, 0, gameRT.Width, gameRT.Height), Color.White);
                 spriteBatch.End();
@@ -701,7 +700,7 @@ namespace Snowboarder
             if (inScenePreview == true)
             {
                 spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None, Matrix.Identity);
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
 
                 // The preview panel covers x 0.5..0.85 and y 0.1..0.9 of the screen. The upper
                 // half shows the level outline and the lower half the score table.
@@ -745,7 +744,7 @@ namespace Snowboarder
 
                 // draw score data...
                 _Font.begin();
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
 
                 // the header...
                 string temp = "== ";
@@ -889,7 +888,7 @@ namespace Snowboarder
                     {
                         // draw "full version only" in place of the body part!
                         _Font.begin();
-                        GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                        GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
 
                         if (isCharRestrict == true)
                         {
@@ -933,7 +932,7 @@ namespace Snowboarder
             else if (inRepayMenu == true && menuRenderer.CurrentSelection.MenuID >= 0)
             {
                 _Font.begin();
-                GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
 
                 string temp = "Ү {col:255,255,0}DELETE REPLAY";
                 _Font.drawStringCentered(ref temp,
@@ -2158,7 +2157,7 @@ namespace Snowboarder
         {
             // A 160x120 target is created for each preview. It matches the snow window and the 4:3
             // panel area.
-            RenderTarget2D previewRT = new RenderTarget2D(GraphicsDevice, 160, 120, 1, SurfaceFormat.Color);
+            RenderTarget2D previewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
             DepthStencilBuffer previewDB = new DepthStencilBuffer(GraphicsDevice, previewRT.Width, previewRT.Height, DepthFormat.Depth24);
 
             // The current target (gameRT during Update) and the depth buffer are saved and

@@ -116,12 +116,11 @@ namespace Snowboarder {
             MediaPlayer.Stop();
             //Register for the MediaPlayerStateChanged event
             MediaPlayer.MediaStateChanged +=
-                 new System.EventHandler(mediaStateChanged);
+                 new System.EventHandler<System.EventArgs>(mediaStateChanged);
 
             // With repeat off, each finished track reaches Stopped, and mediaStateChanged then
             // picks the next one.
             MediaPlayer.IsRepeating = false;
-            MediaPlayer.IsVisualizationEnabled = true;
             MediaPlayer.Volume = _MaxVolume * _Volume;
             
 
@@ -137,7 +136,7 @@ namespace Snowboarder {
             base.LoadContent();
             
             // A white texture tinted at draw time fills both the panel and its borders.
-            _BackTex = new Texture2D(base.GraphicsDevice, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            _BackTex = new Texture2D(base.GraphicsDevice, 2, 2, false, SurfaceFormat.Color);
             _BackTex.SetData<Color>(new Color[] { Color.White, Color.White, Color.White, Color.White });
             
             _SpriteBatch = new SpriteBatch(base.GraphicsDevice);
@@ -304,7 +303,7 @@ namespace Snowboarder {
                 _Font.begin();
 
                 // Point filtering keeps the enlarged glyphs from blurring.
-                base.Game.GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                base.Game.GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                 _Font.drawStringCentered("NOW PLAYING   (◄ SKIP)", new Vector2(drawRect.Center.X, drawRect.Top + 20*ScreenCoord.ResConvertFactor.Y), (new Vector2(2f, 2f)*ScreenCoord.ResConvertFactor), new Color(1f, 1f, 1f), true);
                 
                 // The translucent black copy is shifted 3 units right and drawn first, so it sits

@@ -109,7 +109,7 @@ namespace Snowboarder
         private Texture2D _buildParticleTexture(GraphicsDevice device, Color col)
         {
 
-            Texture2D tex = new Texture2D(device, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            Texture2D tex = new Texture2D(device, 2, 2, false, SurfaceFormat.Color);
             Color[] pixels = {col, col, 
                               col, col};
 

@@ -119,7 +119,7 @@ namespace Snowboarder
         {
             if (_VertDecl == null)
             {
-                _VertDecl = new VertexDeclaration(device, VertexPositionTexture.VertexElements);
+                _VertDecl = new VertexDeclaration(VertexPositionTexture.VertexElements);
             }
             device.VertexDeclaration = _VertDecl;
             _EffectWorld.SetValue(Matrix.Identity);

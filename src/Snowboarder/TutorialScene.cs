@@ -968,7 +968,7 @@ namespace Snowboarder
             base.LoadContent();
 
             // BackTex
-            _BackTex = new Texture2D(this.GraphicsDevice, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            _BackTex = new Texture2D(this.GraphicsDevice, 2, 2, false, SurfaceFormat.Color);
             // A 2x2 white texture, tinted by Draw to give both the dark panel and the white
             // border.
             Color[] backTexData = new Color[] { Color.White, Color.White,
@@ -1168,7 +1168,7 @@ namespace Snowboarder
                     _Font.begin();
                     // Point filtering keeps the scaled bitmap font crisp. It is set after
                     // _Font.begin so begin does not override it.
-                    GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Point;
+                    GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                     // Draw shadow
                     _Font.drawStringWrap(showEventText, ScreenCoord.toScreen(new ScreenCoord(0.2f, 0.5f, 0.0f, -strHeight / 2.0f)) + new Vector2(4 * ScreenCoord.ResConvertFactor.X, 0.0f), new Vector2(4, 4) * ScreenCoord.ResConvertFactor, Color.Black, true, ScreenCoord.toScreen(new ScreenCoord(0.6f, 0.0f)).X, 1.5f);
                     // Draw text

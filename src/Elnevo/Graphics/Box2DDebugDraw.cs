@@ -21,10 +21,10 @@ namespace Elnevo.Graphics
         public void init(GraphicsDevice gd)
         {
             _Device = gd;
-            _Effect = new BasicEffect(gd, null);
+            _Effect = new BasicEffect(gd);
             _Effect.LightingEnabled = false;
             _Effect.VertexColorEnabled = true;
-            _VertDecl = new VertexDeclaration(gd, VertexPositionColor.VertexElements);
+            _VertDecl = new VertexDeclaration(VertexPositionColor.VertexElements);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Elnevo.Graphics
             }
             // A fan of n vertices makes n - 2 triangles; for example, a 4-vertex box gives 2
             // triangles.
-            _Device.DrawUserPrimitives(PrimitiveType.TriangleFan, vpl, 0, vertexCount - 2);
+            _Device.DrawUserPrimitives(PrimitiveType.TriangleList, vpl.TriangleFanToList(vertexCount - 2), 0, vertexCount - 2);
         }
 
         public override void DrawCircle(Vec2 center, float radius, Box2DX.Dynamics.Color color)
@@ -111,7 +111,7 @@ namespace Elnevo.Graphics
                 vpl[i].Color = new Microsoft.Xna.Framework.Graphics.Color((new Vector4(color.R, color.G, color.B, 1.0f)));
             }
             vpl[24] = vpl[0];
-            _Device.DrawUserPrimitives(PrimitiveType.TriangleFan, vpl, 0, 22);
+            _Device.DrawUserPrimitives(PrimitiveType.TriangleList, vpl.TriangleFanToList(22), 0, 22);
         }
         public override void DrawSegment(Vec2 p1, Vec2 p2, Box2DX.Dynamics.Color color)
         {

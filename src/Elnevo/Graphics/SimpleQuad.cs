@@ -53,7 +53,7 @@ namespace Elnevo.Graphics
 			mEffect.Parameters["ViewProjection"].SetValue( viewProj );
 			mEffect.Parameters["Texture"].SetValue( tex );
 
-			if( vdecl == null ) vdecl = new VertexDeclaration( device, VertexPositionTexture.VertexElements );
+			if( vdecl == null ) vdecl = new VertexDeclaration( VertexPositionTexture.VertexElements );
 			device.VertexDeclaration = vdecl;
 
 			mEffect.Begin();

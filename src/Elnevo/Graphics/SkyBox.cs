@@ -114,7 +114,7 @@ namespace Elnevo.Graphics
             {
                 // The declaration is built once on the first draw, because a GraphicsDevice is not
                 // available in the constructor.
-                _VertDecl = new VertexDeclaration(device, VertexPositionTexture.VertexElements);
+                _VertDecl = new VertexDeclaration(VertexPositionTexture.VertexElements);
             }
             device.VertexDeclaration = _VertDecl;
 

@@ -47,14 +47,14 @@ namespace Elnevo.Graphics
         public static readonly VertexElement[] VertexElements = 
         new VertexElement[]
         {
-            new VertexElement(0, 0, 
-                VertexElementFormat.Vector3, VertexElementMethod.Default,
+            new VertexElement(0, 
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Position, 0),
-            new VertexElement(0, 12, 
-                VertexElementFormat.Color, VertexElementMethod.Default, 
+            new VertexElement(12, 
+                VertexElementFormat.Color, 
                 VertexElementUsage.Color, 0),
-            new VertexElement(0, 16, 
-                VertexElementFormat.Vector3, VertexElementMethod.Default, 
+            new VertexElement(16, 
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Normal, 0)
         };
     }

@@ -61,20 +61,20 @@ namespace Elnevo.Graphics
         public static readonly VertexElement[] VertexElements = 
         new VertexElement[]
        {
-            new VertexElement(0, 0, 
-                VertexElementFormat.Vector3, VertexElementMethod.Default, 
+            new VertexElement(0, 
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Position, 0),
-            new VertexElement(0, 12, 
-                VertexElementFormat.Vector2, VertexElementMethod.Default,
+            new VertexElement(12, 
+                VertexElementFormat.Vector2, 
                 VertexElementUsage.TextureCoordinate, 0),
-            new VertexElement(0, 20, 
-                VertexElementFormat.Vector2, VertexElementMethod.Default,
+            new VertexElement(20, 
+                VertexElementFormat.Vector2, 
                 VertexElementUsage.TextureCoordinate, 1),
-            new VertexElement(0, 28, 
-                VertexElementFormat.Color,VertexElementMethod.Default, 
+            new VertexElement(28, 
+                VertexElementFormat.Color,
                 VertexElementUsage.Color, 0),
-            new VertexElement(0, 32, 
-                VertexElementFormat.Vector3, VertexElementMethod.Default, 
+            new VertexElement(32, 
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Normal, 0)
         };
     }

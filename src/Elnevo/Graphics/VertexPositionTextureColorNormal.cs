@@ -52,17 +52,17 @@ namespace Elnevo.Graphics
         /// </summary>
         public static readonly VertexElement[] VertexElements = new VertexElement[] 
         {
-            new VertexElement(0, 0, 
-                VertexElementFormat.Vector3, VertexElementMethod.Default, 
+            new VertexElement(0, 
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Position,  0),
-            new VertexElement(0, 12,
-                VertexElementFormat.Vector2, VertexElementMethod.Default, 
+            new VertexElement(12,
+                VertexElementFormat.Vector2, 
                 VertexElementUsage.TextureCoordinate, 0),
-            new VertexElement(0, 20, 
-                VertexElementFormat.Color, VertexElementMethod.Default, 
+            new VertexElement(20, 
+                VertexElementFormat.Color, 
                 VertexElementUsage.Color, 0),
-            new VertexElement(0, 24, VertexElementFormat.Vector3, 
-                VertexElementMethod.Default, VertexElementUsage.Normal, 0),
+            new VertexElement(24, VertexElementFormat.Vector3, 
+                VertexElementUsage.Normal, 0),
         };
     }
 }

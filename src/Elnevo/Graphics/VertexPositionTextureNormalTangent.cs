@@ -61,20 +61,20 @@ namespace Elnevo.Graphics
         public static readonly VertexElement[] VertexElements = 
         new VertexElement[] 
         {
-            new VertexElement(0, 0,  
-                VertexElementFormat.Vector3, VertexElementMethod.Default,
+            new VertexElement(0,  
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Position, 0),
-            new VertexElement(0, 12,  
-                VertexElementFormat.Vector2, VertexElementMethod.Default,
+            new VertexElement(12,  
+                VertexElementFormat.Vector2, 
                 VertexElementUsage.TextureCoordinate, 0),
-            new VertexElement(0, 20,  
-                VertexElementFormat.Vector3, VertexElementMethod.Default,
+            new VertexElement(20,  
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Normal, 0),
-            new VertexElement(0, 32,  
-                VertexElementFormat.Vector3, VertexElementMethod.Default,
+            new VertexElement(32,  
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Tangent, 0),
-            new VertexElement(0, 44,  
-                VertexElementFormat.Vector3, VertexElementMethod.Default, 
+            new VertexElement(44,  
+                VertexElementFormat.Vector3, 
                 VertexElementUsage.Binormal, 0),
         };
     }

@@ -55,11 +55,11 @@ namespace Elnevo.Scene
 
             // The effect is created here rather than in the constructor, so Draw must not run
             // before LoadContent.
-            _BasicEffect = new BasicEffect(Game.GraphicsDevice, null);
+            _BasicEffect = new BasicEffect(Game.GraphicsDevice);
             _BasicEffect.LightingEnabled = false;
             _BasicEffect.VertexColorEnabled = true;
 
-            _AABBVertDecl = new VertexDeclaration(Game.GraphicsDevice, VertexPositionColor.VertexElements);
+            _AABBVertDecl = new VertexDeclaration(VertexPositionColor.VertexElements);
         }
 
         public override void Update(GameTime gameTime)

@@ -16,7 +16,7 @@ namespace Elnevo.Splines
 			// The declaration is created once and bound to the first device passed in.
 			if (_vertDecl == null)
 			{
-				_vertDecl = new VertexDeclaration(gd, VertexPositionColor.VertexElements);
+				_vertDecl = new VertexDeclaration(VertexPositionColor.VertexElements);
 			}
 			gd.VertexDeclaration = _vertDecl;
 

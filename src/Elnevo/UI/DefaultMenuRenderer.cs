@@ -57,7 +57,7 @@ namespace Elnevo.UI
             base.Initialize();
 
             //Create the background texture (vertical gradient)
-            mBG = new Texture2D(mGraphics, 32, 32, 1, TextureUsage.None, SurfaceFormat.Color);
+            mBG = new Texture2D(mGraphics, 32, 32, false, SurfaceFormat.Color);
             Color[] d = new Color[1024];
 
             for (int i = 0; i < 32; i++)
@@ -72,7 +72,7 @@ namespace Elnevo.UI
 
             mBG.SetData<Color>(d);
 
-            mArrow = new Texture2D(mGraphics, 32, 32, 1, TextureUsage.None, SurfaceFormat.Color);
+            mArrow = new Texture2D(mGraphics, 32, 32, false, SurfaceFormat.Color);
 
             for (int i = 0; i < 32; i++)
             {
