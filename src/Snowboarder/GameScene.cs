@@ -234,7 +234,7 @@ namespace Snowboarder
                 else if (e.Name == "Pickup")
                 {
                     Vector2 pos = XmlValueParser.parseVector2(e, "Position");
-                    PixelSpriteNode rocket = new PixelSpriteNode(RootNode, this, Content, "Content/Sprites/PICKUP-ROCKET.pixelsprite", pos, Vector3.Zero, new Vector2(1.5f, 1.5f), GraphicsDevice.Viewport.Height);
+                    PixelSpriteNode rocket = new PixelSpriteNode(RootNode, this, Content, "Content/Sprites/ROCKET.pixelsprite", pos, Vector3.Zero, new Vector2(1.5f, 1.5f), GraphicsDevice.Viewport.Height);
                     _Pickups.Add(rocket);
                     CircleDef circle = new CircleDef();
                     circle.Radius = 0.75f;
