@@ -255,7 +255,7 @@ namespace Snowboarder
 
             // Both cues loop for the whole level; their volume follows the ride, and they are
             // paused whenever physics is.
-            _RagdollSlideCue = SoundManager.getSound("RagdollSlide");
+            _RagdollSlideCue = SoundManager.getSound("Slide");
             _RocketCue = SoundManager.getSound("Rocket");
             _RagdollSlideCue.SetVariable("Volume", 0.0f);
             _RocketCue.SetVariable("Volume", 0.0f);
