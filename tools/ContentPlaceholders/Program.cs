@@ -238,12 +238,12 @@ namespace ContentPlaceholders
             string main = Regex.Replace(vs.Main, @"\$(\w+)", m =>
             {
                 int p = parameters.FindIndex(x => x[1] == m.Groups[1].Value);
-                int found = offsets.FindIndex(o => o.Parameter == p);
-                if (found >= 0)
-                    return (offsets[found].Offset / 16).ToString();
-                offsets.Add((p, size * 16));
-                size += parameters[p][0] == "Matrix" ? 4 : 1;
-                return (size - (parameters[p][0] == "Matrix" ? 4 : 1)).ToString();
+                if (!offsets.Any(o => o.Parameter == p))
+                {
+                    offsets.Add((p, size * 16));
+                    size += parameters[p][0] == "Matrix" ? 4 : 1;
+                }
+                return (offsets.First(o => o.Parameter == p).Offset / 16).ToString();
             });
             string glsl = "uniform vec4 vs_uniforms_vec4[" + size + "];\nuniform vec4 posFixup;\n" +
                 string.Concat(vs.Usages.Select((u, i) => "attribute vec4 vs_v" + i + ";\n")) +
