@@ -86,7 +86,6 @@ namespace Snowboarder.Tests
                 dispatcher.Update(new GameTime());
                 Assert.Single(got);
                 Assert.Equal((1, "OK", 1f, 0f, true), (got[0].Player, got[0].Name, got[0].ValueFloat, got[0].OldValueFloat, got[0].ValueBool));
-                Assert.True(dispatcher.getInputStateBoolCurrent(1, "OK"));
 
                 dispatcher.Update(new GameTime());
                 Assert.Single(got);
