@@ -54,13 +54,17 @@ namespace Snowboarder.Stubs
         }
 
         /// <summary>
-        /// Applies every change due by the given time; true once the script has ended.
+        /// Applies the changes due by the given time, in order; true once the script has ended.
+        /// A control changes at most once a call, so that a slow frame spanning both a press and
+        /// its release still sees the press; the later changes wait for the next call.
         /// </summary>
         public bool Play(double seconds)
         {
-            while (_Next < _Changes.Count && _Changes[_Next].Time <= seconds)
+            List<string> changed = new List<string>();
+            while (_Next < _Changes.Count && _Changes[_Next].Time <= seconds && !changed.Contains(_Changes[_Next].Control))
             {
                 Change c = _Changes[_Next++];
+                changed.Add(c.Control);
                 if (c.Control == "EXIT")
                     _Next = _Changes.Count;
                 else
