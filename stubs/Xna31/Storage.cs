@@ -1,6 +1,6 @@
-// Stand-in for the Xbox-only Microsoft.Xna.Framework.Storage of XNA 3.1: the one storage device is a
-// folder under the user's data folder (LocalApplicationData, which follows XDG_DATA_HOME on Linux),
-// each container a subfolder of it; TitleLocation is the folder the game runs from.
+// Stand-in for the Xbox-only Microsoft.Xna.Framework.Storage of XNA 3.1: the one storage device is the
+// user's data folder (LocalApplicationData, which follows XDG_DATA_HOME on Linux), each container a
+// folder SavedGames/<name> in it; TitleLocation is the folder the game runs from.
 using System;
 using System.IO;
 
@@ -8,17 +8,16 @@ namespace Microsoft.Xna.Framework.Storage
 {
     public class StorageDevice
     {
-        private readonly string _Folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-            "SavedGames", AppDomain.CurrentDomain.FriendlyName);
+        private readonly string _DataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
         internal StorageDevice() { }
 
-        public bool IsConnected => Directory.Exists(Path.GetDirectoryName(_Folder));
+        /// <summary>Connected while the user's data folder is there.</summary>
+        public bool IsConnected => _DataFolder.Length > 0 && Directory.Exists(_DataFolder);
 
         public StorageContainer OpenContainer(string titleName)
         {
-            return new StorageContainer(Directory.CreateDirectory(Path.Combine(_Folder, titleName)).FullName);
+            return new StorageContainer(Directory.CreateDirectory(Path.Combine(_DataFolder, "SavedGames", titleName)).FullName);
         }
     }
 
