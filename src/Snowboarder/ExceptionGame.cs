@@ -30,18 +30,18 @@ namespace Snowboarder
 
             // Reads the display mode before any device settings are applied. On displays wider
             // than 800, the width is 1280 and the height follows the display's aspect ratio.
-            DisplayMode disp = GraphicsDevice.DisplayMode;
+            DisplayMode disp = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
 
             if (disp.Width > 800)
             {
                 _Graphics.PreferredBackBufferWidth = 1280;
                 // For example, a 16:9 display gives 1280 by 720.
-                _Graphics.PreferredBackBufferHeight = (int)(1280 * (1.0f / GraphicsDevice.DisplayMode.AspectRatio));
+                _Graphics.PreferredBackBufferHeight = (int)(1280 * (1.0f / GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.AspectRatio));
             }
             else
             {
-                _Graphics.PreferredBackBufferWidth = GraphicsDevice.DisplayMode.Width;
-                _Graphics.PreferredBackBufferHeight = GraphicsDevice.DisplayMode.Height;
+                _Graphics.PreferredBackBufferWidth = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width;
+                _Graphics.PreferredBackBufferHeight = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height;
             }
 
             _Graphics.ApplyChanges();

@@ -8,18 +8,20 @@ namespace Snowboarder
         /// </summary>
         static void Main(string[] args)
         {
-            try
+            using (SnowboarderGame game = new SnowboarderGame())
             {
-                using (SnowboarderGame game = new SnowboarderGame())
+                // The failed game is disposed only afterwards: MonoGame can't start a second game
+                // once the first is disposed.
+                try
                 {
                     game.Run();
                 }
-            }
-            catch (System.Exception e)
-            {
-                using (ExceptionGame game = new ExceptionGame(e))
+                catch (System.Exception e)
                 {
-                    game.Run();
+                    using (ExceptionGame exceptionGame = new ExceptionGame(e))
+                    {
+                        exceptionGame.Run();
+                    }
                 }
             }
         }
