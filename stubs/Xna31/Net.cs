@@ -32,8 +32,11 @@ namespace Microsoft.Xna.Framework.Net
         private readonly List<LocalNetworkGamer> _Unannounced;
 
         public event EventHandler<GamerJoinedEventArgs> GamerJoined;
+        // Nobody else is ever in the session, so nobody leaves and no host ends it.
+#pragma warning disable CS0067
         public event EventHandler<GamerLeftEventArgs> GamerLeft;
         public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
+#pragma warning restore CS0067
 
         private NetworkSession(int maxLocalGamers)
         {
