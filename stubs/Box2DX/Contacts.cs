@@ -2,7 +2,8 @@
 // This file covers the world's contacts: finding touching shape pairs (a plain bounding-box
 // test), filtering them by category, mask and group, telling the ContactListener of added,
 // persisting and removed points, solving them by sequential impulses with friction, restitution
-// and position correction, and reporting each solved point's result.
+// and position correction, and reporting each solved point's result. The listener hears only of
+// touching points; near (speculative) points are solved but not reported unless they push.
 using System.Collections.Generic;
 using Box2DX.Collision;
 using Box2DX.Common;
@@ -74,13 +75,21 @@ namespace Box2DX.Dynamics
             {
                 bool kept = false;
                 for (int k = 0; keep != null && k < keep.PointCount; ++k)
-                    kept |= keep.Points[k].Key == c.Manifold.Points[i].Key;
-                if (!kept) listener.Remove(MakePoint(c, i));
+                    kept |= keep.Points[k].Key == c.Manifold.Points[i].Key && keep.Points[k].Touching;
+                if (!kept && c.Manifold.Points[i].Touching) listener.Remove(MakePoint(c, i));
             }
         }
 
+        /// <summary>How far any point of the body may move in a step of dt.</summary>
+        private static float Reach(Body b, float dt)
+        {
+            if (b.IsStatic) return 0.0f;
+            float extent = 0.5f * (b.Bounds.UpperBound.V - b.Bounds.LowerBound.V).Length();
+            return dt * (b.LinearVelocity.Length() + System.Math.Abs(b.AngularVelocity) * extent);
+        }
+
         /// <summary>Finds this step's touching pairs and tells the listener what changed.</summary>
-        internal void Collide()
+        internal void Collide(float dt)
         {
             List<Body> bodies = _World.Bodies;
             foreach (Body b in bodies)
@@ -104,15 +113,16 @@ namespace Box2DX.Dynamics
                 {
                     Body b1 = bodies[i], b2 = bodies[j];
                     if ((b1.IsStatic && b2.IsStatic) || b1.ShapeList == null || b2.ShapeList == null) continue;
-                    if (!b1.Bounds.Overlaps(ref b2.Bounds) || Joined(b1, b2)) continue;
+                    float margin = Reach(b1, dt) + Reach(b2, dt);
+                    if (!Grown(b1.Bounds, margin).Overlaps(ref b2.Bounds) || Joined(b1, b2)) continue;
                     for (Shape sa = b1.ShapeList; sa != null; sa = sa.Next)
                     {
                         for (Shape sb = b2.ShapeList; sb != null; sb = sb.Next)
                         {
-                            if (!ShouldCollide(sa.Filter, sb.Filter) || !sa.Bounds.Overlaps(ref sb.Bounds)) continue;
+                            if (!ShouldCollide(sa.Filter, sb.Filter) || !Grown(sa.Bounds, margin).Overlaps(ref sb.Bounds)) continue;
                             bool swap = NarrowPhase.Rank(sb) < NarrowPhase.Rank(sa);
                             Shape s1 = swap ? sb : sa, s2 = swap ? sa : sb;
-                            Manifold m = NarrowPhase.Shapes(s1, s1.Body.Xf, s2, s2.Body.Xf);
+                            Manifold m = NarrowPhase.Shapes(s1, s1.Body.Xf, s2, s2.Body.Xf, margin);
                             if (m != null) found[Key(s1, s2)] = Update(s1, s2, m);
                         }
                     }
@@ -143,16 +153,16 @@ namespace Box2DX.Dynamics
             c.Manifold = m;
             for (int i = 0; i < m.PointCount; ++i)
             {
-                bool persists = false;
+                bool wasTouching = false;
                 for (int k = 0; old != null && k < old.PointCount; ++k)
                 {
                     if (old.Points[k].Key != m.Points[i].Key) continue;
                     m.Points[i].NormalImpulse = old.Points[k].NormalImpulse;
                     m.Points[i].TangentImpulse = old.Points[k].TangentImpulse;
-                    persists = true;
+                    wasTouching = old.Points[k].Touching;
                 }
-                if (listener == null) continue;
-                if (persists) listener.Persist(MakePoint(c, i));
+                if (listener == null || !m.Points[i].Touching) continue;
+                if (wasTouching) listener.Persist(MakePoint(c, i));
                 else listener.Add(MakePoint(c, i));
             }
             if (c.Solid) _Solving.Add(c);
@@ -215,8 +225,12 @@ namespace Box2DX.Dynamics
                     c.R2[i] = point - b2.C;
                     mp.NormalMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], normal);
                     mp.TangentMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], tangent);
+                    // A point still apart may close its gap this step and no more; a touching one bounces.
                     float vn = V.Dot(RelativeVelocity(c, i), normal);
-                    mp.VelocityBias = vn < -VelocityThreshold ? -c.Restitution * vn : 0.0f;
+                    if (separation > 0.0f)
+                        mp.VelocityBias = -separation / dt;
+                    else
+                        mp.VelocityBias = vn < -VelocityThreshold ? -c.Restitution * vn : 0.0f;
                     Apply(c, i, mp.NormalImpulse * normal + mp.TangentImpulse * tangent);
                 }
             }
@@ -277,7 +291,14 @@ namespace Box2DX.Dynamics
             return minSeparation >= -1.5f * LinearSlop;
         }
 
-        /// <summary>Tells the listener each solved point's result.</summary>
+        private static AABB Grown(AABB b, float margin)
+        {
+            b.LowerBound = Vec2.From(b.LowerBound.V - new V(margin));
+            b.UpperBound = Vec2.From(b.UpperBound.V + new V(margin));
+            return b;
+        }
+
+        /// <summary>Tells the listener each solved point's result (touching points, and near ones that pushed).</summary>
         internal void Report()
         {
             ContactListener listener = _World.ContactListener;
@@ -286,6 +307,7 @@ namespace Box2DX.Dynamics
             {
                 for (int i = 0; i < c.Manifold.PointCount; ++i)
                 {
+                    if (!c.Manifold.Points[i].Touching && c.Manifold.Points[i].NormalImpulse == 0.0f) continue;
                     ContactPoint cp = MakePoint(c, i);
                     ContactResult r = new ContactResult();
                     r.Shape1 = c.Shape1;

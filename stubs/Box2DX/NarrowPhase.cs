@@ -1,7 +1,9 @@
 // Stand-in for the Box2DX physics library (a Box2D 2.0 port), written from the game's callers.
 // This file covers the narrow phase: the contact manifold of a shape pair (polygon-polygon by
 // separating axes and clipping, polygon-circle, and polygons or circles against one-sided edges),
-// up to two points, each kept in body coordinates so the solver can re-measure it.
+// up to two points, each kept in body coordinates so the solver can re-measure it. Against edges,
+// points still apart by less than the pair's motion in one step are kept too (speculative), so a
+// fast body cannot pass through the ground in one step.
 using System.Collections.Generic;
 using Box2DX.Common;
 using V = System.Numerics.Vector2;
@@ -20,6 +22,8 @@ namespace Box2DX.Collision
         internal float IncRadius;
         internal uint Key;
         internal float Separation;
+        /// <summary>Touching (within the slop), as against only near; the listener hears of touching points only.</summary>
+        internal bool Touching;
         internal float NormalImpulse, TangentImpulse;
         internal float NormalMass, TangentMass, VelocityBias;
 
@@ -51,6 +55,7 @@ namespace Box2DX.Collision
             p.IncRadius = incRadius;
             p.Key = key;
             p.Separation = separation;
+            p.Touching = separation <= 0.005f;
             _Candidates.Add(p);
         }
 
@@ -70,18 +75,18 @@ namespace Box2DX.Collision
         /// <summary>Shapes of a pair are ordered polygon, circle, edge; shape 1 is the lower.</summary>
         internal static int Rank(Shape s) { return s is PolygonShape ? 0 : (s is CircleShape ? 1 : 2); }
 
-        /// <summary>The manifold of an ordered pair, or null when they do not touch.</summary>
-        internal static Manifold Shapes(Shape s1, XForm xf1, Shape s2, XForm xf2)
+        /// <summary>The manifold of an ordered pair, or null when they do not touch; margin is the speculative distance against edges.</summary>
+        internal static Manifold Shapes(Shape s1, XForm xf1, Shape s2, XForm xf2, float margin)
         {
             Manifold m = new Manifold();
             if (s1 is PolygonShape p1)
             {
                 if (s2 is PolygonShape p2) Polygons(m, p1, xf1, p2, xf2);
                 else if (s2 is CircleShape c2) PolygonCircle(m, p1, xf1, c2, xf2);
-                else if (s2 is EdgeShape e2) PolygonEdge(m, p1, xf1, e2, xf2);
+                else if (s2 is EdgeShape e2) PolygonEdge(m, p1, xf1, e2, xf2, margin);
             }
             else if (s1 is CircleShape c1 && s2 is EdgeShape e)
-                CircleEdge(m, c1, xf1, e, xf2);
+                CircleEdge(m, c1, xf1, e, xf2, margin);
             m.Finish();
             return m.PointCount > 0 ? m : null;
         }
@@ -202,7 +207,7 @@ namespace Box2DX.Collision
         /// Polygon corners behind the edge's solid side and within its length, and chain vertices
         /// inside the polygon (each edge owns its V2, and the chain's first edge its V1 too).
         /// </summary>
-        private static void PolygonEdge(Manifold m, PolygonShape p, XForm xf1, EdgeShape e, XForm xf2)
+        private static void PolygonEdge(Manifold m, PolygonShape p, XForm xf1, EdgeShape e, XForm xf2, float margin)
         {
             // One-sided: nothing when the polygon's centre is behind the edge.
             if (V.Dot(xf2.Inverse(xf1.Apply(p.Centroid)) - e.V1, e.Normal) < 0.0f) return;
@@ -212,7 +217,7 @@ namespace Box2DX.Collision
             {
                 V v = xf2.Inverse(xf1.Apply(p.Vertices[i]));
                 float s = V.Dot(v - e.V1, e.Normal), t = V.Dot(v - e.V1, d) / dd;
-                if (s < 0.0f && t >= 0.0f && t <= 1.0f)
+                if (s < margin && t >= 0.0f && t <= 1.0f)
                     m.Add(false, e.Normal, e.V1, p.Vertices[i], 0.0f, (uint)i, s);
             }
             // A chain vertex inside the polygon pushes on the nearest face that looks against the
@@ -243,7 +248,7 @@ namespace Box2DX.Collision
         /// A circle on an edge's solid side: against the face, or against a corner the edge owns
         /// (its V2 where the chain bends away, and the chain's own ends).
         /// </summary>
-        private static void CircleEdge(Manifold m, CircleShape circle, XForm xf1, EdgeShape e, XForm xf2)
+        private static void CircleEdge(Manifold m, CircleShape circle, XForm xf1, EdgeShape e, XForm xf2, float margin)
         {
             V c = xf2.Inverse(xf1.Apply(circle.LocalPosition));
             float r = circle.Radius;
@@ -253,14 +258,14 @@ namespace Box2DX.Collision
             if (t >= 0.0f && t <= 1.0f)
             {
                 float s = V.Dot(c - e.V1, e.Normal) - r;
-                if (s < 0.0f) m.Add(false, e.Normal, e.V1, circle.LocalPosition, r, 0, s);
+                if (s < margin) m.Add(false, e.Normal, e.V1, circle.LocalPosition, r, 0, s);
                 return;
             }
             if (t < 0.0f && e.HasPrev) return;
             if (t > 1.0f && e.HasNext && V.Dot(c - e.V2, e.V3 - e.V2) >= 0.0f) return;
             V corner = t < 0.0f ? e.V1 : e.V2;
             float dist = V.Distance(c, corner);
-            if (dist >= r || dist == 0.0f) return;
+            if (dist >= r + margin || dist == 0.0f) return;
             m.Add(false, (c - corner) / dist, corner, circle.LocalPosition, r, t < 0.0f ? 1u : 2u, dist - r);
         }
     }

@@ -140,7 +140,7 @@ namespace Box2DX.Dynamics
 
         private void Solve(float dt, int velocityIterations, int positionIterations)
         {
-            _Contacts.Collide();
+            _Contacts.Collide(dt);
 
             foreach (Body b in _Bodies)
             {
