@@ -122,7 +122,7 @@ namespace Box2DX.Dynamics
             return joint;
         }
 
-        public void DestroyJoint(Joint joint)
+        private void DestroyJoint(Joint joint)
         {
             _Joints.Remove(joint);
             joint.Body1.Joints.Remove(joint);
