@@ -148,8 +148,9 @@ namespace Box2DX.Dynamics
         private V _PivotImpulse;
         private float _MotorImpulse, _LimitImpulse, _AngularMass;
         private LimitState _LimitState;
-        // Inverse of the 2x2 point-constraint matrix: [a b; b d].
+        // Inverse of the 2x2 point-constraint matrix, [a b; b d], and the arms, for this step's velocity solve.
         private float _Ka, _Kb, _Kd;
+        private V _R1, _R2;
 
         internal RevoluteJoint(RevoluteJointDef def) : base(def)
         {
@@ -216,9 +217,9 @@ namespace Box2DX.Dynamics
             }
             // The motor's last impulse is warm-started only as far as the present torque allows.
             _MotorImpulse = _EnableMotor ? Clamp(_MotorImpulse, -_MaxMotorTorque * dt, _MaxMotorTorque * dt) : 0.0f;
-            V r1, r2;
-            Arms(out r1, out r2);
-            ApplyPoint(_PivotImpulse, r1, r2, _MotorImpulse + _LimitImpulse);
+            Arms(out _R1, out _R2);
+            PointMatrix(_R1, _R2);
+            ApplyPoint(_PivotImpulse, _R1, _R2, _MotorImpulse + _LimitImpulse);
         }
 
         internal override void SolveVelocityConstraints(float dt)
@@ -239,13 +240,10 @@ namespace Box2DX.Dynamics
                 _LimitImpulse = sum;
                 ApplyPoint(V.Zero, V.Zero, V.Zero, sum - old);
             }
-            V r1, r2;
-            Arms(out r1, out r2);
-            PointMatrix(r1, r2);
-            V vel = Body2.LinearVelocity + VMath.Cross(Body2.AngularVelocity, r2) - Body1.LinearVelocity - VMath.Cross(Body1.AngularVelocity, r1);
+            V vel = Body2.LinearVelocity + VMath.Cross(Body2.AngularVelocity, _R2) - Body1.LinearVelocity - VMath.Cross(Body1.AngularVelocity, _R1);
             V impulse = SolvePoint(vel);
             _PivotImpulse += impulse;
-            ApplyPoint(impulse, r1, r2, 0.0f);
+            ApplyPoint(impulse, _R1, _R2, 0.0f);
         }
 
         internal override bool SolvePositionConstraints()
