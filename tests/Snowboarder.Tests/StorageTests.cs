@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Elnevo.Storage;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
 
 namespace Snowboarder.Tests
@@ -11,36 +13,43 @@ namespace Snowboarder.Tests
         [Fact]
         public void ConnectGivesAPathToWriteAndReadBack()
         {
-            Game game = MenuTests.TestGame;
-            StorageManager storage = new StorageManager(game);
-            storage.ContainerName = "SnowboarderTests";
-            List<bool> calls = new List<bool>();
-            storage.ConnectedCallback = connected => calls.Add(connected);
-
-            storage.connect(false);
-            Assert.Equal(new List<bool> { true }, calls);
-            Assert.True(storage.Connected);
-            Assert.Same(storage, game.Services.GetService(typeof(IStorageManagerService)));
-
-            string file = Path.Combine(storage.Path, "high_scores.bin");
-            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            // The stand-in's device is the user's data folder: here a fresh one.
+            string data = Directory.CreateTempSubdirectory().FullName;
+            string oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             try
             {
-                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
+                Game game = MenuTests.TestGame;
+                // As the game: Guide callbacks arrive through the GamerServicesComponent's update.
+                GamerServicesComponent services = new GamerServicesComponent(game);
+                StorageManager storage = new StorageManager(game);
+                storage.ContainerName = "PixelBoarderData";
+                List<bool> calls = new List<bool>();
+                storage.ConnectedCallback = connected => calls.Add(connected);
 
-                // Connected already: the callback answers at once. Disconnect forgets the
-                // device; the next connect chooses it again and sees the same container.
+                storage.connect(false);
+                services.Update(new GameTime());
+                Assert.Equal(new List<bool> { true }, calls);
+                Assert.Same(storage, game.Services.GetService(typeof(IStorageManagerService)));
+                Assert.StartsWith(data, storage.Path);
+
+                File.WriteAllBytes(Path.Combine(storage.Path, "high_scores.bin"), new byte[] { 1, 2, 3 });
+
+                // Connected already: the callback answers at once. Disconnect forgets the device;
+                // the next connect chooses it again and finds the same container.
                 storage.connect(false);
                 storage.disconnect();
                 Assert.False(storage.Connected);
                 Assert.Null(storage.Path);
                 storage.connect(false);
+                services.Update(new GameTime());
                 Assert.Equal(new List<bool> { true, true, true }, calls);
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(storage.Path, "high_scores.bin")));
             }
             finally
             {
-                File.Delete(file);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
+                Directory.Delete(data, true);
             }
         }
     }
