@@ -157,14 +157,14 @@ namespace Elnevo.Splines
             float fTotalLength = _Length;
 
             float fSegFractionStart      = 0.0f;
-            float fSegmentFractionToFind = 0.0f;
-            int iFoundSegment            = 0;
+            float fSegmentFractionToFind = 1.0f;
+            int iFoundSegment            = _Points.Count - 2;
 
             for (int i = 0; i < _Points.Count - 1; ++i)
             {
                 float fSegLength   = calculateSegmentLength(i, divisionsPerSegment);
-                // A total length of zero makes this NaN, so no segment matches and segment 0 at t
-                // 0 is used.
+                // A total length of zero makes this NaN, so no segment matches and the end of the
+                // last segment is used, as it is when rounding leaves the shares just short of 1.
                 float fSegFraction = fSegLength / fTotalLength;
 
                 float fTentSegEnd   = fSegFractionStart + fSegFraction;
