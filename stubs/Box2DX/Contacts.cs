@@ -2,7 +2,8 @@
 // This file covers the world's contacts: finding touching shape pairs (a plain bounding-box
 // test), filtering them by category, mask and group, telling the ContactListener of added,
 // persisting and removed points, solving them by sequential impulses with friction, restitution
-// and position correction, and reporting each solved point's result.
+// and position correction, and reporting each solved point's result. The listener hears only of
+// touching points; near (speculative) points are solved but not reported unless they push.
 using System.Collections.Generic;
 using Box2DX.Collision;
 using Box2DX.Common;
@@ -15,9 +16,8 @@ namespace Box2DX.Dynamics
         internal Shape Shape1, Shape2;
         internal Manifold Manifold;
         internal float Friction, Restitution;
-        /// <summary>The world normal, shape 1 to shape 2, for this step's velocity solve.</summary>
-        internal V Normal;
-        internal V[] R1 = new V[2], R2 = new V[2];
+        /// <summary>Each point's world normal (shape 1 to shape 2) and arms from the centres, for this step's velocity solve.</summary>
+        internal V[] Normals = new V[2], R1 = new V[2], R2 = new V[2];
 
         internal Body Body1 { get { return Shape1.Body; } }
         internal Body Body2 { get { return Shape2.Body; } }
@@ -58,7 +58,7 @@ namespace Box2DX.Dynamics
             ContactPoint cp = new ContactPoint();
             V normal, point;
             float separation;
-            c.Manifold.WorldPoint(i, c.Body1.Xf, c.Body2.Xf, out normal, out point, out separation);
+            c.Manifold.Points[i].World(c.Body1.Xf, c.Body2.Xf, out normal, out point, out separation);
             cp.Shape1 = c.Shape1;
             cp.Shape2 = c.Shape2;
             cp.Position = Vec2.From(point);
@@ -75,27 +75,34 @@ namespace Box2DX.Dynamics
             {
                 bool kept = false;
                 for (int k = 0; keep != null && k < keep.PointCount; ++k)
-                    kept |= keep.Points[k].Key == c.Manifold.Points[i].Key;
-                if (!kept) listener.Remove(MakePoint(c, i));
+                    kept |= keep.Points[k].Key == c.Manifold.Points[i].Key && keep.Points[k].Touching;
+                if (!kept && c.Manifold.Points[i].Touching) listener.Remove(MakePoint(c, i));
             }
         }
 
+        /// <summary>How far any point of the body may move in a step of dt.</summary>
+        private static float Reach(Body b, float dt)
+        {
+            if (b.IsStatic) return 0.0f;
+            float extent = 0.5f * (b.Bounds.UpperBound.V - b.Bounds.LowerBound.V).Length();
+            return dt * (b.LinearVelocity.Length() + System.Math.Abs(b.AngularVelocity) * extent);
+        }
+
         /// <summary>Finds this step's touching pairs and tells the listener what changed.</summary>
-        internal void Collide()
+        internal void Collide(float dt)
         {
             List<Body> bodies = _World.Bodies;
-            AABB[] bounds = new AABB[bodies.Count];
-            for (int i = 0; i < bodies.Count; ++i)
+            foreach (Body b in bodies)
             {
-                bool any = false;
-                for (Shape s = bodies[i].ShapeList; s != null; s = s.Next)
+                if (b.IsStatic && b.BoundsValid) continue;
+                for (Shape s = b.ShapeList; s != null; s = s.Next)
                 {
-                    s.ComputeAABB(out s.Bounds, bodies[i].Xf);
-                    if (!any) bounds[i] = s.Bounds;
-                    any = true;
-                    bounds[i].LowerBound = Vec2.From(V.Min(bounds[i].LowerBound.V, s.Bounds.LowerBound.V));
-                    bounds[i].UpperBound = Vec2.From(V.Max(bounds[i].UpperBound.V, s.Bounds.UpperBound.V));
+                    s.ComputeAABB(out s.Bounds, b.Xf);
+                    if (s == b.ShapeList) b.Bounds = s.Bounds;
+                    b.Bounds.LowerBound = Vec2.From(V.Min(b.Bounds.LowerBound.V, s.Bounds.LowerBound.V));
+                    b.Bounds.UpperBound = Vec2.From(V.Max(b.Bounds.UpperBound.V, s.Bounds.UpperBound.V));
                 }
+                b.BoundsValid = true;
             }
 
             Dictionary<long, Contact> found = new Dictionary<long, Contact>();
@@ -106,15 +113,16 @@ namespace Box2DX.Dynamics
                 {
                     Body b1 = bodies[i], b2 = bodies[j];
                     if ((b1.IsStatic && b2.IsStatic) || b1.ShapeList == null || b2.ShapeList == null) continue;
-                    if (!bounds[i].Overlaps(ref bounds[j]) || Joined(b1, b2)) continue;
+                    float margin = Reach(b1, dt) + Reach(b2, dt);
+                    if (!Grown(b1.Bounds, margin).Overlaps(ref b2.Bounds) || Joined(b1, b2)) continue;
                     for (Shape sa = b1.ShapeList; sa != null; sa = sa.Next)
                     {
                         for (Shape sb = b2.ShapeList; sb != null; sb = sb.Next)
                         {
-                            if (!ShouldCollide(sa.Filter, sb.Filter) || !sa.Bounds.Overlaps(ref sb.Bounds)) continue;
+                            if (!ShouldCollide(sa.Filter, sb.Filter) || !Grown(sa.Bounds, margin).Overlaps(ref sb.Bounds)) continue;
                             bool swap = NarrowPhase.Rank(sb) < NarrowPhase.Rank(sa);
                             Shape s1 = swap ? sb : sa, s2 = swap ? sa : sb;
-                            Manifold m = NarrowPhase.Shapes(s1, s1.Body.Xf, s2, s2.Body.Xf);
+                            Manifold m = NarrowPhase.Shapes(s1, s1.Body.Xf, s2, s2.Body.Xf, margin);
                             if (m != null) found[Key(s1, s2)] = Update(s1, s2, m);
                         }
                     }
@@ -145,16 +153,16 @@ namespace Box2DX.Dynamics
             c.Manifold = m;
             for (int i = 0; i < m.PointCount; ++i)
             {
-                bool persists = false;
+                bool wasTouching = false;
                 for (int k = 0; old != null && k < old.PointCount; ++k)
                 {
                     if (old.Points[k].Key != m.Points[i].Key) continue;
                     m.Points[i].NormalImpulse = old.Points[k].NormalImpulse;
                     m.Points[i].TangentImpulse = old.Points[k].TangentImpulse;
-                    persists = true;
+                    wasTouching = old.Points[k].Touching;
                 }
-                if (listener == null) continue;
-                if (persists) listener.Persist(MakePoint(c, i));
+                if (listener == null || !m.Points[i].Touching) continue;
+                if (wasTouching) listener.Persist(MakePoint(c, i));
                 else listener.Add(MakePoint(c, i));
             }
             if (c.Solid) _Solving.Add(c);
@@ -211,15 +219,19 @@ namespace Box2DX.Dynamics
                     ManifoldPoint mp = c.Manifold.Points[i];
                     V point;
                     float separation;
-                    c.Manifold.WorldPoint(i, b1.Xf, b2.Xf, out c.Normal, out point, out separation);
-                    V tangent = VMath.Right(c.Normal);
+                    mp.World(b1.Xf, b2.Xf, out c.Normals[i], out point, out separation);
+                    V normal = c.Normals[i], tangent = VMath.Right(normal);
                     c.R1[i] = point - b1.C;
                     c.R2[i] = point - b2.C;
-                    mp.NormalMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], c.Normal);
+                    mp.NormalMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], normal);
                     mp.TangentMass = EffectiveMass(b1, b2, c.R1[i], c.R2[i], tangent);
-                    float vn = V.Dot(RelativeVelocity(c, i), c.Normal);
-                    mp.VelocityBias = vn < -VelocityThreshold ? -c.Restitution * vn : 0.0f;
-                    Apply(c, i, mp.NormalImpulse * c.Normal + mp.TangentImpulse * tangent);
+                    // A point still apart may close its gap this step and no more; a touching one bounces.
+                    float vn = V.Dot(RelativeVelocity(c, i), normal);
+                    if (separation > 0.0f)
+                        mp.VelocityBias = -separation / dt;
+                    else
+                        mp.VelocityBias = vn < -VelocityThreshold ? -c.Restitution * vn : 0.0f;
+                    Apply(c, i, mp.NormalImpulse * normal + mp.TangentImpulse * tangent);
                 }
             }
         }
@@ -228,10 +240,10 @@ namespace Box2DX.Dynamics
         {
             foreach (Contact c in _Solving)
             {
-                V tangent = VMath.Right(c.Normal);
                 for (int i = 0; i < c.Manifold.PointCount; ++i)
                 {
                     ManifoldPoint mp = c.Manifold.Points[i];
+                    V normal = c.Normals[i], tangent = VMath.Right(normal);
                     V dv = RelativeVelocity(c, i);
                     float maxFriction = c.Friction * mp.NormalImpulse;
                     float old = mp.TangentImpulse;
@@ -240,8 +252,8 @@ namespace Box2DX.Dynamics
 
                     dv = RelativeVelocity(c, i);
                     old = mp.NormalImpulse;
-                    mp.NormalImpulse = System.Math.Max(old - mp.NormalMass * (V.Dot(dv, c.Normal) - mp.VelocityBias), 0.0f);
-                    Apply(c, i, (mp.NormalImpulse - old) * c.Normal);
+                    mp.NormalImpulse = System.Math.Max(old - mp.NormalMass * (V.Dot(dv, normal) - mp.VelocityBias), 0.0f);
+                    Apply(c, i, (mp.NormalImpulse - old) * normal);
                 }
             }
         }
@@ -265,7 +277,7 @@ namespace Box2DX.Dynamics
                 {
                     V normal, point;
                     float separation;
-                    c.Manifold.WorldPoint(i, Current(b1), Current(b2), out normal, out point, out separation);
+                    c.Manifold.Points[i].World(Current(b1), Current(b2), out normal, out point, out separation);
                     minSeparation = System.Math.Min(minSeparation, separation);
                     V r1 = point - b1.C, r2 = point - b2.C;
                     float correction = Joint.Clamp(Baumgarte * (separation + LinearSlop), -MaxLinearCorrection, 0.0f);
@@ -279,7 +291,14 @@ namespace Box2DX.Dynamics
             return minSeparation >= -1.5f * LinearSlop;
         }
 
-        /// <summary>Tells the listener each solved point's result.</summary>
+        private static AABB Grown(AABB b, float margin)
+        {
+            b.LowerBound = Vec2.From(b.LowerBound.V - new V(margin));
+            b.UpperBound = Vec2.From(b.UpperBound.V + new V(margin));
+            return b;
+        }
+
+        /// <summary>Tells the listener each solved point's result (touching points, and near ones that pushed).</summary>
         internal void Report()
         {
             ContactListener listener = _World.ContactListener;
@@ -288,6 +307,7 @@ namespace Box2DX.Dynamics
             {
                 for (int i = 0; i < c.Manifold.PointCount; ++i)
                 {
+                    if (!c.Manifold.Points[i].Touching && c.Manifold.Points[i].NormalImpulse == 0.0f) continue;
                     ContactPoint cp = MakePoint(c, i);
                     ContactResult r = new ContactResult();
                     r.Shape1 = c.Shape1;

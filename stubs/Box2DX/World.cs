@@ -122,7 +122,7 @@ namespace Box2DX.Dynamics
             return joint;
         }
 
-        public void DestroyJoint(Joint joint)
+        private void DestroyJoint(Joint joint)
         {
             _Joints.Remove(joint);
             joint.Body1.Joints.Remove(joint);
@@ -140,7 +140,7 @@ namespace Box2DX.Dynamics
 
         private void Solve(float dt, int velocityIterations, int positionIterations)
         {
-            _Contacts.Collide();
+            _Contacts.Collide(dt);
 
             foreach (Body b in _Bodies)
             {
