@@ -56,7 +56,7 @@ namespace Microsoft.Xna.Framework.GamerServices
             return (string)((GuideResult)result).Value;
         }
 
-        /// <summary>Signs in one local profile, named after the system user, on the first free player index.</summary>
+        /// <summary>Signs in the one local profile, named after the system user, as player one.</summary>
         public static void ShowSignIn(int paneCount, bool onlineOnly)
         {
             if (onlineOnly || Gamer.SignedInGamers.Count > 0)
