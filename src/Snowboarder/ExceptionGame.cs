@@ -30,18 +30,18 @@ namespace Snowboarder
 
             // Reads the display mode before any device settings are applied. On displays wider
             // than 800, the width is 1280 and the height follows the display's aspect ratio.
-            DisplayMode disp = GraphicsDevice.DisplayMode;
+            DisplayMode disp = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
 
             if (disp.Width > 800)
             {
                 _Graphics.PreferredBackBufferWidth = 1280;
                 // For example, a 16:9 display gives 1280 by 720.
-                _Graphics.PreferredBackBufferHeight = (int)(1280 * (1.0f / GraphicsDevice.DisplayMode.AspectRatio));
+                _Graphics.PreferredBackBufferHeight = (int)(1280 * (1.0f / GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.AspectRatio));
             }
             else
             {
-                _Graphics.PreferredBackBufferWidth = GraphicsDevice.DisplayMode.Width;
-                _Graphics.PreferredBackBufferHeight = GraphicsDevice.DisplayMode.Height;
+                _Graphics.PreferredBackBufferWidth = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width;
+                _Graphics.PreferredBackBufferHeight = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height;
             }
 
             _Graphics.ApplyChanges();
@@ -69,7 +69,7 @@ namespace Snowboarder
 
             _Font.begin();
             // Point filtering keeps enlarged glyphs sharp rather than blurred.
-            GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.None;
+            GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
             _Font.drawStringCentered("WE HAVE A PROBLEM", ScreenCoord.toScreen(new ScreenCoord(0.5f, 0.12f)), new Vector2(4, 4) * ScreenCoord.ResConvertFactor, Color.Black, true);
             // The text wraps at 0.8 of the screen width, starting from 0.1.
             _Font.drawStringWrap(_Exception.ToString(), ScreenCoord.toScreen(new ScreenCoord(0.1f, 0.15f)), Vector2.One, Color.Black, true, ScreenCoord.toScreen(new ScreenCoord(0.8f, 0.0f)).X, 0.8f);

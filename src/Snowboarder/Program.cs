@@ -10,7 +10,19 @@ namespace Snowboarder
         {
             using (SnowboarderGame game = new SnowboarderGame())
             {
-                game.Run();
+                // The failed game is disposed only afterwards: MonoGame can't start a second game
+                // once the first is disposed.
+                try
+                {
+                    game.Run();
+                }
+                catch (System.Exception e)
+                {
+                    using (ExceptionGame exceptionGame = new ExceptionGame(e))
+                    {
+                        exceptionGame.Run();
+                    }
+                }
             }
         }
     }

@@ -3,10 +3,8 @@ using Elnevo.Graphics;
 using Elnevo.Scene;
 using Elnevo.Utilities;
 using Elnevo.Splines;
-using Elnevo.Animation;
 using Elnevo.Physics;
 using Elnevo.Messaging;
-using Elnevo.Logging;
 using Elnevo.Input;
 
 using Microsoft.Xna.Framework;
@@ -111,7 +109,7 @@ namespace Snowboarder
         private Texture2D _buildParticleTexture(GraphicsDevice device, Color col)
         {
 
-            Texture2D tex = new Texture2D(device, 2, 2, 1, TextureUsage.None, SurfaceFormat.Color);
+            Texture2D tex = new Texture2D(device, 2, 2, false, SurfaceFormat.Color);
             Color[] pixels = {col, col, 
                               col, col};
 
