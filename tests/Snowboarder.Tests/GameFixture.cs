@@ -17,6 +17,8 @@ namespace Snowboarder.Tests
         public readonly VirtualPad Pad = new VirtualPad();
         /// <summary>The storage stand-in's folder for this run (a fresh user data folder).</summary>
         public readonly string DataFolder = Directory.CreateTempSubdirectory().FullName;
+        /// <summary>The splash scene's timer just after OK was pressed on it (the splash runs 5 s).</summary>
+        public readonly float SplashTimerAfterOk;
 
         public GameFixture()
         {
@@ -24,7 +26,17 @@ namespace Snowboarder.Tests
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             Game = new SnowboarderGame();
             Pad.Attach();
-            Frames(1);
+            Frames(30);
+            // The splash is seen once a process, so the start presses OK on it here.
+            Press("A");
+            SplashTimerAfterOk = Get<float>(Get<object>("splashScene"), "_TotalElapsed");
+            AtMainMenu();
+        }
+
+        /// <summary>Steps until the main menu is up and idle.</summary>
+        public bool AtMainMenu()
+        {
+            return StepUntil(() => Get<bool>("onLogoScreen") && !Get<bool>("_transitioning"));
         }
 
         public void Frames(int count)
