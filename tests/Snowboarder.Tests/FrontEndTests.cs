@@ -13,6 +13,7 @@ namespace Snowboarder.Tests
         public void OkSkipsTheSplashToTheMainMenu()
         {
             // The splash runs 5 s unless OK pushes its timer past the end.
+            Assert.InRange(game.SplashTimerBeforeOk, 0f, 5f);
             Assert.True(game.SplashTimerAfterOk >= 10f);
             Assert.True(game.AtMainMenu());
         }

@@ -17,8 +17,8 @@ namespace Snowboarder.Tests
         public readonly VirtualPad Pad = new VirtualPad();
         /// <summary>The storage stand-in's folder for this run (a fresh user data folder).</summary>
         public readonly string DataFolder = Directory.CreateTempSubdirectory().FullName;
-        /// <summary>The splash scene's timer just after OK was pressed on it (the splash runs 5 s).</summary>
-        public readonly float SplashTimerAfterOk;
+        /// <summary>The splash scene's timer before and just after OK was pressed on it (the splash runs 5 s).</summary>
+        public readonly float SplashTimerBeforeOk, SplashTimerAfterOk;
 
         public GameFixture()
         {
@@ -26,8 +26,9 @@ namespace Snowboarder.Tests
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             Game = new SnowboarderGame();
             Pad.Attach();
-            Frames(30);
+            Frames(3);
             // The splash is seen once a process, so the start presses OK on it here.
+            SplashTimerBeforeOk = Get<float>(Get<object>("splashScene"), "_TotalElapsed");
             Press("A");
             SplashTimerAfterOk = Get<float>(Get<object>("splashScene"), "_TotalElapsed");
             AtMainMenu();

@@ -9,11 +9,6 @@ using Xunit;
 
 namespace Snowboarder.Tests
 {
-    [CollectionDefinition("Game", DisableParallelization = true)]
-    public class GameCollection
-    {
-    }
-
     // A level as the game plays it: GameScene reads Data/Slope.xml, builds the world, splines,
     // sensors, catapult and rider, and steps at 1/100 s with 25/25 iterations.
     class SlopeScene : GameScene
@@ -35,23 +30,17 @@ namespace Snowboarder.Tests
     [Collection("Game")]
     public class PhysicsTests : IDisposable
     {
-        static readonly SlopeScene Scene;
+        static SlopeScene Scene;
         const float Dt = 1.0f / 100.0f;
 
-        static PhysicsTests()
+        public PhysicsTests(GameFixture fixture)
         {
-            // One frame gives the Game its GraphicsDevice; Initialize loads the scene's content.
-            Game game = new Game();
-            new GraphicsDeviceManager(game);
-            game.Content.RootDirectory = "Content";
-            game.RunOneFrame();
-            Elnevo.Audio.SoundManager.Initialize("Content/Sounds/PixelBoarder.xgs", "Content/Sounds/PixelBoarder.xwb", "Content/Sounds/PixelBoarder.xsb");
-            Scene = new SlopeScene(game);
-            Scene.Initialize();
-        }
-
-        public PhysicsTests()
-        {
+            // A scene of its own on the running game's device and content; the game does not step it.
+            if (Scene == null)
+            {
+                Scene = new SlopeScene(fixture.Game);
+                Scene.Initialize();
+            }
             Scene.loadScene("Slope.xml", FileFinder.getFullPathTo("Content/Ragdoll/Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
             Scene.Hits.Clear();
         }
