@@ -316,15 +316,7 @@ namespace Snowboarder
 
         protected virtual void _resetLevel()
         {
-            // The rider's parts are rebuilt with the stiff damping; the menu and poser ragdolls
-            // keep the plain values.
-            float linearDamping = PhysicsConstants.RagdollLinearDamping;
-            float angularDamping = PhysicsConstants.RagdollAngularDamping;
-            PhysicsConstants.RagdollLinearDamping = PhysicsConstants.RagdollLinearDampingStiff;
-            PhysicsConstants.RagdollAngularDamping = PhysicsConstants.RagdollAngularDampingStiff;
             _Ragdoll.reset(_World, _RagdollSpawnPos, 0.0f);
-            PhysicsConstants.RagdollLinearDamping = linearDamping;
-            PhysicsConstants.RagdollAngularDamping = angularDamping;
 
             _RagdollPose = _Ragdoll.BasePose.Clone();
             _Ragdoll.setGoalPose(_RagdollPose);
@@ -513,9 +505,14 @@ namespace Snowboarder
         /// </summary>
         private void _controlRagdoll(float dt)
         {
-            float slow = Math.Max(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "SLOWDOWN1"), _InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "SLOWDOWN2"));
-            float left = MathHelpers.clipToLimits(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "BODY_LEFT") - slow, -1.0f, 1.0f);
-            float right = MathHelpers.clipToLimits(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "BODY_RIGHT") + slow, -1.0f, 1.0f);
+            // The pad counts only while the scene owns the input; under a menu the rider stands.
+            float slow = 0.0f, left = 0.0f, right = 0.0f;
+            if (_OnTop)
+            {
+                slow = Math.Max(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "SLOWDOWN1"), _InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "SLOWDOWN2"));
+                left = MathHelpers.clipToLimits(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "BODY_LEFT") - slow, -1.0f, 1.0f);
+                right = MathHelpers.clipToLimits(_InputDispatch.getInputStateFloatCurrent(_FirstPlayer, "BODY_RIGHT") + slow, -1.0f, 1.0f);
+            }
 
             // Crouching turns the thigh up to 60 degrees and the shin back 120 from the base pose,
             // within the joint limits; stretching straightens both. The right leg is the mirror.
@@ -550,7 +547,7 @@ namespace Snowboarder
                 _rumble(PhysicsConstants.RocketRumbleLeft, PhysicsConstants.RocketRumbleRight, PhysicsConstants.RocketRumbleDecay);
             }
 
-            if (_InputDispatch.getInputStateBoolCurrent(_FirstPlayer, "RB"))
+            if (_OnTop && _InputDispatch.getInputStateBoolCurrent(_FirstPlayer, "RB"))
             {
                 Vector2 pos = _Ragdoll.Position;
                 foreach (Catapult catapult in _Catapults)
