@@ -1455,11 +1455,11 @@ namespace Snowboarder
                     textKF._scaleVel.Y = reader.ReadSingle();
                     textKF._life = reader.ReadSingle();
                     // Color.PackedValue was written as one little-endian uint, so its bytes come
-                    // back as blue, green, red, alpha. They are read in that order and then
+                    // back as red, green, blue, alpha. They are read in that order and then
                     // reassembled as Color(r, g, b, a).
-                    byte b = reader.ReadByte();
-                    byte g = reader.ReadByte();
                     byte r = reader.ReadByte();
+                    byte g = reader.ReadByte();
+                    byte b = reader.ReadByte();
                     byte a = reader.ReadByte();
                     textKF._color = new Color(r, g, b, a);
                     textKeyframes.Add(textKF);
