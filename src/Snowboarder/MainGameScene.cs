@@ -819,8 +819,9 @@ namespace Snowboarder
         {
             _SkippedIntro = false;
             _NativeReplay = false;
+            _InIntro = false;
             // The flags are reset before the base loads the scene, so a new scene plays its intro
-            // and allows saving.
+            // (or none: a level left during another's intro), and allows saving.
             base.loadScene(sceneFile, characterFile, headFile, boardHue, boardSat, boardVal);
         }
 
