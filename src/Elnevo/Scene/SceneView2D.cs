@@ -64,6 +64,9 @@ namespace Elnevo.Scene
 
         public override void Update(GameTime gameTime)
         {
+            // XNA skipped a component disabled earlier in the same frame (the poser's exit unloads
+            // its scene); MonoGame still updates it once.
+            if (!Enabled) return;
             base.Update(gameTime);
 
             // The scene is updated before the camera, so the camera follows positions from this
