@@ -327,9 +327,10 @@ namespace Snowboarder
             {
                 // Do nothing
             }
-            else if (m.MenuID == 999)
+            else if (m.MenuID == 999 && nav == Menu.Navigation.OK)
             {
-                // Throws if ExitDelegateFunction was never set.
+                // OK only, as the poser's Exit: Cancel or Left here went on into the menu the exit
+                // had emptied. Throws if ExitDelegateFunction was never set.
                 _ExitDelegate();
             }
         }
