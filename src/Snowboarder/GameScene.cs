@@ -38,7 +38,7 @@ namespace Snowboarder
 
         protected ExitDelegate _ExitDelegate = null;
         protected ShowHideMenu _ShowHideMenuDelegate = null;
-        protected ShowHideDebugMenu _ShowHideDebugMenuDelegate = null;
+        ShowHideDebugMenu _ShowHideDebugMenuDelegate = null;
 
         // STATE
         protected int _FirstPlayer = 0;
