@@ -48,6 +48,7 @@ namespace Snowboarder
             eDef.VertexCount = (_Spline.Points.Count) * divisions - (divisions - 1);
             eDef.Vertices = new Vec2[eDef.VertexCount];
             eDef.Density = 0.0f;
+            eDef.Friction = friction;
             eDef.Restitution = PhysicsConstants.GroundRestitution;
             eDef.IsALoop = false;
             // Category 0x0004 with a full low-byte mask, so the ground collides with every
