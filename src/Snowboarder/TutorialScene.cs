@@ -1329,6 +1329,8 @@ namespace Snowboarder
             _RagdollSpawnPos = _TutorialSteps[0].SpawnPos;
             _resetLevel();
             _Ragdoll.immobilizeSnowboard();
+            // No step runs under the series menu.
+            _CurrentStep = -1;
 
             // Create a menu to select the current series.
             Menu topMenu = new Menu("Choose A Tutorial");
