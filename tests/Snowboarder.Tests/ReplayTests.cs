@@ -119,7 +119,7 @@ namespace Snowboarder.Tests
             game.Press("LT");
             Assert.Equal(0f, Field<float>("_PlaybackSpeed"));
 
-            // A stick turned round scrubs; the other way turns time back.
+            // A stick turned round scrubs: how fast it turns sets the speed.
             game.Press("A");
             game.Frames(10);
             float before = Field<float>("_GameTime");
