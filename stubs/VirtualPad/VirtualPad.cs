@@ -27,6 +27,8 @@ namespace Snowboarder.Stubs
         [DllImport(SDL)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
         [DllImport(SDL)] static extern void SDL_JoystickUpdate();
         [DllImport(SDL)] static extern IntPtr SDL_GetError();
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate int RumbleCallback(IntPtr userdata, ushort low, ushort high);
 
         static VirtualPad()
         {
@@ -47,6 +49,10 @@ namespace Snowboarder.Stubs
         public static readonly string[] Axes = { "LS_X", "LS_Y", "RS_X", "RS_Y", "LT", "RT" };
 
         IntPtr _Joystick;
+        RumbleCallback _Rumble;
+
+        /// <summary>The motor strengths (0 to 1) the game last set through GamePad.SetVibration.</summary>
+        public float RumbleLeft, RumbleRight;
 
         /// <summary>
         /// Attaches the device. Call it once the Game is constructed (that initialises SDL) and
@@ -59,6 +65,8 @@ namespace Snowboarder.Stubs
             desc.type = 1;      // SDL_JOYSTICK_TYPE_GAMECONTROLLER
             desc.naxes = (ushort)Axes.Length;
             desc.nbuttons = (ushort)Buttons.Length;
+            _Rumble = (userdata, low, high) => { RumbleLeft = low / 65535f; RumbleRight = high / 65535f; return 0; };
+            desc.Rumble = Marshal.GetFunctionPointerForDelegate(_Rumble);
             int index = SDL_JoystickAttachVirtualEx(ref desc);
             if (index < 0 || (_Joystick = SDL_JoystickOpen(index)) == IntPtr.Zero)
                 throw new InvalidOperationException("SDL virtual pad: " + Marshal.PtrToStringUTF8(SDL_GetError()));
