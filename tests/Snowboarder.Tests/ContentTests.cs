@@ -34,6 +34,7 @@ namespace Snowboarder.Tests
     public class ContentTests
     {
         readonly GameFixture game;
+        static ContentScene Scene;
 
         public ContentTests(GameFixture fixture) { game = fixture; }
 
@@ -67,12 +68,13 @@ namespace Snowboarder.Tests
         {
             Game g = game.Game;
             ContentManager content = new ContentManager(g.Services, "Content");
-            ContentScene scene = null;
-            if (group.StartsWith("sprites") || group.StartsWith("levels"))
+            if (Scene == null)
             {
-                scene = new ContentScene(g);
-                scene.Initialize();
+                Scene = new ContentScene(g);
+                Scene.Initialize();
             }
+            ContentScene scene = Scene;
+            scene.Path = "Content/Scenes/";
             try
             {
                 switch (group)

@@ -17,6 +17,7 @@ namespace Snowboarder.Tests
     public class ShellTests : IDisposable
     {
         readonly GameFixture game;
+        readonly int cursor;
 
         public ShellTests(GameFixture fixture)
         {
@@ -24,10 +25,15 @@ namespace Snowboarder.Tests
             // The menus repeat a held direction after 0.4 s of frame time; a slow test frame would
             // count as a held press. Frames count as at most 1/30 s, as the game clips its own time.
             game.Game.MaxElapsedTime = TimeSpan.FromSeconds(1 / 30.0);
+            cursor = GameFixture.Get<int>(Renderer, "mHilightedMenu");
         }
 
         public void Dispose()
         {
+            // The top menu's cursor back where the test found it: other tests' input messages
+            // reach this game's menu too.
+            for (int at; (at = GameFixture.Get<int>(Renderer, "mHilightedMenu")) != cursor; )
+                Tap(at < cursor ? "D_DOWN" : "D_UP");
             game.Game.MaxElapsedTime = TimeSpan.FromSeconds(0.5);
         }
 
@@ -183,11 +189,8 @@ namespace Snowboarder.Tests
             Assert.False(Renderer.Visible);
             Tap("A");
             Assert.Equal(1, game.Get<int>("currentCreditTex"));
-            // The left stick pages too, and stops at the last of the three pages.
-            game.Pad.Set("LS_X", 1);
-            game.Frames(1);
-            game.Pad.Set("LS_X", 0);
-            game.Frames(1);
+            // The left stick pages too.
+            Tap("LS_X");
             Assert.Equal(2, game.Get<int>("currentCreditTex"));
             Tap("B");
             Assert.False(game.Get<bool>("onCreditsScreen"));
@@ -246,7 +249,6 @@ namespace Snowboarder.Tests
             start.RedirectStandardOutput = true;
             using (Process p = Process.Start(start))
             {
-                p.OutputDataReceived += (s, e) => { };
                 p.BeginOutputReadLine();
                 bool ended = p.WaitForExit(seconds * 1000);
                 if (!ended)
@@ -255,16 +257,17 @@ namespace Snowboarder.Tests
             }
         }
 
-        // With the top menu up from time t: to the bottom (Unlock Full Version, in trial), up to
-        // Quit, A, A for YES. The script's own end is far later.
-        static string QuitAt(double t)
+        // The splash skipped with A; once the top menu is up (about 6 s, later on a busy machine):
+        // B thrice back to it, to the bottom (Unlock Full Version, in trial), up to Quit, A, A for
+        // YES. Tried every 10 s from 14 s, so a busy machine that missed a step quits later.
+        static string QuitScript()
         {
-            return string.Format(CultureInfo.InvariantCulture, "{0} D_DOWN 1\n{1} D_DOWN 0\n{2} D_UP 1\n{3} D_UP 0\n{4} A 1\n{5} A 0\n{6} A 1\n{7} A 0\n120 X 0\n",
-                t, t + 2, t + 2.5, t + 2.6, t + 3, t + 3.1, t + 3.5, t + 3.6);
+            string script = "1 A 1\n1.1 A 0\n";
+            for (int t = 14; t < 100; t += 10)
+                script += string.Format(CultureInfo.InvariantCulture, "{0} B 1\n{0}.1 B 0\n{0}.5 B 1\n{0}.6 B 0\n{1} B 1\n{1}.1 B 0\n"
+                    + "{1}.5 D_DOWN 1\n{2} D_DOWN 0\n{2}.5 D_UP 1\n{2}.6 D_UP 0\n{3} A 1\n{3}.1 A 0\n{3}.5 A 1\n{3}.6 A 0\n", t, t + 1, t + 3, t + 4);
+            return script + "200 X 0\n";
         }
-
-        // The splash skipped with A; the menu is up by 14 s (about 6 s, later on a busy machine).
-        const string Start = "1 A 1\n1.1 A 0\n";
 
         [Fact]
         public void AStartReadsThePreferencesBackAndQuitYesSavesThemAndTheScores()
@@ -298,7 +301,7 @@ namespace Snowboarder.Tests
                 File.WriteAllBytes(prefs, saved.ToArray());
                 File.SetLastWriteTimeUtc(prefs, new DateTime(2000, 1, 1));
 
-                Assert.True(RunPad(data, Start + QuitAt(14), 150));
+                Assert.True(RunPad(data, QuitScript(), 240));
                 Assert.True(File.GetLastWriteTimeUtc(prefs).Year > 2000);
                 Assert.Equal(saved.ToArray(), File.ReadAllBytes(prefs));
                 // No scores yet: an empty local and an empty global table.
