@@ -258,15 +258,16 @@ namespace Snowboarder.Tests
         }
 
         // The splash skipped with A; once the top menu is up (about 6 s, later on a busy machine):
-        // B thrice back to it, to the bottom (Unlock Full Version, in trial), up to Quit, A, A for
-        // YES. Tried every 10 s from 14 s, so a busy machine that missed a step quits later.
+        // B thrice back to it, down to the bottom (Unlock Full Version, in trial; a held direction
+        // repeats once a frame), up to Quit, A, A for YES. Tried every 15 s from 20 s, so a busy
+        // machine that missed a step quits later.
         static string QuitScript()
         {
             string script = "1 A 1\n1.1 A 0\n";
-            for (int t = 14; t < 100; t += 10)
+            for (int t = 20; t < 140; t += 15)
                 script += string.Format(CultureInfo.InvariantCulture, "{0} B 1\n{0}.1 B 0\n{0}.5 B 1\n{0}.6 B 0\n{1} B 1\n{1}.1 B 0\n"
-                    + "{1}.5 D_DOWN 1\n{2} D_DOWN 0\n{2}.5 D_UP 1\n{2}.6 D_UP 0\n{3} A 1\n{3}.1 A 0\n{3}.5 A 1\n{3}.6 A 0\n", t, t + 1, t + 3, t + 4);
-            return script + "200 X 0\n";
+                    + "{1}.5 D_DOWN 1\n{2}.5 D_DOWN 0\n{3} D_UP 1\n{3}.1 D_UP 0\n{3}.5 A 1\n{3}.6 A 0\n{4} A 1\n{4}.1 A 0\n", t, t + 1, t + 6, t + 7, t + 8);
+            return script + "300 X 0\n";
         }
 
         [Fact]
@@ -301,7 +302,7 @@ namespace Snowboarder.Tests
                 File.WriteAllBytes(prefs, saved.ToArray());
                 File.SetLastWriteTimeUtc(prefs, new DateTime(2000, 1, 1));
 
-                Assert.True(RunPad(data, QuitScript(), 240));
+                Assert.True(RunPad(data, QuitScript(), 400));
                 Assert.True(File.GetLastWriteTimeUtc(prefs).Year > 2000);
                 Assert.Equal(saved.ToArray(), File.ReadAllBytes(prefs));
                 // No scores yet: an empty local and an empty global table.
