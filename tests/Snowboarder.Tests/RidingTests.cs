@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Box2DX.Dynamics;
+using Elnevo.UI;
+using Elnevo.Utilities;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Snowboarder.Tests
+{
+    // Riding a level in the real game (MainGameScene on GameScene): Data/RideLevel.xml is placed
+    // first in the Easy list for each test (a slope to a lip at x 20, a drop of 3 onto a steeper
+    // slope, the end trigger at x 40, a short intro fly-through).
+    [Collection("Game")]
+    public class RidingTests : IDisposable
+    {
+        const string Level = "00_Ride_Test.xml";
+        static readonly Vector2 Spawn = new Vector2(2.0f, 1.0f);
+        readonly GameFixture game;
+        readonly string levelFile = FileFinder.getFullPathTo("Content/Scenes/Easy/" + Level);
+        readonly ITestOutputHelper output;
+        readonly Stopwatch watch = Stopwatch.StartNew();
+
+        public RidingTests(GameFixture fixture, ITestOutputHelper output)
+        {
+            game = fixture;
+            this.output = output;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Data/RideLevel.xml"), levelFile, true);
+        }
+
+        public void Dispose()
+        {
+            File.Delete(levelFile);
+            // What a test saved or signed in stays out of the other tests' way.
+            HighScores.Instance.LocalScores.Tables.Remove(Level);
+            GameFixture.Get<List<SignedInGamer>>(Gamer.SignedInGamers, "_Gamers").Clear();
+        }
+
+        void Log(string s) { output.WriteLine(watch.Elapsed.TotalSeconds.ToString("F1") + " " + s); }
+
+        object Scene { get { return game.Get<object>("splineScene"); } }
+        T S<T>(string field) { return GameFixture.Get<T>(Scene, field); }
+        Ragdoll Rider { get { return S<Ragdoll>("_Ragdoll"); } }
+        MenuRenderer Renderer { get { return game.Get<MenuRenderer>("menuRenderer"); } }
+        string MenuTitle { get { return Renderer.MyMenu == null ? null : Renderer.MyMenu.Name; } }
+        bool MessageUp { get { return game.Get<PixelMessageBox>("messageBox").Visible; } }
+
+        // A direction held for one frame (a held one repeats in the menus).
+        void Nudge(string control)
+        {
+            game.Pad.Set(control, 1);
+            game.Frames(1);
+            game.Pad.Set(control, 0);
+            game.Frames(1);
+        }
+
+        // Moves the menu cursor with the pad onto the item whose name starts with the given text.
+        void Choose(string name)
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                Menu list = GameFixture.Get<Menu>(Renderer, "mSelectedMenu");
+                int at = GameFixture.Get<int>(Renderer, "mHilightedMenu"), goal = -1;
+                for (int c = 0; c < list.ChildCount; c++)
+                    if (list.getChildAt(c).Name.StartsWith(name))
+                        goal = c;
+                Assert.True(goal >= 0, name + " not in " + list.Name);
+                if (goal == at)
+                    return;
+                Nudge(goal > at ? "D_DOWN" : "D_UP");
+            }
+            Assert.Fail("cursor never reached " + name);
+        }
+
+        void Pick(string name)
+        {
+            Choose(name);
+            game.Press("A");
+        }
+
+        // From the main menu: Play, Easy, the test level, the first head and body (free in the
+        // trial), Play!; the level loads and waits for A.
+        void LoadLevel()
+        {
+            Assert.True(game.AtMainMenu());
+            Pick("Play");
+            Pick("Easy");
+            Assert.True(game.StepUntil(() => game.Get<bool>("inScenePreview") && !game.Get<bool>("_transitioning")));
+            Pick("Ride Test");
+            Assert.True(game.StepUntil(() => game.Get<bool>("inCharacterPreview") && !game.Get<bool>("_transitioning")));
+            foreach (string list in new[] { "Head", "Body" })
+            {
+                Choose(list);
+                for (int i = 0; i < 10 && ((Menu_IconList)Renderer.CurrentSelection).SelectedItem != 0; i++)
+                    Nudge("D_LEFT");
+            }
+            Pick("Play!");
+            Assert.True(game.StepUntil(() => game.Get<object>("oneShotAButton") != null));
+            Log("loaded");
+        }
+
+        // A starts the loaded level and OK skips its intro.
+        void StartLevel()
+        {
+            game.Press("A");
+            Assert.True(S<bool>("_InIntro"));
+            game.Press("A");
+            Assert.True(game.StepUntil(() => !S<bool>("_InIntro")));
+        }
+
+        // PAUSE, Exit To Menu, OK on the question: back on the main menu.
+        void ExitToMenu()
+        {
+            game.Press("START");
+            Assert.Equal("PAUSED", MenuTitle);
+            Pick("Exit To Menu");
+            Assert.True(MessageUp);
+            game.Press("A");
+            Assert.True(game.AtMainMenu());
+        }
+
+        bool NearSpawn()
+        {
+            return Vector2.Distance(Rider.Position, Spawn) < 0.5f;
+        }
+
+        [Fact]
+        public void PlayALevelRideJumpCrashAndReset()
+        {
+            LoadLevel();
+            // Loaded and placed, waiting for A.
+            Assert.True(NearSpawn(), "not at the spawn: " + Rider.Position);
+            Assert.False(((GameComponent)Scene).Enabled);
+
+            // The intro flies the camera along its spline until OK skips it.
+            game.Press("A");
+            Assert.True(S<bool>("_InIntro"));
+            IntroCam intro = S<IntroCam>("_IntroCam");
+            Vector2 from = intro.CameraPosition;
+            game.Frames(4);
+            Assert.NotEqual(from, intro.CameraPosition);
+            game.Press("A");
+            Assert.True(game.StepUntil(() => !S<bool>("_InIntro")));
+            Assert.Same(S<SnowboarderCam>("_ChaseCam"), S<object>("_Camera"));
+
+            // The rider rides down the slope, off the lip, lands the drop and scores its air time;
+            // the shown score counts up to it.
+            Vector2 start = Rider.Position;
+            Assert.True(game.StepUntil(() => Rider.Position.X > 10.0f, 600), "stopped at " + Rider.Position);
+            Assert.True(Rider.Position.Y < start.Y - 2.0f);
+            Assert.True(game.StepUntil(() => S<int>("_CurrentScore") > 0, 600), "no score at " + Rider.Position);
+            Log("score " + S<int>("_CurrentScore") + " at " + Rider.Position);
+            Assert.True(S<bool>("_RagdollAlive"));
+            Assert.True(S<int>("_CurrentScore") >= 50);
+            Assert.True(game.StepUntil(() => S<int>("_DisplayScore") == S<int>("_CurrentScore")));
+
+            // Dropped head first onto the slope: WIPEOUT!; RESET (Y) brings it back at the spawn.
+            Rider.reset(S<World>("_World"), new Vector2(30.0f, -12.0f), MathHelper.Pi);
+            Assert.True(game.StepUntil(() => !S<bool>("_RagdollAlive"), 300));
+            Assert.Contains(S<ScreenText[]>("_ScreenTexts"), t => t.Life > 0 && GameFixture.Get<string>(t, "_ShowText") == "WIPEOUT!");
+            game.Press("Y");
+            Assert.True(game.StepUntil(() => S<bool>("_RagdollAlive")));
+            Assert.True(NearSpawn(), "not back at the spawn: " + Rider.Position);
+            Assert.Equal(0, S<int>("_CurrentScore"));
+            Assert.False(S<bool>("_InIntro"));
+
+            game.Frames(10);
+            ExitToMenu();
+        }
+    }
+}
