@@ -2593,6 +2593,8 @@ namespace Snowboarder
         {
             DirectoryInfo sceneDirInfo = new DirectoryInfo(FileFinder.getFullPathTo("Content/Scenes/" + _menuIDtoDirectoryName(difficulty)));
             FileInfo[] sceneFileInfo = sceneDirInfo.GetFiles("*.xml");
+            // In the level list's order (GetFiles gives the file system's order).
+            Array.Sort<FileInfo>(sceneFileInfo, new MyFileSorter());
             int currentEntry = -1;
             for (int i = 0; i < sceneFileInfo.Length; i++)
             {
