@@ -1106,6 +1106,7 @@ namespace Snowboarder
                 {
                     _ShowHideMenuDelegate(false, null);
                     _OnTop = true;
+                    _Paused = false;
                     // From a run still in progress this restarts the level. After game over it
                     // reopens the game-over menu. For a loaded replay it exits the scene.
                     if (!_GameOver && !_NativeReplay)
