@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +9,6 @@ using Elnevo.Utilities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Snowboarder.Tests
 {
@@ -24,14 +22,11 @@ namespace Snowboarder.Tests
         static readonly Vector2 Spawn = new Vector2(2.0f, 1.0f);
         readonly GameFixture game;
         readonly string levelFile = FileFinder.getFullPathTo("Content/Scenes/Easy/" + Level);
-        readonly ITestOutputHelper output;
-        readonly Stopwatch watch = Stopwatch.StartNew();
         readonly float repeatDelay;
 
-        public RidingTests(GameFixture fixture, ITestOutputHelper output)
+        public RidingTests(GameFixture fixture)
         {
             game = fixture;
-            this.output = output;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Data/RideLevel.xml"), levelFile, true);
             // A direction held over a frame slower than the menus' repeat delay (0.4 s) moves twice,
             // which a slow machine makes likely: the delay is longer while these tests run.
@@ -47,8 +42,6 @@ namespace Snowboarder.Tests
             HighScores.Instance.LocalScores.Tables.Remove(Level);
             GameFixture.Get<List<SignedInGamer>>(Gamer.SignedInGamers, "_Gamers").Clear();
         }
-
-        void Log(string s) { output.WriteLine(watch.Elapsed.TotalSeconds.ToString("F1") + " " + s); }
 
         object Scene { get { return game.Get<object>("splineScene"); } }
         T S<T>(string field) { return GameFixture.Get<T>(Scene, field); }
@@ -108,7 +101,6 @@ namespace Snowboarder.Tests
             }
             Pick("Play!");
             Assert.True(game.StepUntil(() => game.Get<object>("oneShotAButton") != null));
-            Log("loaded");
         }
 
         // A starts the loaded level and OK skips its intro.
@@ -161,7 +153,6 @@ namespace Snowboarder.Tests
             Assert.True(game.StepUntil(() => Rider.Position.X > 10.0f, 600), "stopped at " + Rider.Position);
             Assert.True(Rider.Position.Y < start.Y - 2.0f);
             Assert.True(game.StepUntil(() => S<int>("_CurrentScore") > 0, 600), "no score at " + Rider.Position);
-            Log("score " + S<int>("_CurrentScore") + " at " + Rider.Position);
             Assert.True(S<bool>("_RagdollAlive"));
             Assert.True(S<int>("_CurrentScore") >= 50);
             Assert.True(game.StepUntil(() => S<int>("_DisplayScore") == S<int>("_CurrentScore")));
