@@ -24,20 +24,16 @@ namespace Snowboarder.Tests
         MessageBox Box => game.Get<MessageBox>("messageBox");
         string Container => Path.Combine(game.DataFolder, "SavedGames", "PixelBoarderData");
 
-        /// <summary>Moves the cursor of the open menu onto the first matching item, then presses the button.</summary>
+        /// <summary>
+        /// Puts the cursor of the open menu on the first matching item, as the game's own
+        /// setSelectedMenu does (a held D-pad repeats when frames are slow), then presses the button.
+        /// </summary>
         void Choose(Func<Menu, bool> match, string button = "A")
         {
             Menu list = Open;
-            int target = Enumerable.Range(0, list.ChildCount).First(i => match(list.getChildAt(i)));
-            for (int at, n = 0; (at = GameFixture.Get<int>(Renderer, "mHilightedMenu")) != target; n++)
-            {
-                Assert.True(n < 10, $"cursor stuck on {at} of {list.Name}, wanted {target} en={Renderer.Enabled} same={ReferenceEquals(Renderer.MyMenu, list)} open={Open.Name} box={Box.Enabled} rep={string.Join(",", GameFixture.Get<bool[]>(Renderer, "mPadRepeating"))} down={Microsoft.Xna.Framework.Input.GamePad.GetState(PlayerIndex.One).DPad.Down}");
-                game.Pad.Set(at < target ? "D_DOWN" : "D_UP", 1);
-                game.Frames(2);
-                Assert.True(n < 10 || Microsoft.Xna.Framework.Input.GamePad.GetState(PlayerIndex.One).DPad.Down == Microsoft.Xna.Framework.Input.ButtonState.Released, "pressed");
-                game.Pad.Set(at < target ? "D_DOWN" : "D_UP", 0);
-                game.Frames(2);
-            }
+            game.Get<PixelMenuRenderer>("menuRenderer").setSelectedMenu(
+                list.getChildAt(Enumerable.Range(0, list.ChildCount).First(i => match(list.getChildAt(i)))));
+            game.Frames(1);
             if (button != null)
                 game.Press(button);
         }
