@@ -233,12 +233,12 @@ namespace Snowboarder.Tests
             }
         }
 
-        /// <summary>The head texture, body texture and board texture of the rider in the live preview.</summary>
-        (string head, string body, Texture2D board) Rider()
+        /// <summary>The head, body and board textures of the rider in the live preview.</summary>
+        (Texture2D head, Texture2D body, Texture2D board) Rider()
         {
             object ragdoll = GameFixture.Get<object>(game.Get<object>("menuScene"), "_Ragdoll");
             PixelSpriteNode[] sprites = GameFixture.Get<PixelSpriteNode[]>(ragdoll, "_BodySprites");
-            return (sprites[10].BaseTextureName, sprites[(int)BodyPartType.BP_BODY].BaseTextureName,
+            return (sprites[10].SpriteTexture, sprites[(int)BodyPartType.BP_BODY].SpriteTexture,
                 GameFixture.Get<PixelSpriteNode>(ragdoll, "_BoardSprite").SpriteTexture);
         }
 
@@ -304,7 +304,9 @@ namespace Snowboarder.Tests
             Assert.True(Guide.IsTrialMode);
             Assert.NotNull(Open.findMenu(98));
 
-            // Bought (only a test may say so) while on the main menu: 98 goes, thanks.
+            // Bought (only a test may say so) while on the main menu: 98 goes, thanks. The game
+            // looks for a purchase once it has seen trial mode after its first 8 s.
+            Assert.True(game.StepUntil(() => game.Get<bool>("_lastTrialFlag")));
             try
             {
                 Guide.IsTrialMode = false;
