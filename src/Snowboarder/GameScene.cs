@@ -327,8 +327,6 @@ namespace Snowboarder
             _Ragdoll.clearKeyframes();
             _ChaseCam.clearKeyframes();
             _ChaseCam.InPlayback = false;
-            // A restart from the replay menu (which pauses) rides on at once.
-            _Paused = false;
 
             _RagdollCurrentTimer = 0.0f;
             _RagdollJumpFlipCount = 0;
