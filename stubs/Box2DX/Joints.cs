@@ -124,6 +124,14 @@ namespace Box2DX.Dynamics
             return LimitState.Inactive;
         }
 
+        /// <summary>The limit's state for this step; its impulse is dropped when the state changes.</summary>
+        internal static void UpdateLimit(bool enable, float value, float lower, float upper, float slop, ref LimitState state, ref float impulse)
+        {
+            LimitState next = enable ? NewLimitState(value, lower, upper, slop) : LimitState.Inactive;
+            if (next != state || !enable) impulse = 0.0f;
+            state = next;
+        }
+
         internal abstract void InitVelocityConstraints(float dt);
         internal abstract void SolveVelocityConstraints(float dt);
         /// <summary>One pass of position correction; true when the error is within the slop.</summary>
@@ -204,17 +212,7 @@ namespace Box2DX.Dynamics
         {
             float k = Body1.InvI + Body2.InvI;
             _AngularMass = k > 0.0f ? 1.0f / k : 0.0f;
-            if (_EnableLimit)
-            {
-                LimitState state = NewLimitState(Angle, _LowerAngle, _UpperAngle, AngularSlop);
-                if (state != _LimitState) _LimitImpulse = 0.0f;
-                _LimitState = state;
-            }
-            else
-            {
-                _LimitState = LimitState.Inactive;
-                _LimitImpulse = 0.0f;
-            }
+            UpdateLimit(_EnableLimit, Angle, _LowerAngle, _UpperAngle, AngularSlop, ref _LimitState, ref _LimitImpulse);
             // The motor's last impulse is warm-started only as far as the present torque allows.
             _MotorImpulse = _EnableMotor ? Clamp(_MotorImpulse, -_MaxMotorTorque * dt, _MaxMotorTorque * dt) : 0.0f;
             Arms(out _R1, out _R2);
@@ -331,17 +329,7 @@ namespace Box2DX.Dynamics
         internal override void InitVelocityConstraints(float dt)
         {
             float translation = Rows();
-            if (_EnableLimit)
-            {
-                LimitState state = NewLimitState(translation, _Lower, _Upper, LinearSlop);
-                if (state != _LimitState) _LimitImpulse = 0.0f;
-                _LimitState = state;
-            }
-            else
-            {
-                _LimitState = LimitState.Inactive;
-                _LimitImpulse = 0.0f;
-            }
+            UpdateLimit(_EnableLimit, translation, _Lower, _Upper, LinearSlop, ref _LimitState, ref _LimitImpulse);
             _MotorImpulse = _EnableMotor ? Clamp(_MotorImpulse, -_MaxMotorForce * dt, _MaxMotorForce * dt) : 0.0f;
             ApplyRowImpulse(_Perp, _P1, _P2, _PerpImpulse);
             ApplyRowImpulse(V.Zero, 1.0f, 1.0f, _AngularImpulse);
