@@ -64,6 +64,7 @@ namespace Snowboarder
         {
             if (!_Running)
             {
+                _Thread.IsBackground = true;
                 _Thread.Start();
                 _Running = true;
             }

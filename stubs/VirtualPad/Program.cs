@@ -28,9 +28,6 @@ namespace Snowboarder.Stubs
                 game.Components.Add(new ScriptPlayer(game, pad, script));
                 game.Run();
             }
-            // Only the game's own Quit item stops its score-sharing thread, which would keep the
-            // process alive after the script ends.
-            Environment.Exit(0);
         }
     }
 }

@@ -314,6 +314,21 @@ namespace Snowboarder.Tests
             }
         }
 
+        [Fact]
+        public void EndingAtTheMainMenuWithoutQuitEndsTheProcess()
+        {
+            // By 20 s the splash is skipped and a device chosen, so score sharing has started.
+            string data = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                Assert.True(RunPad(data, "1 A 1\n1.1 A 0\n20 EXIT\n", 120));
+            }
+            finally
+            {
+                Directory.Delete(data, true);
+            }
+        }
+
         [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
         [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
         [DllImport("libX11.so.6")] static extern IntPtr XGetImage(IntPtr display, IntPtr drawable, int x, int y, uint width, uint height, ulong planes, int format);
