@@ -1,11 +1,14 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Xml;
 using Elnevo.Graphics;
 using Elnevo.Splines;
 using Elnevo.Utilities;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace Snowboarder.Tests
 {
@@ -96,6 +99,27 @@ namespace Snowboarder.Tests
         public void CalculatePointFollowsArcShares(string xml, float d, int divisions, float x, float y)
         {
             Near(new Vector2(x, y), new BezierSpline2D(Element(xml)).calculatePoint(d, divisions));
+        }
+
+        // A quarter turn of radius 1 to the right, about (0, -1), in two segments. Drawn 2 thick
+        // on its inner side, the offset edge folds all along it and across the join.
+        const string TightTurn = "<Curve>"
+            + "<Point handle1=\"-0.265 0\" center=\"0 0\" handle2=\"0.265 0\"/>"
+            + "<Point handle1=\"0.5196 -0.1054\" center=\"0.7071 -0.2929\" handle2=\"0.8946 -0.4804\"/>"
+            + "<Point handle1=\"1 -0.735\" center=\"1 -1\" handle2=\"1 -1.265\"/></Curve>";
+
+        // The fold's offset vertices (all but the last) move to their average, about the turn's
+        // centre less the average direction to its points; the end pair keeps the caller's colours.
+        [Theory]
+        [InlineData(1)]
+        [InlineData(3)] // the padding reaches past the last sampled point and across the join
+        public void ThickSplineFlattensItsFoldAndKeepsItsColours(int kinkSmoothPad)
+        {
+            ThickSpline strip = new ThickSpline(new BezierSpline2D(Element(TightTurn)), 2f, 8, 0.01f, Color.Blue, Color.Green, kinkSmoothPad);
+            VertexPositionColor[] verts = (VertexPositionColor[])typeof(ThickSpline).GetField("_Verts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(strip);
+            for (int i = 1; i < verts.Length - 2; i += 2)
+                Assert.True(Vector3.Distance(new Vector3(-0.605f, -1.667f, 0), verts[i].Position) < 0.02f, i + ": " + verts[i].Position);
+            Assert.Equal((Color.Blue, Color.Green), (verts[verts.Length - 2].Color, verts[verts.Length - 1].Color));
         }
 
         [Fact]

@@ -170,9 +170,10 @@ namespace Elnevo.Splines
                                 }
                             }
                             if (!kinks.Contains(currPoint)) kinks.Add(currPoint);
+                            // The last point is added after the loop, so the padding stops before it.
                             for (int k2 = 0; k2 < _KinkSmoothPad; k2++)
                             {
-                                if (!kinks.Contains(currPoint+k2) && currPoint+k2<_Verts.Length)
+                                if (!kinks.Contains(currPoint+k2) && currPoint+k2<totalPoints-1)
                                 {
                                     kinks.Add(currPoint+k2);
                                 }
@@ -186,8 +187,8 @@ namespace Elnevo.Splines
 
                 // Kink indices that are at most 2 apart form one group. When a group ends, every
                 // offset vertex in it is moved to the group's average position, which flattens the
-                // fold.
-                if (kinks.Count > 0)
+                // fold. This runs after the last segment, once every padded point has its vertices.
+                if (kinks.Count > 0 && i == _Spline.Points.Count - 2)
                 {
 
                     int kStart = 0;
@@ -221,13 +222,21 @@ namespace Elnevo.Splines
                         }
                         k2 = ki;
                     }
+                    //finish the last group
+                    avgPos /= avgCount;
+                    for (int k3 = kStart; k3 < kinks.Count; k3++)
+                    {
+                        _Verts[kinks[k3] * 2 + 1].Position = avgPos;
+                        _Verts[kinks[k3] * 2].Color = Color.Red;
+                        _Verts[kinks[k3] * 2+1].Color = Color.Yellow;
+                    }
                 }
 
             }
 
             //Tack on last point
             Vector2 lastpoint = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, 1f);
-            _Verts[currPoint * 2] = new VertexPositionColor(new Vector3(lastpoint, 0f), Color.Red);
+            _Verts[currPoint * 2] = new VertexPositionColor(new Vector3(lastpoint, 0f), _Color1);
             // Math.Min(1 + pad, 1) is always 1, so the last tangent is measured from 1 - pad up to
             // the curve end.
             Vector2 temp = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, Math.Max(0f, 1f - _NormalPad));
@@ -236,7 +245,7 @@ namespace Elnevo.Splines
             tang.Normalize();
             norms[totalPoints - 1] = new Vector3(-tang.Y, tang.X, 0f);
             _Verts[currPoint * 2 + 1] = new VertexPositionColor(_Verts[currPoint * 2].Position +
-                                                                            norms[totalPoints - 1] * -_Thickness, Color.Yellow);
+                                                                            norms[totalPoints - 1] * -_Thickness, _Color2);
         }
 
         #endregion
