@@ -177,5 +177,11 @@ namespace Snowboarder.Tests
             Assert.Equal(15f, MathHelpers.slerp(10, 20, 0.5f), 4);
             Assert.Equal(20f, MathHelpers.slerp(10, 20, 1), 4);
         }
+
+        [Fact]
+        public void TimeShowsHundredthsWithoutRoundingUp()
+        {
+            Assert.Equal("1:05.99", MathHelpers.timeSpanToString(new TimeSpan(0, 0, 1, 5, 995)));
+        }
     }
 }

@@ -121,9 +121,10 @@ namespace Elnevo.Utilities
         {
             int minutes = ts.Minutes;
 
-            // Hours are dropped, so 1:02:03.45 shows as 2:03.45. The milliseconds are formatted as
-            // a fraction with its leading zero removed.
-            return minutes.ToString("0") + ":" + ts.Seconds.ToString("00") + ((float)ts.Milliseconds / 1000.0f).ToString(".00");
+            // Hours are dropped, so 1:02:03.45 shows as 2:03.45. The milliseconds are cut to
+            // hundredths, so 995 shows as .99 rather than rounding up to 1, and formatted as a
+            // fraction with its leading zero removed.
+            return minutes.ToString("0") + ":" + ts.Seconds.ToString("00") + ((float)(ts.Milliseconds / 10) / 100.0f).ToString(".00");
         }
 
         public static bool isInLimits(int p, int p_2, int p_3)
