@@ -1,11 +1,14 @@
 using System;
 using System.Globalization;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Xml;
 using Elnevo.Graphics;
 using Elnevo.Splines;
+using Elnevo.UI;
 using Elnevo.Utilities;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 using Color = Microsoft.Xna.Framework.Color;
@@ -182,6 +185,47 @@ namespace Snowboarder.Tests
         public void TimeShowsHundredthsWithoutRoundingUp()
         {
             Assert.Equal("1:05.99", MathHelpers.timeSpanToString(new TimeSpan(0, 0, 1, 5, 995)));
+        }
+    }
+
+    // The game's own font on the running game's device: its glyphs are 6 wide and 8 high, '{'
+    // among them, on a plain white texture.
+    [Collection("Game")]
+    public class EngineFontTests
+    {
+        readonly GameFixture game;
+
+        public EngineFontTests(GameFixture fixture) { game = fixture; }
+
+        [Fact]
+        public void UnclosedBraceIsACharacterAndWrappedRowsAreAGlyphHigh()
+        {
+            GraphicsDevice device = game.Game.GraphicsDevice;
+            TextureFont font = new TextureFont(FileFinder.getFullPathTo("Content/Fonts/font_main.xml"), device, new ContentManager(game.Game.Services, "Content"));
+            Task<Vector2> size = Task.Run(() => new Vector2(font.stringWidth("a{b", 1), font.stringSize("a{b", Vector2.One).X));
+            Assert.True(size.Wait(5000), "measuring an unclosed brace never ends");
+            Assert.Equal(new Vector2(18, 18), size.Result);
+            Assert.Equal(8f, font.stringHeightWrap("a{b", Vector2.One, 100, 1));
+            // Two rows ("AB " is 72 wide at scale 4, so "CD" wraps), each 8 * 4 * 1.5 high.
+            Assert.Equal(96f, font.stringHeightWrap("AB CD", new Vector2(4, 4), 100, 1.5f));
+
+            font.begin();
+            font.drawString("a{b", Vector2.Zero, Color.White);
+            font.drawStringWrap("a{b", Vector2.Zero, Vector2.One, Color.White, false, 100, 1);
+            font.end();
+
+            RenderTarget2D target = new RenderTarget2D(device, 16, 40);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Transparent);
+            font.begin();
+            font.drawStringWrap("A B", Vector2.Zero, Vector2.One, Color.White, false, 13, 1);
+            font.end();
+            device.SetRenderTarget(null);
+            Color[] pixels = new Color[16 * 40];
+            target.GetData(pixels);
+            target.Dispose();
+            // "B" starts the second row one glyph height down, at y 8.
+            Assert.Equal((255, 0), (pixels[10 * 16 + 2].A, pixels[26 * 16 + 2].A));
         }
     }
 }

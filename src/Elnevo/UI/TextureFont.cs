@@ -87,10 +87,9 @@ namespace Elnevo.UI
 
 			for (int i = 0; i < text.Length; i++)
 			{
-				if (text[i] == '{')
+				// A '{' with no '}' after it is not a code, and draws as a character.
+				if (text[i] == '{' && text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 				{
-					// A '{' with no matching '}' gives -1 here and Substring then throws, so every
-					// colour code must be closed.
 					int endOfCommand = text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
 					// For "{col:255,0,0}" starting at i, cmd is "col:255,0,0".
 					String cmd = text.Substring(i + 1, endOfCommand - (i + 1));
@@ -309,9 +308,9 @@ namespace Elnevo.UI
 		{
 			Vector2 endPosition = position;
 			float lineWidth = position.X + maxWidth;
-			// Line height is taken from the Y coordinate of the 'X' glyph's rectangle, not its
-			// Height, and the font must define 'X'.
-			float lineHeight = rectForCharacter('X').Y * lineSpacing;
+			// A row is the 'X' glyph's height as drawn, times the line spacing; the font must
+			// define 'X'.
+			float lineHeight = rectForCharacter('X').Height * scale.Y * lineSpacing;
 			Color curColor = color;
 
 			// Explicit '\n' breaks are kept before any wrapping, so every source line starts on a
@@ -339,7 +338,7 @@ namespace Elnevo.UI
 					{
 						// A colour code must not contain a space, because words are split on
 						// spaces before codes are parsed.
-						if (finalWord[i] == '{')
+						if (finalWord[i] == '{' && finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 						{
 							int endOfCommand = finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
 							String cmd = finalWord.Substring(i + 1, endOfCommand - (i + 1));
@@ -415,12 +414,12 @@ namespace Elnevo.UI
 		public int stringWidth(ref string text, float horizScale)
 		{
 			// Measures the widest '\n'-separated line, skipping colour codes; an unclosed '{'
-			// gives i = -1 and the loop starts over from the beginning.
+			// is measured as a character, as drawString draws it.
 			float curWidth = 0;
 			float maxWidth = 0;
 			for (int i = 0; i < text.Length; i++)
 			{
-				if (text[i] == '{')
+				if (text[i] == '{' && text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 				{
 					int endOfCommand = text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
 					i = endOfCommand;
@@ -460,7 +459,7 @@ namespace Elnevo.UI
 			Vector2 size = Vector2.Zero;
 			for (int i = 0; i < text.Length; i++)
 			{
-				if (text[i] == '{')
+				if (text[i] == '{' && text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 				{
 					int endOfCommand = text.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
 					i = endOfCommand;
@@ -487,7 +486,7 @@ namespace Elnevo.UI
 			Vector2 size = Vector2.Zero;
 			Vector2 endPosition = Vector2.Zero;
 			float lineWidth = maxWidth;
-			float lineHeight = rectForCharacter('X').Y * lineSpacing;
+			float lineHeight = rectForCharacter('X').Height * scale.Y * lineSpacing;
 
 			String[] lines = text.Split(_lineSeparator);	//Break apart into manual lines first...
 			foreach (String line in lines)
@@ -511,7 +510,7 @@ namespace Elnevo.UI
 
 					for (int i = 0; i < finalWord.Length; i++)
 					{
-						if (finalWord[i] == '{')
+						if (finalWord[i] == '{' && finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 						{
 							int endOfCommand = finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
 							String cmd = finalWord.Substring(i + 1, endOfCommand - (i + 1));
