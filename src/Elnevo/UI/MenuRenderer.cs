@@ -71,8 +71,8 @@ namespace Elnevo.UI
 
             mHilightMemory = new Dictionary<Menu, int>();
 
-            // Input arrives as broadcasts on channel 16 through messageRx; IDisposable.Dispose
-            // removes the receiver.
+            // Input arrives as broadcasts on channel 16 through messageRx; Dispose removes the
+            // receiver.
             BroadcastManager.registerReceiver(this, 16, messageRx);
         }
 
@@ -119,6 +119,9 @@ namespace Elnevo.UI
         /// </summary>
         private void handleInput(NavigationPress np)
         {
+            if (!mPlayerControl[np.player])
+                return;
+
             if (np.nav == Menu.Navigation.Up)
             {
                 Menu m = mSelectedMenu.getChildAt(mHilightedMenu);
@@ -357,8 +360,8 @@ namespace Elnevo.UI
                     {
                         // A stick direction counts only when it crosses the 0.8 threshold, going
                         // from below it to above it, so resting past the threshold does not fire
-                        // again. mAllowAnalog is not checked here.
-                        if (Math.Abs(m.ValueFloat) >= 0.8f && Math.Abs(m.OldValueFloat) < 0.8f)
+                        // again. With mAllowAnalog off the stick never starts a move.
+                        if (mAllowAnalog && Math.Abs(m.ValueFloat) >= 0.8f && Math.Abs(m.OldValueFloat) < 0.8f)
                         {
                             // One shot
                             Menu.Navigation n = Menu.Navigation.Left;
@@ -396,8 +399,8 @@ namespace Elnevo.UI
         {
             // Assumes player enum 0-based, can be casted
             int i = (int)player;
-            // PlayerIndex values 0 to 3 map directly onto the four-slot array. mPlayerControl is
-            // not checked when input is handled.
+            // PlayerIndex values 0 to 3 map directly onto the four-slot array. handleInput drops
+            // every press and repeat from a disabled player.
             mPlayerControl[i] = enabled;
         }
 
@@ -437,9 +440,10 @@ namespace Elnevo.UI
 
         #region IDisposable Members
 
-        void IDisposable.Dispose()
+        protected override void Dispose(bool disposing)
         {
             BroadcastManager.removeReceiver(this);
+            base.Dispose(disposing);
         }
         #endregion
     }
