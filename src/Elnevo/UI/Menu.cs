@@ -338,7 +338,7 @@ namespace Elnevo.UI
     /// </summary>
     public class Menu_TextInput : Menu
     {
-        protected string mText;
+        protected string mText = "";
         protected string mDescription;
         protected int mMaxLength = 64;
 
@@ -459,11 +459,11 @@ namespace Elnevo.UI
 
         /// <summary>
         /// Runs asynchronously when the keyboard closes, replacing the text without applying
-        /// MaxLength.
+        /// MaxLength. A cancelled keyboard returns null and keeps the old text.
         /// </summary>
         private void keyboardDone(IAsyncResult res)
         {
-            mText = Guide.EndShowKeyboardInput(res);
+            mText = Guide.EndShowKeyboardInput(res) ?? mText;
         }
 
         public override string getDisplayText()
