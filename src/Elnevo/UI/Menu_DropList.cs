@@ -64,9 +64,9 @@ namespace Elnevo.UI
                 m.addEvent(childSelected, Navigation.OK);
             }
 
-            // This runs on every call, so adding items later resets the selection to the first
-            // child, not to the newest one.
-            if (mChildren.Count > 0)
+            // Only a list with no selection yet takes its first child, so adding items later keeps
+            // the user's choice.
+            if (mSelectedItem == null && mChildren.Count > 0)
                 mSelectedItem = mChildren[0];
         }
 
@@ -79,9 +79,9 @@ namespace Elnevo.UI
 
         public void clearDropItems()
         {
-            // mSelectedItem is not cleared here, so the display text can still show a removed item
-            // until new items are added.
+            // The selection goes with the items; the next items added bring a new one.
             mChildren.Clear();
+            mSelectedItem = null;
         }
 
         public void addDropItem(DropItem item, MenuEvent me, Navigation nav)
@@ -89,10 +89,9 @@ namespace Elnevo.UI
             DropItem[] items = new DropItem[1];
             items[0] = item;
             addDropItems(items);
-            // This loops over every child, so each call adds the event again to the items that
-            // already had it.
-            foreach (Menu m in mChildren)
-                m.addEvent(me, nav);
+            // Only the new item, the last child, takes the event; the earlier ones already have it.
+            Menu m = mChildren[mChildren.Count - 1];
+            m.addEvent(me, nav);
         }
 
         public void addDropItem(DropItem item, MenuEvent me, Navigation[] navs)
@@ -100,11 +99,9 @@ namespace Elnevo.UI
             DropItem[] items = new DropItem[1];
             items[0] = item;
             addDropItems(items);
-            foreach (Menu m in mChildren)
-            {
-                foreach (Navigation n in navs)
-                    m.addEvent(me, n);
-            }
+            Menu m = mChildren[mChildren.Count - 1];
+            foreach (Navigation n in navs)
+                m.addEvent(me, n);
         }
 
         public void addDropItems(DropItem[] items)
