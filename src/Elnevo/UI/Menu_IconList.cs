@@ -44,13 +44,12 @@ namespace Elnevo.UI
         public Menu_IconList(string name, IconItem[] items)
             : base(name)
         {
-            // The size does not depend on the items, so calling _initSize on every pass gives the
-            // same result as calling it once; with an empty array it is never called.
+            // The size does not depend on the items, so it is set once, even for an empty array.
             foreach (IconItem i in items)
             {
                 addIconItem(i);
-                _initSize();
             }
+            _initSize();
         }
 
         public Menu_IconList(string name, IconItem[] items, int id)
@@ -59,8 +58,8 @@ namespace Elnevo.UI
             foreach (IconItem i in items)
             {
                 addIconItem(i);
-                _initSize();
             }
+            _initSize();
         }
 
         public Menu_IconList(string name, IconItem[] items, Menu parent)
@@ -69,8 +68,8 @@ namespace Elnevo.UI
             foreach (IconItem i in items)
             {
                 addIconItem(i);
-                _initSize();
             }
+            _initSize();
         }
 
         public Menu_IconList(string name, IconItem[] items, Menu parent, int id)
@@ -79,8 +78,8 @@ namespace Elnevo.UI
             foreach (IconItem i in items)
             {
                 addIconItem(i);
-                _initSize();
             }
+            _initSize();
         }
 
         /// <summary>
@@ -99,9 +98,8 @@ namespace Elnevo.UI
         /// </summary>
         public override bool triggerLeft(int player)
         {
-            // This wraps from the first icon to the last. On an empty list it sets the index to
-            // -1, which CurrentName cannot read.
-            mSelectedIcon = mSelectedIcon > 0 ? mSelectedIcon - 1 : mIconItems.Count - 1;
+            // This wraps from the first icon to the last. On an empty list the index stays 0.
+            mSelectedIcon = mSelectedIcon > 0 ? mSelectedIcon - 1 : Math.Max(mIconItems.Count - 1, 0);
 
             return base.triggerLeft(player);
         }
@@ -125,6 +123,7 @@ namespace Elnevo.UI
         public void clearIconItems()
         {
             mIconItems.Clear();
+            mSelectedIcon = 0;
         }
 
         /// <summary>
@@ -154,8 +153,8 @@ namespace Elnevo.UI
         }
 
         /// <summary>
-        /// This throws when the list is empty or after clearIconItems, because mSelectedIcon is not
-        /// reset.
+        /// This throws while the list is empty; clearIconItems puts mSelectedIcon back to 0 so it
+        /// reads the first item once items are added again.
         /// </summary>
         public string CurrentName { get { return mIconItems[mSelectedIcon].Name; } }
 
