@@ -34,13 +34,12 @@ namespace Elnevo.UI
 
             Menu rootmenu = new Menu(name);
 
-            // The cast assumes every child node is an element; a comment or text node between
-            // elements makes this cast throw.
-            for (XmlElement child = (XmlElement)root.FirstChild; child != null; child = (XmlElement)child.NextSibling)
+            // Comments and text between the elements are walked over; only Menu elements are read.
+            for (XmlNode child = root.FirstChild; child != null; child = child.NextSibling)
             {
                 if (child.Name == "Menu")
                 {
-                    parseMenu(child, rootmenu, me, navs, content);
+                    parseMenu((XmlElement)child, rootmenu, me, navs, content);
                 }
             }
 
@@ -227,11 +226,11 @@ namespace Elnevo.UI
             // root is already linked while the recursion runs.
             parent.addChild(m);
 
-            for (XmlElement child = (XmlElement)current.FirstChild; child != null; child = (XmlElement)child.NextSibling)
+            for (XmlNode child = current.FirstChild; child != null; child = child.NextSibling)
             {
                 if (child.Name == "Menu")
                 {
-                    parseMenu(child, m, me, navs, content);
+                    parseMenu((XmlElement)child, m, me, navs, content);
                 }
             }
 
