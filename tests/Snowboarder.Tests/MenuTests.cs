@@ -110,6 +110,76 @@ namespace Snowboarder.Tests
             Assert.Equal(20, renderer.CurrentSelection.MenuID);
         }
 
+        [Theory]
+        [InlineData("player")]
+        [InlineData("analog")]
+        [InlineData("disposed")]
+        public void InputShutOutOfTheMenuMovesNothing(string how)
+        {
+            if (how == "player")
+                renderer.setPlayerControl(PlayerIndex.One, false);
+            else if (how == "analog")
+                renderer.AllowAnalog = false;
+            else
+                renderer.Dispose();
+
+            Send("A1_Y", -0.9f, 0f);
+            Assert.Equal(1, renderer.CurrentSelection.MenuID);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DropItemsAddedOneByOneFireTheirHandlerOnce(bool navArray)
+        {
+            Menu top = new Menu("Top");
+            Menu_DropList look = new Menu_DropList("Look", new Menu_DropList.DropItem[0], top);
+            int fired = 0;
+            for (int id = 21; id <= 23; id++)
+            {
+                Menu_DropList.DropItem item = new Menu_DropList.DropItem { name = "Mode", id = id };
+                if (navArray)
+                    look.addDropItem(item, (m, nav, player) => fired++, new[] { Menu.Navigation.OK });
+                else
+                    look.addDropItem(item, (m, nav, player) => fired++, Menu.Navigation.OK);
+            }
+
+            renderer.MyMenu = top;
+            Tap("OK", "OK");
+            Assert.Equal(21, look.SelectedItem.MenuID);
+            Assert.Equal(1, fired);
+        }
+
+        [Fact]
+        public void CommentsTextAndATextInputWithoutDefaultLoad()
+        {
+            Menu loaded = XMLMenuLoader.loadFromXML("Data/LoaderComments.menu", null);
+            Menu_TextInput name = (Menu_TextInput)loaded.findMenu(96);
+            Assert.Equal("Options", name.ParentMenu.Name);
+            Assert.Equal("", name.Text);
+        }
+
+        [Fact]
+        public void EmptyIconListHasItsSizeAndTakesIconsLater()
+        {
+            Menu loaded = XMLMenuLoader.loadFromXML("Data/LoaderComments.menu", null);
+            Menu_IconList heads = (Menu_IconList)loaded.findMenu(30);
+            Assert.Equal(408, heads.PixelWidth);
+
+            // Left on the empty list, then icons arrive.
+            renderer.MyMenu = loaded;
+            Tap("LEFT");
+            heads.addIconItem(new Menu_IconList.IconItem { Name = "Cap" });
+            heads.addIconItem(new Menu_IconList.IconItem { Name = "Helmet" });
+            Assert.Equal("Cap", heads.CurrentName);
+
+            // Cleared while on the second icon, then fewer icons than before.
+            Tap("RIGHT");
+            heads.clearIconItems();
+            heads.addIconItem(new Menu_IconList.IconItem { Name = "Beanie" });
+            Assert.Equal("Beanie", heads.CurrentName);
+        }
+
         [Fact]
         public void RootOtherThanMenuSetGivesNull()
         {
