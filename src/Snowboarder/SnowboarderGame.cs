@@ -564,9 +564,13 @@ namespace Snowboarder
 
                 // we were NOT done loading the previous scene... just wait until hte call to sceneMenuSelectionChanged gets
                 // a song Loaded... will play Sound... and then call the goScenePreviewTexture();
-                if (_prevSceneReady)
+                // The lock keeps a load from handing over new lists while they are drawn.
+                lock (_prev_Lock)
                 {
-                    goScenePreviewTexture();
+                    if (_prevSceneReady)
+                    {
+                        goScenePreviewTexture();
+                    }
                 }
             }
 
@@ -2074,6 +2078,7 @@ namespace Snowboarder
         List<Color> _prev_SplineColors = new List<Color>();
         Vector2 _prev_worldCenter = Vector2.Zero;
         Vector2 _prev_worldSize = Vector2.One;
+        object _prev_Lock = new object();
 
         /// <summary>
         /// This function actually only loads the small amount of detail to show scene preview...
@@ -2081,16 +2086,20 @@ namespace Snowboarder
         /// </summary>
         private void loadSceneDetails()
         {
-            // New lists are built here rather than clearing the old ones. The main thread renders
-            // from these fields only after _prevSceneReady is set at the end.
-            _prev_SplineColors = new List<Color>();
-            _prev_SplinePos = new List<Vector2>();
-            _prev_SplineRot = new List<float>();
-            _prev_Splines = new List<BezierSpline2D>();
+            // New lists are built here rather than clearing the old ones, and handed over at the
+            // end under _prev_Lock, only if the selection is still this scene. The main thread
+            // renders from the fields under the same lock once _prevSceneReady is set.
+            string loadFile = sceneFile;
+            List<Color> splineColors = new List<Color>();
+            List<Vector2> splinePos = new List<Vector2>();
+            List<float> splineRot = new List<float>();
+            List<BezierSpline2D> splines = new List<BezierSpline2D>();
+            Vector2 worldCenter = _prev_worldCenter;
+            Vector2 worldSize = _prev_worldSize;
 
             // try to open the scene xml file and load everything up..
             XmlDocument doc = new XmlDocument();
-            doc.Load(FileFinder.getFullPathTo("Content/Scenes/" + _menuIDtoDirectoryName(difficulty) + "/" + sceneFile));
+            doc.Load(FileFinder.getFullPathTo("Content/Scenes/" + _menuIDtoDirectoryName(difficulty) + "/" + loadFile));
 
             XmlElement sceneElement = doc.DocumentElement;
             // A file whose root is not "Scene" returns without setting _prevSceneReady, so the
@@ -2106,11 +2115,11 @@ namespace Snowboarder
             foreach( XmlElement e in aabbs)
             {
                 // The WorldLimits box sets the preview framing. If a scene has none, the values
-                // from the last scene loaded remain.
+                // from the last preview remain.
                 if (e.GetAttribute("Type") == "WorldLimits" )
                 {
-                    _prev_worldCenter = XmlValueParser.parseVector2(e, "Position");
-                    _prev_worldSize = XmlValueParser.parseVector2(e,"Size");
+                    worldCenter = XmlValueParser.parseVector2(e, "Position");
+                    worldSize = XmlValueParser.parseVector2(e,"Size");
                 }
             }
 
@@ -2139,18 +2148,30 @@ namespace Snowboarder
                     {
                         // Load up a spline... and set it up...
                         BezierSpline2D newSpline = new BezierSpline2D(e);
-                        _prev_Splines.Add(newSpline);
+                        splines.Add(newSpline);
 
                         // display positions
-                        _prev_SplinePos.Add(XmlValueParser.parseVector2(e, "Position"));
-                        _prev_SplineRot.Add((float)XmlValueParser.parseFloat(e, "Angle"));
+                        splinePos.Add(XmlValueParser.parseVector2(e, "Position"));
+                        splineRot.Add((float)XmlValueParser.parseFloat(e, "Angle"));
 
-                        _prev_SplineColors.Add(isRail == true ? Color.Red : Color.Black);
+                        splineColors.Add(isRail == true ? Color.Red : Color.Black);
                     }
                 }
             }
 
-            _prevSceneReady = true;
+            lock (_prev_Lock)
+            {
+                // A newer selection has its own load queued; this one is dropped.
+                if (loadFile != sceneFile)
+                    return;
+                _prev_SplineColors = splineColors;
+                _prev_SplinePos = splinePos;
+                _prev_SplineRot = splineRot;
+                _prev_Splines = splines;
+                _prev_worldCenter = worldCenter;
+                _prev_worldSize = worldSize;
+                _prevSceneReady = true;
+            }
         }
 
         private void goScenePreviewTexture()

@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Xml;
 using Elnevo.Storage;
+using Elnevo.Threading;
+using Elnevo.Utilities;
 using Elnevo.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -230,6 +234,54 @@ namespace Snowboarder.Tests
             finally
             {
                 HighScores.Instance.LocalScores.Tables.Remove("05_Little_Jump.xml");
+            }
+        }
+
+        [Fact]
+        public void LevelPreviewDrawsOnlyAFinishedLoadOfTheSelectedLevel()
+        {
+            ToRoot();
+            // A level of many curves (Little Jump's ground turned in a fan), so that a load takes a while.
+            XmlDocument doc = new XmlDocument();
+            doc.Load(FileFinder.getFullPathTo("Content/Scenes/Easy/05_Little_Jump.xml"));
+            XmlElement curve = (XmlElement)doc.DocumentElement.GetElementsByTagName("Curve")[0];
+            ((XmlElement)doc.DocumentElement.GetElementsByTagName("AABB")[0]).SetAttribute("Position", "0 0");
+            ((XmlElement)doc.DocumentElement.GetElementsByTagName("AABB")[0]).SetAttribute("Size", "200 200");
+            for (int i = 1; i < 400; i++)
+                ((XmlElement)doc.DocumentElement.AppendChild(curve.Clone())).SetAttribute("Angle", (i * 0.0157f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            string level = FileFinder.getFullPathTo("Content/Scenes/Unique/99_Test_Fan.xml");
+            doc.Save(level);
+            try
+            {
+                OpenLevelList(34);
+                Choose(2, null);
+                Assert.Equal("99_Test_Fan.xml", game.Get<string>("sceneFile"));
+                Assert.True(game.StepUntil(() => game.Get<Texture2D>("_ScenePreviewTexture") != null));
+                Color[] calm = new Color[160 * 120], preview = new Color[calm.Length];
+                game.Get<Texture2D>("_ScenePreviewTexture").GetData(calm);
+                ManagedThread worker = game.Get<ManagedThread>("_managedThread");
+                for (int round = 0; round < 3; round++)
+                {
+                    // The worker is still busy while the cursor goes up and back to the fan, so two
+                    // loads run back to back once it is free; the first to finish is drawn.
+                    ManualResetEventSlim busy = new ManualResetEventSlim(), done = new ManualResetEventSlim();
+                    worker.AddTaskImmediate(new ThreadTask(() => busy.Wait()));
+                    Choose(1, null);
+                    Choose(2, null);
+                    busy.Set();
+                    Assert.True(SpinWait.SpinUntil(() => game.Get<bool>("_prevSceneReady"), 10000));
+                    game.Frames(1);
+                    game.Get<Texture2D>("_ScenePreviewTexture").GetData(preview);
+                    Assert.Equal(calm, preview);
+                    worker.AddTaskImmediate(new ThreadTask(() => done.Set()));
+                    Assert.True(done.Wait(10000));
+                    game.Frames(2);
+                }
+                LeaveLevelList();
+            }
+            finally
+            {
+                File.Delete(level);
             }
         }
 
