@@ -1225,7 +1225,7 @@ namespace Snowboarder
             {
                 try
                 {
-                    System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(fileName, System.IO.FileMode.Open));
+                    using System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(fileName, System.IO.FileMode.Open));
                     int version = reader.ReadInt32();
                     // The file starts with an int format version. Only version 1 is read. Any
                     // other version is closed without applying settings.
@@ -1880,7 +1880,7 @@ namespace Snowboarder
                 try
                 {
                     string fileName = "preferences.bin";
-                    System.IO.BinaryWriter writer = new System.IO.BinaryWriter(
+                    using System.IO.BinaryWriter writer = new System.IO.BinaryWriter(
                         File.Open(System.IO.Path.Combine(storageManager.Path, fileName), System.IO.FileMode.Create));
 
                     // our format version
@@ -2761,9 +2761,19 @@ namespace Snowboarder
                 {
                     // A replay file starts with an int version and then its display name. Only
                     // these two fields are read to build the list.
-                    BinaryReader reader = new BinaryReader(File.Open(str.FullName, FileMode.Open));
-                    int version = reader.ReadInt32();
-                    string repName = reader.ReadString();
+                    using BinaryReader reader = new BinaryReader(File.Open(str.FullName, FileMode.Open));
+                    int version;
+                    string repName;
+                    try
+                    {
+                        version = reader.ReadInt32();
+                        repName = reader.ReadString();
+                    }
+                    catch (Exception)
+                    {
+                        // A short or damaged file is left out of the list.
+                        continue;
+                    }
 
                     // Replay menu IDs index menuFiles. Back uses -1, and the delete hint and
                     // handler rely on that.

@@ -262,7 +262,7 @@ namespace Snowboarder
             clearLocal();
             clearGlobal();
 
-            BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open));
+            using BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open));
 
             // Entries go through _addScore, so the limits and the unique-name rule are applied
             // again on load.
