@@ -144,6 +144,7 @@ namespace Snowboarder
         Vector2 menuStartPos = Vector2.Zero;
         Vector2 menuGoalPos = Vector2.Zero;
         Texture2D _ScenePreviewTexture;
+        RenderTarget2D _ScenePreviewRT;
         Texture2D _VideoSnowTexture;
         Texture2D _PadlockTexture;
         bool inScenePreview = false;
@@ -2178,7 +2179,10 @@ namespace Snowboarder
         {
             // A 160x120 target is created for each preview. It matches the snow window and the 4:3
             // panel area.
-            RenderTarget2D previewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
+            // The previous preview's target is released first.
+            if (_ScenePreviewRT != null)
+                _ScenePreviewRT.Dispose();
+            RenderTarget2D previewRT = _ScenePreviewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
             DepthStencilBuffer previewDB = new DepthStencilBuffer(GraphicsDevice, previewRT.Width, previewRT.Height, DepthFormat.Depth24);
 
             // The current target (gameRT during Update) and the depth buffer are saved and
