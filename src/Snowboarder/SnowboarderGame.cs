@@ -721,7 +721,7 @@ namespace Snowboarder
                     new Rectangle(backRect.Left, backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Height), Color.White);
                 spriteBatch.Draw(_BackTex,
                     new Rectangle((int)(backRect.Right - 6 * ScreenCoord.ResConvertFactor.X),
-                        backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Bottom), Color.White);
+                        backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Height), Color.White);
                 spriteBatch.Draw(_BackTex,
                     new Rectangle(backRect.Left, backRect.Top,backRect.Width, (int)(6 * ScreenCoord.ResConvertFactor.Y)), Color.White);
                 spriteBatch.Draw(_BackTex,
@@ -3151,6 +3151,9 @@ namespace Snowboarder
             _camYawStart = menuScene.CamYaw;
             _camDistStart = menuScene.CamDist;
             _camLookStart = menuScene.CamLookOffset;
+            _camYawVarStart = menuScene.MaxYawVariance;
+            _camPitchVarStart = menuScene.MaxPitchVariance;
+            _camDistVarStart = menuScene.MaxDistVariance;
         }
 
         /// <summary>
