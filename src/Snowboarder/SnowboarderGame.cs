@@ -144,6 +144,7 @@ namespace Snowboarder
         Vector2 menuStartPos = Vector2.Zero;
         Vector2 menuGoalPos = Vector2.Zero;
         Texture2D _ScenePreviewTexture;
+        RenderTarget2D _ScenePreviewRT;
         Texture2D _VideoSnowTexture;
         Texture2D _PadlockTexture;
         bool inScenePreview = false;
@@ -564,9 +565,13 @@ namespace Snowboarder
 
                 // we were NOT done loading the previous scene... just wait until hte call to sceneMenuSelectionChanged gets
                 // a song Loaded... will play Sound... and then call the goScenePreviewTexture();
-                if (_prevSceneReady)
+                // The lock keeps a load from handing over new lists while they are drawn.
+                lock (_prev_Lock)
                 {
-                    goScenePreviewTexture();
+                    if (_prevSceneReady)
+                    {
+                        goScenePreviewTexture();
+                    }
                 }
             }
 
@@ -716,7 +721,7 @@ namespace Snowboarder
                     new Rectangle(backRect.Left, backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Height), Color.White);
                 spriteBatch.Draw(_BackTex,
                     new Rectangle((int)(backRect.Right - 6 * ScreenCoord.ResConvertFactor.X),
-                        backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Bottom), Color.White);
+                        backRect.Top, (int)(6 * ScreenCoord.ResConvertFactor.X), backRect.Height), Color.White);
                 spriteBatch.Draw(_BackTex,
                     new Rectangle(backRect.Left, backRect.Top,backRect.Width, (int)(6 * ScreenCoord.ResConvertFactor.Y)), Color.White);
                 spriteBatch.Draw(_BackTex,
@@ -1221,7 +1226,7 @@ namespace Snowboarder
             {
                 try
                 {
-                    System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(fileName, System.IO.FileMode.Open));
+                    using System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.Open(fileName, System.IO.FileMode.Open));
                     int version = reader.ReadInt32();
                     // The file starts with an int format version. Only version 1 is read. Any
                     // other version is closed without applying settings.
@@ -1876,7 +1881,7 @@ namespace Snowboarder
                 try
                 {
                     string fileName = "preferences.bin";
-                    System.IO.BinaryWriter writer = new System.IO.BinaryWriter(
+                    using System.IO.BinaryWriter writer = new System.IO.BinaryWriter(
                         File.Open(System.IO.Path.Combine(storageManager.Path, fileName), System.IO.FileMode.Create));
 
                     // our format version
@@ -2074,6 +2079,7 @@ namespace Snowboarder
         List<Color> _prev_SplineColors = new List<Color>();
         Vector2 _prev_worldCenter = Vector2.Zero;
         Vector2 _prev_worldSize = Vector2.One;
+        object _prev_Lock = new object();
 
         /// <summary>
         /// This function actually only loads the small amount of detail to show scene preview...
@@ -2081,16 +2087,20 @@ namespace Snowboarder
         /// </summary>
         private void loadSceneDetails()
         {
-            // New lists are built here rather than clearing the old ones. The main thread renders
-            // from these fields only after _prevSceneReady is set at the end.
-            _prev_SplineColors = new List<Color>();
-            _prev_SplinePos = new List<Vector2>();
-            _prev_SplineRot = new List<float>();
-            _prev_Splines = new List<BezierSpline2D>();
+            // New lists are built here rather than clearing the old ones, and handed over at the
+            // end under _prev_Lock, only if the selection is still this scene. The main thread
+            // renders from the fields under the same lock once _prevSceneReady is set.
+            string loadFile = sceneFile;
+            List<Color> splineColors = new List<Color>();
+            List<Vector2> splinePos = new List<Vector2>();
+            List<float> splineRot = new List<float>();
+            List<BezierSpline2D> splines = new List<BezierSpline2D>();
+            Vector2 worldCenter = _prev_worldCenter;
+            Vector2 worldSize = _prev_worldSize;
 
             // try to open the scene xml file and load everything up..
             XmlDocument doc = new XmlDocument();
-            doc.Load(FileFinder.getFullPathTo("Content/Scenes/" + _menuIDtoDirectoryName(difficulty) + "/" + sceneFile));
+            doc.Load(FileFinder.getFullPathTo("Content/Scenes/" + _menuIDtoDirectoryName(difficulty) + "/" + loadFile));
 
             XmlElement sceneElement = doc.DocumentElement;
             // A file whose root is not "Scene" returns without setting _prevSceneReady, so the
@@ -2106,11 +2116,11 @@ namespace Snowboarder
             foreach( XmlElement e in aabbs)
             {
                 // The WorldLimits box sets the preview framing. If a scene has none, the values
-                // from the last scene loaded remain.
+                // from the last preview remain.
                 if (e.GetAttribute("Type") == "WorldLimits" )
                 {
-                    _prev_worldCenter = XmlValueParser.parseVector2(e, "Position");
-                    _prev_worldSize = XmlValueParser.parseVector2(e,"Size");
+                    worldCenter = XmlValueParser.parseVector2(e, "Position");
+                    worldSize = XmlValueParser.parseVector2(e,"Size");
                 }
             }
 
@@ -2139,25 +2149,40 @@ namespace Snowboarder
                     {
                         // Load up a spline... and set it up...
                         BezierSpline2D newSpline = new BezierSpline2D(e);
-                        _prev_Splines.Add(newSpline);
+                        splines.Add(newSpline);
 
                         // display positions
-                        _prev_SplinePos.Add(XmlValueParser.parseVector2(e, "Position"));
-                        _prev_SplineRot.Add((float)XmlValueParser.parseFloat(e, "Angle"));
+                        splinePos.Add(XmlValueParser.parseVector2(e, "Position"));
+                        splineRot.Add((float)XmlValueParser.parseFloat(e, "Angle"));
 
-                        _prev_SplineColors.Add(isRail == true ? Color.Red : Color.Black);
+                        splineColors.Add(isRail == true ? Color.Red : Color.Black);
                     }
                 }
             }
 
-            _prevSceneReady = true;
+            lock (_prev_Lock)
+            {
+                // A newer selection has its own load queued; this one is dropped.
+                if (loadFile != sceneFile)
+                    return;
+                _prev_SplineColors = splineColors;
+                _prev_SplinePos = splinePos;
+                _prev_SplineRot = splineRot;
+                _prev_Splines = splines;
+                _prev_worldCenter = worldCenter;
+                _prev_worldSize = worldSize;
+                _prevSceneReady = true;
+            }
         }
 
         private void goScenePreviewTexture()
         {
             // A 160x120 target is created for each preview. It matches the snow window and the 4:3
             // panel area.
-            RenderTarget2D previewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
+            // The previous preview's target is released first.
+            if (_ScenePreviewRT != null)
+                _ScenePreviewRT.Dispose();
+            RenderTarget2D previewRT = _ScenePreviewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
             DepthStencilBuffer previewDB = new DepthStencilBuffer(GraphicsDevice, previewRT.Width, previewRT.Height, DepthFormat.Depth24);
 
             // The current target (gameRT during Update) and the depth buffer are saved and
@@ -2740,9 +2765,19 @@ namespace Snowboarder
                 {
                     // A replay file starts with an int version and then its display name. Only
                     // these two fields are read to build the list.
-                    BinaryReader reader = new BinaryReader(File.Open(str.FullName, FileMode.Open));
-                    int version = reader.ReadInt32();
-                    string repName = reader.ReadString();
+                    using BinaryReader reader = new BinaryReader(File.Open(str.FullName, FileMode.Open));
+                    int version;
+                    string repName;
+                    try
+                    {
+                        version = reader.ReadInt32();
+                        repName = reader.ReadString();
+                    }
+                    catch (Exception)
+                    {
+                        // A short or damaged file is left out of the list.
+                        continue;
+                    }
 
                     // Replay menu IDs index menuFiles. Back uses -1, and the delete hint and
                     // handler rely on that.
@@ -3116,6 +3151,9 @@ namespace Snowboarder
             _camYawStart = menuScene.CamYaw;
             _camDistStart = menuScene.CamDist;
             _camLookStart = menuScene.CamLookOffset;
+            _camYawVarStart = menuScene.MaxYawVariance;
+            _camPitchVarStart = menuScene.MaxPitchVariance;
+            _camDistVarStart = menuScene.MaxDistVariance;
         }
 
         /// <summary>
