@@ -64,7 +64,7 @@ namespace Snowboarder
 			Rectangle diffuseRect = new Rectangle();
 			Rectangle specRect = new Rectangle();
 
-			foreach(XmlElement e in root.ChildNodes)
+			foreach(XmlElement e in root.ChildNodes.OfType<XmlElement>())
 			{
 				if (e.Name == "Texture")
 				{

@@ -2289,7 +2289,7 @@ namespace Snowboarder
                 Menu_IconList.IconItem icon = new Menu_IconList.IconItem();
                 icon.Locked = false;
                 icon.Name = headElem.GetAttribute("name");
-                foreach (XmlElement e in headElem.ChildNodes)
+                foreach (XmlElement e in headElem.ChildNodes.OfType<XmlElement>())
                 {
                     if (e.Name == "Texture")
                     {

@@ -107,7 +107,7 @@ namespace Snowboarder.Tests
 
                     case "sprites, ragdolls and poses":
                         foreach (string file in Files("Content/Sprites", "*.pixelsprite").Select(f => "Content/Sprites/" + f)
-                            .Concat(Files("Content/Ragdoll", "*.pixelsprite").Select(f => "Content/Ragdoll/" + f)))
+                            .Concat(Files("Content/Ragdoll", "*.pixelsprite").Select(f => "Content/Ragdoll/" + f)).Append("Data/GfxCommented.pixelsprite"))
                             Assert.True(new PixelSpriteNode(scene.RootNode, scene, content, file, Vector2.Zero, Vector3.Zero, Vector2.One, 720).GlobalVerts != null, file);
                         // Each rider on the first easy level: its sprites, its physics file and the base pose.
                         foreach (string file in Files("Content/Ragdoll", "*.ragsprite"))
