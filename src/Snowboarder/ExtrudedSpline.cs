@@ -311,9 +311,9 @@ namespace Snowboarder
                     {
                         // Use world matrix to translate visibly by depth
                         Matrix world = _World;
-                        // Only the Z translation changes, moving each copy back or forward in
-                        // whole strip widths.
-                        world.M43 = j * _StripHalfWidth * 2.0f;
+                        // Only the Z translation changes, moving each copy back or forward from
+                        // the visual offset in whole strip widths.
+                        world.M43 += j * _StripHalfWidth * 2.0f;
 
                         // Set world matrix
                         _effectWorldParameter.SetValue(world);

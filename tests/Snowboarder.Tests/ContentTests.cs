@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -139,6 +140,14 @@ namespace Snowboarder.Tests
                                 scene.loadScene(difficulty + "/" + file, FileFinder.getFullPathTo("Content/Ragdoll/Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
                                 scene.unloadScene();
                             }
+                        // A curve drawn 3 nearer than its physics (one strip copy) is drawn at that depth.
+                        scene.Path = "Data/";
+                        scene.loadScene("GfxOffsetZ.xml", FileFinder.getFullPathTo("Content/Ragdoll/Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
+                        PhyicalSpline curve = GameFixture.Get<List<PhyicalSpline>>(scene, "_Splines")[0];
+                        scene.Camera.update(0);
+                        curve.drawMe(g.GraphicsDevice, new GameTime(), GameFixture.Get<BasicEffect>(scene, "_BasicEffect"), scene.Camera);
+                        Assert.Equal(3f, GameFixture.Get<Effect>(curve, "_Effect").Parameters["World"].GetValueMatrix().M43);
+                        scene.unloadScene();
                         scene.Path = "Content/Tutorial/";
                         scene.loadScene("tutorial.xml", FileFinder.getFullPathTo("Content/Ragdoll/a_Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
                         scene.unloadScene();
