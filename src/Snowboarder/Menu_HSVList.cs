@@ -94,17 +94,16 @@ namespace Snowboarder
         }
         public float SaturationAt(int id)
         {
-            // An id equal to HueCount also counts as saturated: with 24 hues, id 24 is hue 360, s
-            // 1, v 1.
-            if (id <= HueCount) 
+            // Ids from HueCount on are the greys: with 24 hues, id 24 is the first grey.
+            if (id < HueCount) 
                 return 1.0f;
             return 0.0f;
         }
         public float ValueAt(int id)
         {
-            if (id <= HueCount)
+            if (id < HueCount)
                 return 1.0f;
-            // The greys come after that: ids 25 to 29 give value 1/6 to 5/6, with hue past 360.
+            // The greys come after that: ids 24 to 29 give value 0 to 5/6, with hue from 360.
             return (float)(id - HueCount) / (float)GreyCount;
         }
 
@@ -123,8 +122,8 @@ namespace Snowboarder
         /// Same formulas as HueAt, SaturationAt and ValueAt, applied to SelectedItem.
         /// </summary>
         public float Hue { get { return ((float)SelectedItem / (float)HueCount) * 360.0f; } }
-        public float Saturation { get { if (SelectedItem <= HueCount) return 1.0f; return 0.0f; } }
-        public float Value { get { if (SelectedItem <= HueCount) return 1.0f; return (float)(SelectedItem - HueCount) / (float)GreyCount; } }
+        public float Saturation { get { if (SelectedItem < HueCount) return 1.0f; return 0.0f; } }
+        public float Value { get { if (SelectedItem < HueCount) return 1.0f; return (float)(SelectedItem - HueCount) / (float)GreyCount; } }
 
     }
 }

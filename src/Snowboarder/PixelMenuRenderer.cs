@@ -314,27 +314,26 @@ namespace Snowboarder
                             // this number is to wrap around our 0-based lists... 
                             if (iL != null)
                             {
-                                // The wrap holds only while the offset is smaller than the list
-                                // length. If half the draw count is larger than the item or colour
-                                // count, the index stays out of range after one adjustment.
+                                // The remainder keeps the wrap in range even when half the draw
+                                // count is larger than the item or colour count.
                                 if (iconNumber < 0)
                                 {
-                                    iconNumber = iL.ItemCount + iconNumber;
+                                    iconNumber = iL.ItemCount + iconNumber % iL.ItemCount;
                                 }
                                 if (iconNumber > iL.ItemCount - 1)
                                 {
-                                    iconNumber = iconNumber - iL.ItemCount;
+                                    iconNumber = iconNumber % iL.ItemCount;
                                 }
                             }
                             else if(hSVL != null)
                             {
                                 if (iconNumber < 0)
                                 {
-                                    iconNumber = hSVL.HueCount + hSVL.GreyCount + iconNumber;
+                                    iconNumber = hSVL.HueCount + hSVL.GreyCount + iconNumber % (hSVL.HueCount + hSVL.GreyCount);
                                 }
                                 if (iconNumber > hSVL.HueCount + hSVL.GreyCount - 1)
                                 {
-                                    iconNumber = iconNumber - (hSVL.HueCount + hSVL.GreyCount);
+                                    iconNumber = iconNumber % (hSVL.HueCount + hSVL.GreyCount);
                                 }
                             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Elnevo.Graphics;
 using Elnevo.Input;
 using Elnevo.UI;
 using Elnevo.Utilities;
@@ -12,6 +13,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace Snowboarder.Tests
 {
@@ -187,6 +189,53 @@ namespace Snowboarder.Tests
             {
                 content.Unload();
             }
+        }
+
+        // The pixels of a colour that a draw leaves on a screen-sized target.
+        int Drawn(Action draw, Color colour)
+        {
+            GraphicsDevice device = game.Game.GraphicsDevice;
+            RenderTargetBinding[] was = device.GetRenderTargets();
+            using RenderTarget2D target = new RenderTarget2D(device, 1280, 720);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            try
+            {
+                draw();
+            }
+            finally
+            {
+                device.SetRenderTargets(was);
+            }
+            Color[] pixels = new Color[1280 * 720];
+            target.GetData(pixels);
+            return pixels.Count(c => c == colour);
+        }
+
+        // The rider screen's rows: the board colours are 24 hues then 6 greys, and an icon list
+        // shorter than its row repeats round to fill each of the row's 7 slots.
+        [Fact]
+        public void MenuRowsShowEachHueAndGreyAndWrapShortIconLists()
+        {
+            Menu_HSVList colours = new Menu_HSVList("Board Color");
+            Assert.Equal(30, Enumerable.Range(0, 30).Select(i => colours.HueAt(i).fromHSV(colours.SaturationAt(i), colours.ValueAt(i))).Distinct().Count());
+
+            Game g = game.Game;
+            using Texture2D lime = new Texture2D(g.GraphicsDevice, 2, 2);
+            lime.SetData(Enumerable.Repeat(Color.Lime, 4).ToArray());
+            int Row(int items)
+            {
+                Menu menu = new Menu("Rider");
+                new Menu_IconList("Head", Enumerable.Repeat(new Menu_IconList.IconItem { Name = "A", Icon = lime, IconRect = new Rectangle(0, 0, 2, 2) }, items).ToArray(), menu);
+                PixelMenuRenderer r = new PixelMenuRenderer(g, g.GraphicsDevice, new InputDispatcher(g));
+                g.Components.Remove(r);
+                r.Font = game.Get<PixelMenuRenderer>("menuRenderer").Font;
+                r.MyMenu = menu;
+                int drawn = Drawn(() => r.Draw(new GameTime()), Color.Lime);
+                ((IDisposable)r).Dispose();
+                return drawn;
+            }
+            Assert.Equal(Row(7), Row(1));
         }
     }
 }
