@@ -165,6 +165,11 @@ namespace Snowboarder
         {
             base.Draw(gameTime);
 
+            // Drawing needs a loaded avatar. Before the component is enabled, or after it is
+            // disabled, the renderer and animation are null and nothing is drawn.
+            if (_AvatarRenderer == null)
+                return;
+
             // The current render target and depth buffer are saved so they can be restored after
             // drawing the avatar. The cast and GetTexture assume a render target is bound.
             RenderTarget2D oldRT = (RenderTarget2D)base.GraphicsDevice.GetRenderTarget(0);
@@ -182,9 +187,6 @@ namespace Snowboarder
             _AvatarRenderer.View = Matrix.CreateLookAt(new Vector3(0, 0, -2.0f), Vector3.Zero, Vector3.Up);
             _AvatarRenderer.World = Matrix.CreateTranslation(new Vector3(_AvatarXOffset, _AvatarYOffset, 0));
 
-
-            // This needs a loaded avatar. Before the component is enabled, or after it is
-            // disabled, the renderer and animation are null.
             _AvatarRenderer.Draw(_AvatarAnimation.BoneTransforms, _AvatarExpressions[_CurrentExpression]);
 
             base.GraphicsDevice.SetRenderTarget(0, oldRT);

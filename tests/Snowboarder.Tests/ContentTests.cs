@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Elnevo.Graphics;
 using Elnevo.Input;
+using Elnevo.Messaging;
 using Elnevo.UI;
 using Elnevo.Utilities;
 using Microsoft.Xna.Framework;
@@ -236,6 +237,19 @@ namespace Snowboarder.Tests
                 return drawn;
             }
             Assert.Equal(Row(7), Row(1));
+        }
+
+        // The avatar view, turned off while still shown, draws nothing and leaves the screen as it was.
+        [Fact]
+        public void AvatarViewTurnedOffDrawsNothing()
+        {
+            AvatarImporter view = new AvatarImporter(game.Game);
+            view.Initialize();
+            view.Enabled = false;
+            view.Enabled = true;
+            view.Enabled = false;
+            Assert.Equal(0, Drawn(() => view.Draw(new GameTime()), Color.CornflowerBlue));
+            BroadcastManager.removeReceiver(view);
         }
     }
 }
