@@ -235,6 +235,8 @@ namespace Snowboarder
             {
                 _AvatarDesc = AvatarDescription.CreateRandom();
             }
+            if (_AvatarRenderer != null)
+                _AvatarRenderer.Dispose();
             _AvatarRenderer = new AvatarRenderer(_AvatarDesc, true);
             _AvatarRenderer.LightDirection = new Vector3(0, 0, 1);
             _AvatarRenderer.AmbientLightColor = new Vector3(.5f, .5f, .5f);
@@ -245,6 +247,8 @@ namespace Snowboarder
         private void unloadAvatar()
         {
             _AvatarDesc = null;
+            if (_AvatarRenderer != null)
+                _AvatarRenderer.Dispose();
             _AvatarRenderer = null;
             _AvatarAnimation = null;
         }

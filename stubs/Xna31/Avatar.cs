@@ -36,7 +36,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     }
 
     /// <summary>Draws nothing: there is no avatar model on the desktop.</summary>
-    public class AvatarRenderer
+    public class AvatarRenderer : IDisposable
     {
         public AvatarRenderer(AvatarDescription description, bool useLoadingEffect) { }
 
@@ -47,5 +47,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         public Matrix World { get; set; }
 
         public void Draw(IList<Matrix> bones, AvatarExpression expression) { }
+
+        public void Dispose() { }
     }
 }
