@@ -6,7 +6,7 @@ namespace Snowboarder
     {
         void start();
         /// <summary>
-        /// Returns whether the transition is still running. maskData holds the mask pixels.
+        /// Returns true once the transition has finished. maskData holds the mask pixels.
         /// </summary>
         bool update(float elapsed, float totalElapsed, Color[] maskData);
         void done();

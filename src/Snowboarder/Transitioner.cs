@@ -123,7 +123,7 @@ namespace Snowboarder
             }
             device.VertexDeclaration = _VertDecl;
             _EffectWorld.SetValue(Matrix.Identity);
-            _EffectWorld.SetValue(Matrix.Identity);
+            _EffectViewProj.SetValue(Matrix.Identity);
             _Effect.Begin();
             _Effect.CurrentTechnique.Passes[0].Begin();
             device.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, _Verts, 0, 4, _Indices, 0, 2);
