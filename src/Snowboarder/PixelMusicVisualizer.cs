@@ -49,7 +49,7 @@ namespace Snowboarder
         public override void Draw(GameTime gameTime)
         {
             base.Draw(gameTime);
-            _SpriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, Microsoft.Xna.Framework.Graphics.SaveStateMode.None, Matrix.Identity);
+            _SpriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, Microsoft.Xna.Framework.Graphics.SaveStateMode.None, Matrix.Identity);
             
             // Point filtering keeps the four gradient texels as hard bands when one texel is
             // stretched over a whole bar.

@@ -117,9 +117,8 @@ namespace Snowboarder
 				{
 					int dataX = diffRect.X + x;
 					int dataY = diffRect.Y + y;
-					// Color.A is a byte, so this test is true for any alpha of 1 or more, not half
-					// opacity.
-					if( data[dataY * width + dataX].A >= 0.5f )
+					// Color.A is a byte, so it is scaled to 0..1 before the test for half opacity.
+					if( data[dataY * width + dataX].A / 255f >= 0.5f )
 					{
 						_VertCount++;
 					}
@@ -150,7 +149,7 @@ namespace Snowboarder
 				for( int x = 0; x < _Width; x++ )
 				{
 					int dataIndex = (diffRect.Y + y) * width + (diffRect.X + x);
-					if( data[dataIndex].A >= 0.5f )
+					if( data[dataIndex].A / 255f >= 0.5f )
 					{
 						// Integer division centres the grid, so for a width of 12 the columns run
 						// from -6 to 5 and y is flipped to point up.

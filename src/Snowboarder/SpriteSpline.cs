@@ -91,8 +91,8 @@ namespace Snowboarder
             for (int i = 0; i < _VertCount; i++)
             {
                 // The parameter runs from 0 to 1 inclusive, so the first and last dots sit on the
-                // curve's end points. A count of 1 divides by zero.
-                Vector2 pos = _Spline.calculatePoint((float)i / (float)(_VertCount-1), 15);
+                // curve's end points; a single dot sits on the start.
+                Vector2 pos = _Spline.calculatePoint((float)i / (float)System.Math.Max(_VertCount-1, 1), 15);
 
                 _LocalVerts[i] = new VertPosUV4UV4ColNorm(new Vector3(pos, 0), 
                                 new Vector4(0f, 0f, _DotSize, 0f), new Vector4(0f, 0f, _SpecularPower / 48.0f, _SpecularIntensity),
