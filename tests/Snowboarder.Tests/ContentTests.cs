@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Elnevo.Graphics;
 using Elnevo.Input;
+using Elnevo.Messaging;
 using Elnevo.UI;
 using Elnevo.Utilities;
 using Microsoft.Xna.Framework;
@@ -11,6 +14,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace Snowboarder.Tests
 {
@@ -107,7 +111,7 @@ namespace Snowboarder.Tests
 
                     case "sprites, ragdolls and poses":
                         foreach (string file in Files("Content/Sprites", "*.pixelsprite").Select(f => "Content/Sprites/" + f)
-                            .Concat(Files("Content/Ragdoll", "*.pixelsprite").Select(f => "Content/Ragdoll/" + f)))
+                            .Concat(Files("Content/Ragdoll", "*.pixelsprite").Select(f => "Content/Ragdoll/" + f)).Append("Data/GfxCommented.pixelsprite"))
                             Assert.True(new PixelSpriteNode(scene.RootNode, scene, content, file, Vector2.Zero, Vector3.Zero, Vector2.One, 720).GlobalVerts != null, file);
                         // Each rider on the first easy level: its sprites, its physics file and the base pose.
                         foreach (string file in Files("Content/Ragdoll", "*.ragsprite"))
@@ -139,6 +143,14 @@ namespace Snowboarder.Tests
                                 scene.loadScene(difficulty + "/" + file, FileFinder.getFullPathTo("Content/Ragdoll/Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
                                 scene.unloadScene();
                             }
+                        // A curve drawn 3 nearer than its physics (one strip copy) is drawn at that depth.
+                        scene.Path = "Data/";
+                        scene.loadScene("GfxOffsetZ.xml", FileFinder.getFullPathTo("Content/Ragdoll/Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
+                        PhyicalSpline curve = GameFixture.Get<List<PhyicalSpline>>(scene, "_Splines")[0];
+                        scene.Camera.update(0);
+                        curve.drawMe(g.GraphicsDevice, new GameTime(), GameFixture.Get<BasicEffect>(scene, "_BasicEffect"), scene.Camera);
+                        Assert.Equal(3f, GameFixture.Get<Effect>(curve, "_Effect").Parameters["World"].GetValueMatrix().M43);
+                        scene.unloadScene();
                         scene.Path = "Content/Tutorial/";
                         scene.loadScene("tutorial.xml", FileFinder.getFullPathTo("Content/Ragdoll/a_Standard.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
                         scene.unloadScene();
@@ -178,6 +190,66 @@ namespace Snowboarder.Tests
             {
                 content.Unload();
             }
+        }
+
+        // The pixels of a colour that a draw leaves on a screen-sized target.
+        int Drawn(Action draw, Color colour)
+        {
+            GraphicsDevice device = game.Game.GraphicsDevice;
+            RenderTargetBinding[] was = device.GetRenderTargets();
+            using RenderTarget2D target = new RenderTarget2D(device, 1280, 720);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            try
+            {
+                draw();
+            }
+            finally
+            {
+                device.SetRenderTargets(was);
+            }
+            Color[] pixels = new Color[1280 * 720];
+            target.GetData(pixels);
+            return pixels.Count(c => c == colour);
+        }
+
+        // The rider screen's rows: the board colours are 24 hues then 6 greys, and an icon list
+        // shorter than its row repeats round to fill each of the row's 7 slots.
+        [Fact]
+        public void MenuRowsShowEachHueAndGreyAndWrapShortIconLists()
+        {
+            Menu_HSVList colours = new Menu_HSVList("Board Color");
+            Assert.Equal(30, Enumerable.Range(0, 30).Select(i => colours.HueAt(i).fromHSV(colours.SaturationAt(i), colours.ValueAt(i))).Distinct().Count());
+
+            Game g = game.Game;
+            using Texture2D lime = new Texture2D(g.GraphicsDevice, 2, 2);
+            lime.SetData(Enumerable.Repeat(Color.Lime, 4).ToArray());
+            int Row(int items)
+            {
+                Menu menu = new Menu("Rider");
+                new Menu_IconList("Head", Enumerable.Repeat(new Menu_IconList.IconItem { Name = "A", Icon = lime, IconRect = new Rectangle(0, 0, 2, 2) }, items).ToArray(), menu);
+                PixelMenuRenderer r = new PixelMenuRenderer(g, g.GraphicsDevice, new InputDispatcher(g));
+                g.Components.Remove(r);
+                r.Font = game.Get<PixelMenuRenderer>("menuRenderer").Font;
+                r.MyMenu = menu;
+                int drawn = Drawn(() => r.Draw(new GameTime()), Color.Lime);
+                ((IDisposable)r).Dispose();
+                return drawn;
+            }
+            Assert.Equal(Row(7), Row(1));
+        }
+
+        // The avatar view, turned off while still shown, draws nothing and leaves the screen as it was.
+        [Fact]
+        public void AvatarViewTurnedOffDrawsNothing()
+        {
+            AvatarImporter view = new AvatarImporter(game.Game);
+            view.Initialize();
+            view.Enabled = false;
+            view.Enabled = true;
+            view.Enabled = false;
+            Assert.Equal(0, Drawn(() => view.Draw(new GameTime()), Color.CornflowerBlue));
+            BroadcastManager.removeReceiver(view);
         }
     }
 }
