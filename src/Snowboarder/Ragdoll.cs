@@ -821,7 +821,7 @@ namespace Snowboarder
                 // along its axis, lands on the joint point. It is also turned by its base-pose
                 // angle, so the joint's zero angle equals the base pose.
                 Vector2 secondaryJointOffset = MathHelpers.rotateVector( new Vector2( 0.0f, halfSecondaryBodySize.Y *
-                    -bodyPart.ParentJointOffset ), currentAngle + toJointAngle );
+                    -_BodyParts[(int)toJoint].ParentJointOffset ), currentAngle + toJointAngle );
                 // Children are built before the joint, because the joint needs both bodies.
                 Body bdy = physicalizeBodyPartAndChildren( toJoint, physicsWorld, currentPos + offset + secondaryJointOffset, currentAngle + toJointAngle );
                 RevoluteJointDef rjDef = new RevoluteJointDef();
