@@ -700,6 +700,11 @@ namespace Snowboarder
                 kEarlier = earlier.Current.Key;
             }
 
+            // When the time is past the last key, "later" has run off the end; it is put on
+            // "earlier", the last frame, which is then held.
+            if ( kLater == -1.0f )
+                later = earlier;
+
             // The fraction between the two frames; with keys 1.0 and 1.5 and time 1.2 it is 0.4.
             // Equal keys give zero instead of dividing by zero.
             float delta = kLater - kEarlier > 0.0f ? ( time - kEarlier ) / ( kLater - kEarlier ) : 0.0f;
