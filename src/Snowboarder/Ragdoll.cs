@@ -73,7 +73,7 @@ namespace Snowboarder
 
                 // Every layout element is scanned for every part; when a part appears more than
                 // once the last element wins. A part with no element keeps the defaults above.
-                foreach ( XmlElement el in root.ChildNodes )
+                foreach ( XmlElement el in root.SelectNodes( "*" ) )
                 {
                     if ( (int)parseBodyPartType( el.Name ) != bodyPartIndex )
                         continue;
