@@ -59,6 +59,15 @@ namespace Snowboarder
                 new Vector2( 0.0f, 1.0f ) //head offset
             };            
 
+            // myJointOffset is read before any part is built, because a parent adds its joints
+            // before a later part (a forearm, the head) is reached in the loop below.
+            foreach ( XmlElement el in root.SelectNodes( "*" ) )
+            {
+                BodyPartType type = parseBodyPartType( el.Name );
+                if ( type != BodyPartType.BP_NONE && el.HasAttribute( "myJointOffset" ) )
+                    kJointOffsets[(int)type] = XmlValueParser.parseVector2( el, "myJointOffset" );
+            }
+
             for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 BodyPart bp = new BodyPart( this );
@@ -85,8 +94,6 @@ namespace Snowboarder
 
                     if ( el.HasAttribute( "parentJointOffset" ) )
                         parentJointOffset = XmlValueParser.parseFloat( el, "parentJointOffset" );
-                    if ( el.HasAttribute( "myJointOffset" ) )
-                        kJointOffsets[bodyPartIndex] = XmlValueParser.parseVector2( el, "myJointOffset" );
 
                 }
 
