@@ -53,7 +53,7 @@ namespace Snowboarder
 
             Name = root.GetAttribute("name");
 
-            foreach (XmlElement elem in root.ChildNodes)
+            foreach (XmlElement elem in root.SelectNodes("*"))
             {
                 if (elem.Name == "Sprites")
                 {
@@ -62,7 +62,7 @@ namespace Snowboarder
                     // When the depth attribute is absent, it defaults to 0.5.
                     depth = XmlValueParser.parseFloat(elem, "depth", 0.5f);
 
-                    foreach (XmlElement sprite_elem in elem.ChildNodes)
+                    foreach (XmlElement sprite_elem in elem.SelectNodes("*"))
                     {
                         if (sprite_elem.Name == "BodyPartSprite")
                         {
