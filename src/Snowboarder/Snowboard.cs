@@ -43,7 +43,7 @@ namespace Snowboarder
             TailCircleDef.LocalPosition.Set(-length * 0.5f, -0.01f);
             TailCircleDef.Density = density;
             TailCircleDef.Friction = 0.0f;
-            SnowboardShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
+            TailCircleDef.Restitution = PhysicsConstants.SnowboardRestitution;
             TailCircleDef.Filter.CategoryBits = 0x0002;
             TailCircleDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
 
@@ -53,7 +53,7 @@ namespace Snowboarder
             HeadCircleDef.LocalPosition.Set(length * 0.5f, -0.01f);
             HeadCircleDef.Density = density;
             HeadCircleDef.Friction = 0.0f;
-            SnowboardShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
+            HeadCircleDef.Restitution = PhysicsConstants.SnowboardRestitution;
             HeadCircleDef.Filter.CategoryBits = 0x0002;
             HeadCircleDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
 
@@ -71,7 +71,7 @@ namespace Snowboarder
                 angle);
             RightLipShapeDef.Density = density;
             RightLipShapeDef.Friction = 0.0f;
-            SnowboardShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
+            RightLipShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
             RightLipShapeDef.Filter.CategoryBits = 0x0002;
             RightLipShapeDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
 
@@ -83,7 +83,7 @@ namespace Snowboarder
                 -angle);
             LeftLipShapeDef.Density = density;
             LeftLipShapeDef.Friction = 0.0f;
-            SnowboardShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
+            LeftLipShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
             LeftLipShapeDef.Filter.CategoryBits = 0x0002;
             LeftLipShapeDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
 
