@@ -298,6 +298,7 @@ namespace Snowboarder
             _RagdollPose.setJointPose(BodyPartType.BP_FEMUR_R, ((Menu_Value)_Menu.findMenu(8)).Value);
             _RagdollPose.setJointPose(BodyPartType.BP_CALF_L, ((Menu_Value)_Menu.findMenu(9)).Value);
             _RagdollPose.setJointPose(BodyPartType.BP_CALF_R, ((Menu_Value)_Menu.findMenu(10)).Value);
+            _Ragdoll.setGoalPose(_RagdollPose);
 
             _ChaseCam.ChaseNode = _Ragdoll;
             Camera = _ChaseCam;
