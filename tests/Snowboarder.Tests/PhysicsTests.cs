@@ -125,6 +125,34 @@ namespace Snowboarder.Tests
             }
         }
 
+        // A description with comments, whose layout moves the head's joint to half the body's
+        // half-height (myJointOffset "0 0.5") and puts the head's own joint end at half its
+        // half-height (parentJointOffset 0.5). The head is built upside down on the upright body,
+        // so its centre sits 0.5 * 0.28 + 0.5 * 0.14 above the body's.
+        [Fact]
+        public void LayoutJointOffsetsPlaceTheHeadAtItsJoint()
+        {
+            Scene.unloadScene();
+            Scene.loadScene("Slope.xml", FileFinder.getFullPathTo("Data/RagdollOffsets.ragsprite"), "Content/Ragdoll/HEAD-A-MAN01a.pixelsprite", 0, 1, 1);
+            Vector2 head = Pos(Scene.Rider.getBodyPart(BodyPartType.BP_HEAD).PhysicsBody) - Pos(Scene.Rider.getBodyPart(BodyPartType.BP_BODY).PhysicsBody);
+            Assert.Equal(0.0f, head.X, 3);
+            Assert.Equal(0.21f, head.Y, 3);
+        }
+
+        // Playing back past the last keyframe, as when a replay's length comes from another
+        // recordable, holds the rider on that keyframe.
+        [Fact]
+        public void PlaybackPastTheLastKeyframeHoldsIt()
+        {
+            Scene.Rider.addKeyframe(0.0f, false);
+            Frames(50);
+            Scene.Rider.addKeyframe(0.5f, false);
+            Vector2 last = Pos(Scene.Rider.getBodyPart(BodyPartType.BP_BODY).PhysicsBody);
+            Frames(50);
+            Scene.Rider.setPlaybackTime(1.0f);
+            Assert.Equal(last, Scene.Rider.Position);
+        }
+
         static bool OverCatapult(float y)
         {
             Vector2 pos = new Vector2(-20.0f, y);
