@@ -59,6 +59,15 @@ namespace Snowboarder
                 new Vector2( 0.0f, 1.0f ) //head offset
             };            
 
+            // myJointOffset is read before any part is built, because a parent adds its joints
+            // before a later part (a forearm, the head) is reached in the loop below.
+            foreach ( XmlElement el in root.SelectNodes( "*" ) )
+            {
+                BodyPartType type = parseBodyPartType( el.Name );
+                if ( type != BodyPartType.BP_NONE && el.HasAttribute( "myJointOffset" ) )
+                    kJointOffsets[(int)type] = XmlValueParser.parseVector2( el, "myJointOffset" );
+            }
+
             for ( int bodyPartIndex = 0; bodyPartIndex < (int)BodyPartType.BP_SIZE; ++bodyPartIndex )
             {
                 BodyPart bp = new BodyPart( this );
@@ -73,7 +82,7 @@ namespace Snowboarder
 
                 // Every layout element is scanned for every part; when a part appears more than
                 // once the last element wins. A part with no element keeps the defaults above.
-                foreach ( XmlElement el in root.ChildNodes )
+                foreach ( XmlElement el in root.SelectNodes( "*" ) )
                 {
                     if ( (int)parseBodyPartType( el.Name ) != bodyPartIndex )
                         continue;
@@ -85,8 +94,6 @@ namespace Snowboarder
 
                     if ( el.HasAttribute( "parentJointOffset" ) )
                         parentJointOffset = XmlValueParser.parseFloat( el, "parentJointOffset" );
-                    if ( el.HasAttribute( "myJointOffset" ) )
-                        kJointOffsets[bodyPartIndex] = XmlValueParser.parseVector2( el, "myJointOffset" );
 
                 }
 
@@ -700,6 +707,11 @@ namespace Snowboarder
                 kEarlier = earlier.Current.Key;
             }
 
+            // When the time is past the last key, "later" has run off the end; it is put on
+            // "earlier", the last frame, which is then held.
+            if ( kLater == -1.0f )
+                later = earlier;
+
             // The fraction between the two frames; with keys 1.0 and 1.5 and time 1.2 it is 0.4.
             // Equal keys give zero instead of dividing by zero.
             float delta = kLater - kEarlier > 0.0f ? ( time - kEarlier ) / ( kLater - kEarlier ) : 0.0f;
@@ -821,7 +833,7 @@ namespace Snowboarder
                 // along its axis, lands on the joint point. It is also turned by its base-pose
                 // angle, so the joint's zero angle equals the base pose.
                 Vector2 secondaryJointOffset = MathHelpers.rotateVector( new Vector2( 0.0f, halfSecondaryBodySize.Y *
-                    -bodyPart.ParentJointOffset ), currentAngle + toJointAngle );
+                    -_BodyParts[(int)toJoint].ParentJointOffset ), currentAngle + toJointAngle );
                 // Children are built before the joint, because the joint needs both bodies.
                 Body bdy = physicalizeBodyPartAndChildren( toJoint, physicsWorld, currentPos + offset + secondaryJointOffset, currentAngle + toJointAngle );
                 RevoluteJointDef rjDef = new RevoluteJointDef();
