@@ -858,9 +858,7 @@ namespace Snowboarder
             private int _handleRequirementResult(int ret, ref ShowingText text)
             {
                 // On success, if this requirement has post text, the step shows it first and
-                // returns 0. The next completion event, arriving while text is up, then advances.
-                // Because physics pauses while text shows, that event comes from update once the
-                // text has been dismissed.
+                // returns 0. The scene goes on when the player confirms it (see TUT_OK).
                 if (ret == 1)
                 {
                     // Check for posttext
@@ -902,7 +900,7 @@ namespace Snowboarder
             /// <summary>
             /// Internal method.  Go to the next requirement.
             /// </summary>
-            private bool _goNextRequirement()
+            public bool _goNextRequirement()
             {
                 // The index stops on the last requirement, so _currentRequirement stays in range
                 // after the step completes.
@@ -1030,13 +1028,13 @@ namespace Snowboarder
             base._oncePerPhysicsUpdate(elapsed);
 
             // The pose is evaluated before update, so a hold armed this frame starts counting down
-            // on the same frame. The results are not passed on: step completion from these paths
-            // only changes the text state. Progress to the next step happens when the player
-            // confirms post text, or through the jump path.
-            if (haveValidStep())
+            // on the same frame. Poses and jumps are done in update, so its result is passed on.
+            // Nothing is judged while text is up: the rest of the frame's physics steps still run
+            // after text goes up, and a requirement that keeps passing would skip its post text.
+            if (haveValidStep() && _showingText == ShowingText.None)
             {
                 _TutorialSteps[_CurrentStep].evaluatePose(_Ragdoll, ref _showingText);
-                _TutorialSteps[_CurrentStep].update(elapsed, ref _showingText);
+                handleStepResult(_TutorialSteps[_CurrentStep].update(elapsed, ref _showingText));
             }
         }
 
@@ -1068,7 +1066,7 @@ namespace Snowboarder
             if (haveValidStep())
             {
                 // Our rocket pickup ID is 16
-                _TutorialSteps[_CurrentStep].evaluatePickup(16, ref _showingText);
+                handleStepResult(_TutorialSteps[_CurrentStep].evaluatePickup(16, ref _showingText));
             }
         }
 
@@ -1077,9 +1075,11 @@ namespace Snowboarder
         /// </summary>
         protected override void _onHitTrigger(string name, int id)
         {
-            if (haveValidStep())
+            // A trigger passes again as each part of the rider reaches it, so nothing is judged
+            // while text is up.
+            if (haveValidStep() && _showingText == ShowingText.None)
             {
-                _TutorialSteps[_CurrentStep].evaluateTrigger(name, id, ref _showingText);
+                handleStepResult(_TutorialSteps[_CurrentStep].evaluateTrigger(name, id, ref _showingText));
             }
         }
 
@@ -1095,8 +1095,6 @@ namespace Snowboarder
                 // The scene's own tracked timer, flip count and style total are passed instead of
                 // the handler's arguments. Style is truncated to an int.
                 int evalRes = _TutorialSteps[_CurrentStep].evaluateJump(_RagdollCurrentTimer, _RagdollJumpFlipCount, (int)_StylePointsAccumulated, ref _showingText);
-                // Only jump landings feed handleStepResult directly. The other events only set
-                // _showingText.
                 handleStepResult(evalRes);
             }
         }
@@ -1230,6 +1228,15 @@ namespace Snowboarder
                             else if (_showingText == ShowingText.PostText)
                             {
                                 _showingText = ShowingText.None;
+
+                                // Post text before the step's last requirement leads on to the
+                                // next requirement, and its pre text if it has some.
+                                if (_TutorialSteps[_CurrentStep]._goNextRequirement())
+                                {
+                                    if (_TutorialSteps[_CurrentStep].HasPreText)
+                                        _showingText = ShowingText.PreText;
+                                    return false;
+                                }
                                 
                                 // Check to see if we're at the end of the series
                                 if (_CurrentSeries < _TutorialSeries.Count - 1)
@@ -1238,7 +1245,7 @@ namespace Snowboarder
                                     if (_CurrentStep + 1 >= _TutorialSeries[_CurrentSeries + 1].Value)
                                     {
                                         _CompletedSeries.Add(_TutorialSeries[_CurrentSeries].Value);
-                                        _CurrentSeries = _TutorialSeries[_CurrentSeries + 1].Value;
+                                        _CurrentSeries++;
                                         _goSeriesMenu();
                                         return false;
                                     }
@@ -1356,9 +1363,10 @@ namespace Snowboarder
                 _ShowHideMenuDelegate(true, topMenu);
 
                 {
-                    // When no menu matches _CurrentSeries, the first entry is chosen if it is
-                    // above 0, else whatever getChildAt(-1) returns.
-                    Menu selMenu = topMenu.findMenu(_CurrentSeries);
+                    // The entries are in series order, so the series' list position picks its
+                    // entry. When there is none, the first entry is chosen if it is above 0, else
+                    // whatever getChildAt(-1) returns.
+                    Menu selMenu = topMenu.getChildAt(_CurrentSeries);
                     if (selMenu == null)
                         if (_CurrentSeries > 0)
                             selMenu = topMenu.getChildAt(0);
@@ -1444,8 +1452,9 @@ namespace Snowboarder
                 _resetLevel();
                 _TutorialSteps[_CurrentStep].reset(_Ragdoll);
 
-                // _showingText is not cleared here. A step without pre text keeps whatever the
-                // caller left, such as Fail, so callers clear it when needed.
+                // A step without pre text starts with no text up, so a Fail the caller left is
+                // cleared.
+                _showingText = ShowingText.None;
                 if (_TutorialSteps[_CurrentStep].HasPreText)
                 {
                     _showingText = ShowingText.PreText;
@@ -1474,6 +1483,8 @@ namespace Snowboarder
                     // Next series?
                     if (_CurrentStep + 1 >= _TutorialSeries[_CurrentSeries + 1].Value)
                     {
+                        _CompletedSeries.Add(_TutorialSeries[_CurrentSeries].Value);
+                        _CurrentSeries++;
                         _goSeriesMenu();
                         return false;
                     }

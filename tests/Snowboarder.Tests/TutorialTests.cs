@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Xml;
 using Elnevo.UI;
 using Elnevo.Utilities;
@@ -33,13 +35,12 @@ namespace Snowboarder.Tests
             return ((GameComponent)renderer).Enabled && menu != null ? menu.getDisplayText() : null;
         }
 
-        // Main menu 2 opens the series menu; Balance shows its first step's pretext, RB (TUT_OK)
-        // dismisses it, holding the riding stance passes the step, and RB on its posttext shows
-        // the next step's pretext. The pause menu's Exit Tutorial returns to the main menu.
-        [Fact]
-        public void TutorialStepPassesAndTheNextIsShown()
+        // Main menu 2 opens the series menu (once the screen transition is over).
+        void OpenSeriesMenu()
         {
             Assert.True(game.AtMainMenu());
+            FieldInfo busy = typeof(Transitioner).GetField("_InTransition", BindingFlags.Static | BindingFlags.NonPublic);
+            Assert.True(game.StepUntil(() => !(bool)busy.GetValue(null)));
             object renderer = game.Get<object>("menuRenderer");
             Menu main = GameFixture.Get<Menu>(renderer, "mSelectedMenu");
             int tutorial = 0;
@@ -50,7 +51,25 @@ namespace Snowboarder.Tests
             game.Press("A");
             Assert.True(game.StepUntil(() => MenuTitle() == "Choose A Tutorial" && !game.Get<bool>("_transitioning"), 200));
             Assert.Equal(-1, Step);
+        }
 
+        // The pause menu's Exit Tutorial returns to the main menu.
+        void ExitTutorial()
+        {
+            game.Press("START");
+            Assert.Equal("PAUSED", MenuTitle());
+            game.Press("D_DOWN");
+            game.Press("D_DOWN");
+            game.Press("A");
+            Assert.True(game.AtMainMenu());
+        }
+
+        // Balance shows its first step's pretext, RB (TUT_OK) dismisses it, holding the riding
+        // stance passes the step, and RB on its posttext shows the next step's pretext.
+        [Fact]
+        public void TutorialStepPassesAndTheNextIsShown()
+        {
+            OpenSeriesMenu();
             game.Press("A");
             Assert.Equal(0, Step);
             Assert.Equal("PreText", Text);
@@ -61,13 +80,36 @@ namespace Snowboarder.Tests
             game.Press("RB");
             Assert.Equal(1, Step);
             Assert.Equal("PreText", Text);
+            ExitTutorial();
+        }
 
-            game.Press("START");
-            Assert.Equal("PAUSED", MenuTitle());
-            game.Press("D_DOWN");
-            game.Press("D_DOWN");
+        // Steps of the test's own in place of the tutorial's (any pose matches a MatchPose with no
+        // RagdollPose): a last requirement with no posttext passes its step on; RB on the posttext
+        // of a step's first requirement shows its second one's pretext, in the same step; RB on
+        // the fail restarts a step whose first requirement has no pretext, with no text up.
+        [Fact]
+        public void OwnStepsGoOnThroughEachRequirementAndRestartAfterAFail()
+        {
+            OpenSeriesMenu();
+            List<TutorialScene.TutorialStep> steps = GameFixture.Get<List<TutorialScene.TutorialStep>>(Tutorial, "_TutorialSteps");
+            steps[0] = new TutorialScene.TutorialStep(Xml("<TutorialStep spawn=\"5 1.3\" lockBoard=\"1\"><MatchPose duration=\"0.5\"/></TutorialStep>"));
+            steps[1] = new TutorialScene.TutorialStep(Xml("<TutorialStep spawn=\"5 1.3\" lockBoard=\"1\"><MatchPose posttext=\"Held.\" duration=\"0.5\"/>" +
+                "<Trigger pretext=\"Wait.\" triggername=\"Nowhere\" timelimit=\"0.5\"/></TutorialStep>"));
+
             game.Press("A");
-            Assert.True(game.AtMainMenu());
+            Assert.Equal(0, Step);
+            Assert.Equal("None", Text);
+            Assert.True(game.StepUntil(() => Step == 1, 300));
+            Assert.True(game.StepUntil(() => Text == "PostText", 300));
+            game.Press("RB");
+            Assert.Equal(1, Step);
+            Assert.Equal("PreText", Text);
+            game.Press("RB");
+            Assert.True(game.StepUntil(() => Text == "Fail", 300));
+            game.Press("RB");
+            Assert.Equal(1, Step);
+            Assert.Equal("None", Text);
+            ExitTutorial();
         }
 
         // MatchPose on the rider of a small level: out of the pose the time limit fails it; held
