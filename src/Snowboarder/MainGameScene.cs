@@ -680,8 +680,8 @@ namespace Snowboarder
                 }
                 else if ( inputMsg.Name == "REPLAY_HUD_TOGGLE" && inputMsg.ValueBool )
                 {
-                    // The fade direction is picked from which side of 0.5 the alpha is on.
-                    // Pressing during a fade therefore reverses toward the nearer end.
+                    // The fade direction is picked from which side of 0.5 the alpha is on. A
+                    // press during a fade queues its fade behind the running one.
                     if (_ReplayHUDAlpha < 0.5f)
                         _managedThread.AddTaskImmediate(new ThreadTask(fadeInReplayHud));
                     else
@@ -699,6 +699,8 @@ namespace Snowboarder
                     _ControllerOverlay.setPlaybackTime(_GameTime);
 
                     setPlaybackTime(_GameTime);
+                    foreach (Catapult catapult in _Catapults)
+                        catapult.setPlaybackTime(_GameTime);
                 }
             }
 
@@ -837,7 +839,8 @@ namespace Snowboarder
             {
                 // Only version 1 is understood. Any other version, or any read error, leaves
                 // whatever was loaded so far and still enters replay.
-                BinaryReader reader = new BinaryReader(File.Open(replayFile, FileMode.Open));
+                // The file is closed even when a read throws.
+                using BinaryReader reader = new BinaryReader(File.Open(replayFile, FileMode.Open));
 
 
                 int version = reader.ReadInt32();
@@ -1076,8 +1079,10 @@ namespace Snowboarder
             }
             else if (ret == 2)
             {
-                // The handler is added just before the sign-in guide opens. It saves only for the
-                // first player and only while the score is still pending.
+                // The handler is added just before the sign-in guide opens, and taken off first so
+                // opening the guide again does not add it twice. It saves only for the first
+                // player and only while the score is still pending.
+                SignedInGamer.SignedIn -= new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
                 SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
                 Guide.ShowSignIn(1, false);
             }
@@ -1252,14 +1257,14 @@ namespace Snowboarder
 
         private void fadeInReplayHud()
         {
-            // Alpha changes by 1/60 each step, so a full fade takes 60 steps. Sleep(0) yields
-            // between steps. This runs on the managed thread, not in Draw.
+            // Alpha changes by 1/60 each step, so a full fade takes 60 steps, a 60th of a second
+            // apart: about a second. This runs on the managed thread, not in Draw.
             while (_ReplayHUDAlpha < 1.0f)
             {
                 _ReplayHUDAlpha += 1.0f / 60.0f;
                 if (_ReplayHUDAlpha > 1.0f)
                     _ReplayHUDAlpha = 1.0f;
-                Thread.Sleep(0);
+                Thread.Sleep(1000 / 60);
             }
         }
 
@@ -1270,7 +1275,7 @@ namespace Snowboarder
                 _ReplayHUDAlpha -= 1.0f / 60.0f;
                 if (_ReplayHUDAlpha < 0.0f)
                     _ReplayHUDAlpha = 0.0f;
-                Thread.Sleep(0);
+                Thread.Sleep(1000 / 60);
             }
         }
 

@@ -134,13 +134,14 @@ namespace Snowboarder.Tests
             game.Pad.Set("LS_X", 0);
             game.Pad.Set("LS_Y", 0);
 
-            // RESET_REPLAY goes back to the start; REPLAY_HUD_TOGGLE fades the HUD out and in.
+            // RESET_REPLAY goes back to the start; REPLAY_HUD_TOGGLE fades the HUD out and in,
+            // each fade in about a second.
             game.Press("X");
             Assert.Equal(0f, Field<float>("_GameTime"));
             game.Press("Y");
-            Assert.True(game.StepUntil(() => Field<float>("_ReplayHUDAlpha") == 0f, 120));
+            Assert.True(game.StepUntil(() => Field<float>("_ReplayHUDAlpha") == 0f));
             game.Press("Y");
-            Assert.True(game.StepUntil(() => Field<float>("_ReplayHUDAlpha") == 1f, 120));
+            Assert.True(game.StepUntil(() => Field<float>("_ReplayHUDAlpha") == 1f));
 
             // PAUSE opens Replay.menu (with Save Replay for a run of this session); Resume goes on.
             game.Press("START");
