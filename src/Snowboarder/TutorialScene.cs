@@ -1496,6 +1496,9 @@ namespace Snowboarder
                     Console.WriteLine("No more steps!  Exiting...");
                     _ExitDelegate();
                     _OnTop = false;
+                    // No step runs while the tutorial closes, so a requirement that keeps passing
+                    // does not start the exit again.
+                    _CurrentStep = -1;
                     return false;
                 }
             }
