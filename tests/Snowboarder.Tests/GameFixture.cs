@@ -80,6 +80,10 @@ namespace Snowboarder.Tests
         public void Dispose()
         {
             Game.Exit();
+            // The exited game's receivers stay on the static BroadcastManager; cleared, so the pad
+            // messages that later tests send no longer drive its menus.
+            ((System.Collections.IDictionary)typeof(Elnevo.Messaging.BroadcastManager).GetField("_MessageReceivers",
+                BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         }
     }
 
