@@ -18,7 +18,7 @@ namespace Elnevo.Input
 
         public class InputMessage : Message
         {
-            public InputMessage( int player, string name, float val, float oldVal ) : base( 1 )
+            public InputMessage( int player, string name, float val, float oldVal ) : base( (int)MessageTypes.Input )
             {
                 _Player     = player;
                 _Name       = name;
@@ -160,7 +160,7 @@ namespace Elnevo.Input
                     InputMessage im = new InputMessage( translator.Key, updated, state.CurrentState[ updated ], state.LastState[ updated ] );
                     
                 
-                    Elnevo.Messaging.BroadcastManager.messageTx( 16, im );
+                    Elnevo.Messaging.BroadcastManager.messageTx( (int)MessageCategories.Input, im );
                 }
             }
         }

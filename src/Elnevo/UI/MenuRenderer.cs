@@ -73,7 +73,7 @@ namespace Elnevo.UI
 
             // Input arrives as broadcasts on channel 16 through messageRx; Dispose removes the
             // receiver.
-            BroadcastManager.registerReceiver(this, 16, messageRx);
+            BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, messageRx);
         }
 
         public override void Initialize()
@@ -314,7 +314,7 @@ namespace Elnevo.UI
             if (!Enabled)
                 return false;
 
-            if (msg.MessageType == 1)
+            if (msg.MessageType == (int)MessageTypes.Input)
             {
                 Elnevo.Input.InputDispatcher.InputMessage m = (InputDispatcher.InputMessage)msg;
                 int player = m.Player;

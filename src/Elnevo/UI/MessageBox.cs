@@ -21,7 +21,7 @@ namespace Elnevo.UI
 			// This registers the box as the game's IMessageBoxService. Adding a second service of
 			// the same type throws, so only one instance can be built per Game.
 			game.Services.AddService(typeof(IMessageBoxService), this);
-			BroadcastManager.registerReceiver(this, 16, messageRx);
+			BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, messageRx);
 		}
 
 		public override void Initialize()
@@ -81,7 +81,7 @@ namespace Elnevo.UI
 			if (!Visible)
 				return false;
 
-			if (m.MessageType == 1)
+			if (m.MessageType == (int)MessageTypes.Input)
 			{
 				InputDispatcher.InputMessage im = (InputDispatcher.InputMessage)m;
 				// Only a rising edge (up to down) counts, so a button still held from before the
