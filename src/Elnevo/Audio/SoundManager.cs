@@ -11,12 +11,12 @@ namespace Elnevo.Audio
     {
         #region Properties
 
-        private static float maxVolume = 1f;
+        private static float masterVolume = 1f;
 
         public static float MasterVolume
         {
-            get { return maxVolume; }
-            set { maxVolume = value; }
+            get { return masterVolume; }
+            set { masterVolume = value; }
         }
 
         #endregion
@@ -37,8 +37,7 @@ namespace Elnevo.Audio
         {
             try
             {
-                Cue c=soundbank.GetCue(name);
-                return c;
+                return soundbank.GetCue(name);
             }
             catch (Exception)
             {
@@ -56,7 +55,7 @@ namespace Elnevo.Audio
             Cue c = soundbank.GetCue(name);
             // The cue must define a "Volume" variable. The value sent is the caller's volume times
             // the master volume, so 0.5 at a master of 0.8 gives 0.4.
-            c.SetVariable("Volume", vol *maxVolume);
+            c.SetVariable("Volume", vol *masterVolume);
             c.Play();
         }
 

@@ -113,11 +113,11 @@ namespace Elnevo.Localization
 			}
 		}
 
-		public static Language stringToLanguage(String p)
+		public static Language stringToLanguage(String name)
 		{
 			// Matching ignores case; "us_english" has no case of its own and reaches US_English
 			// through the default.
-			string s = p.ToLower(CultureInfo.InvariantCulture);
+			string s = name.ToLower(CultureInfo.InvariantCulture);
 
 			switch (s)
 			{

@@ -157,7 +157,7 @@ namespace Elnevo.UI
                     } break;
                 case "DropList":
                     {
-                        int defaultIndex = Utilities.XmlValueParser.parseInt(current, "default", -1);
+                        int defaultId = Utilities.XmlValueParser.parseInt(current, "default", -1);
 
                         // GetElementsByTagName searches all descendants, so DropItem elements
                         // inside nested Menu elements are also gathered here.
@@ -173,9 +173,9 @@ namespace Elnevo.UI
                         m = new Menu_DropList(name, items);
 
                         // -1 means no default was given, so the list keeps its initial selection.
-                        if (defaultIndex != -1)
+                        if (defaultId != -1)
                         {
-                            ((Menu_DropList)m).setSelectedItem(defaultIndex);
+                            ((Menu_DropList)m).setSelectedItem(defaultId);
                         }
                     } break;
                 case "IconList":

@@ -127,9 +127,9 @@ namespace Elnevo.Utilities
             return minutes.ToString("0") + ":" + ts.Seconds.ToString("00") + ((float)(ts.Milliseconds / 10) / 100.0f).ToString(".00");
         }
 
-        public static bool isInLimits(int p, int p_2, int p_3)
+        public static bool isInLimits(int val, int min, int max)
         {
-            return (p >= p_2) && (p <= p_3);
+            return (val >= min) && (val <= max);
         }
 
         public static float slerp(float a, float b, float d)
