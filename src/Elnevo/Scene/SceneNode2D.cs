@@ -142,8 +142,7 @@ namespace Elnevo.Scene
             {
                 if (_Parent != null)
                 {
-                    AABB2 aabbLocal0 = LocalAABB;
-                    AABB2 aabbLocal1 = aabbLocal0.translatedAABB(Position, Rotation);
+                    AABB2 aabbLocal1 = LocalAABB.translatedAABB(Position, Rotation);
 
                     // The box is moved by this node's local transform and then by the parent's
                     // world transform. Each translatedAABB call returns an axis-aligned box, so

@@ -549,7 +549,7 @@ namespace Elnevo.UI
                 mEditing = false;
             }
             base.triggerOK(player);
-            return true; ;
+            return true;
         }
         public override bool triggerCancel(int player)
         {
@@ -677,7 +677,7 @@ namespace Elnevo.UI
                 mEditing = false;
             }
             base.triggerOK(player);
-            return true; ;
+            return true;
         }
         public override bool triggerCancel(int player)
         {

@@ -377,7 +377,6 @@ namespace Elnevo.UI
 							r2 = _Glyphs['?'];
 						}
 
-						Vector2 size = new Vector2(r2.Width * scale.X, r2.Height * scale.Y);
 						// Unlike drawString, glyphs here are placed with their top at
 						// endPosition.Y, not centred on it.
 						_SpriteBatch.Draw(_Texture, new Rectangle((int)endPosition.X, (int)endPosition.Y, (int)(r2.Width * scale.X), (int)(r2.Height * scale.Y)), r2, curColor);
@@ -483,7 +482,6 @@ namespace Elnevo.UI
 		/// <returns>Total height of text</returns>
 		public float stringHeightWrap(string text, Vector2 scale, float maxWidth, float lineSpacing)
 		{
-			Vector2 size = Vector2.Zero;
 			Vector2 endPosition = Vector2.Zero;
 			float lineWidth = maxWidth;
 			float lineHeight = rectForCharacter('X').Height * scale.Y * lineSpacing;
@@ -513,7 +511,6 @@ namespace Elnevo.UI
 						if (finalWord[i] == '{' && finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase) >= 0)
 						{
 							int endOfCommand = finalWord.IndexOf("}", i, StringComparison.InvariantCultureIgnoreCase);
-							String cmd = finalWord.Substring(i + 1, endOfCommand - (i + 1));
 							i = endOfCommand;
 						}
 						else
@@ -532,7 +529,6 @@ namespace Elnevo.UI
 								r2 = _Glyphs['?'];
 							}
 
-							Vector2 charSize = new Vector2(r2.Width * scale.X, r2.Height * scale.Y);
 							endPosition.X += r2.Width * scale.X;
 						}
 					}
