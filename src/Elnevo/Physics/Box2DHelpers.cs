@@ -9,7 +9,7 @@ namespace Elnevo.Physics
     static class Box2DHelpers
     {
         /// <summary>
-        /// Copies the components into a new physics-engine vector; the input is not changed.
+        /// Copies the components into a new XNA vector; the input is not changed.
         /// </summary>
         public static Vector2 Vec2ToVector2(Box2DX.Common.Vec2 vec_in)
         {
@@ -17,7 +17,7 @@ namespace Elnevo.Physics
         }
 
         /// <summary>
-        /// Copies the components into a new XNA vector; the input is not changed.
+        /// Copies the components into a new physics-engine vector; the input is not changed.
         /// </summary>
         public static Box2DX.Common.Vec2 Vector2ToVec2(Vector2 vec_in)
         {

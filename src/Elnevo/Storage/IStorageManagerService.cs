@@ -8,7 +8,8 @@ namespace Elnevo.Storage
     public interface IStorageManagerService
     {
         /// <summary>
-        /// force presumably asks for a fresh connection even if one already exists.
+        /// With force set, the selector reopens until a connected device is picked; an existing
+        /// connection is kept either way.
         /// </summary>
         void connect(bool force);
         void disconnect();

@@ -56,8 +56,8 @@ namespace Elnevo.UI
         private void _initChildren(DropItem[] items)
         {
             Menu m;
-            // Each new Menu is built with this list as its parent, which is assumed to add it to
-            // mChildren, since the count is read just below.
+            // Each new Menu is built with this list as its parent; the Menu constructor adds it to
+            // mChildren, so the count read just below includes it.
             foreach (DropItem d in items)
             {
                 m = new Menu(d.name, this, d.id);

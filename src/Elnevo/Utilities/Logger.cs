@@ -5,7 +5,7 @@ using System.IO;
 namespace Elnevo.Utilities
 {
     /// <summary>
-    /// writeString writes nothing, and Stream returns mFile, which the shown code never assigns.
+    /// writeString writes nothing, and Stream returns mFile, which is never assigned.
     /// </summary>
     static class Logger
     {
