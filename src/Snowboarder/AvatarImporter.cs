@@ -57,7 +57,7 @@ namespace Snowboarder
             : base(game)
         {
             // Registers on broadcast channel 16 so that messageRx receives the input messages.
-            BroadcastManager.registerReceiver(this, 16, this.messageRx);
+            BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, this.messageRx);
         }
 
         #region DrawableGameComponent Implementation
@@ -258,9 +258,9 @@ namespace Snowboarder
         #region Rx from Input Dispatcher
         public bool messageRx(Message m)
         {
-            // Only type-1 messages are handled, and each action fires only when its value is true.
+            // Only input messages are handled, and each action fires only when its value is true.
             // NEXT and PREV wrap around the list of expressions.
-            if (m.MessageType == 1)
+            if (m.MessageType == (int)MessageTypes.Input)
             {
                 InputDispatcher.InputMessage im = (InputDispatcher.InputMessage)m;
 

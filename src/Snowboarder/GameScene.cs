@@ -123,7 +123,7 @@ namespace Snowboarder
             for (int i = 0; i < _MaxScreenTexts; i++)
                 _ScreenTexts[i] = new ScreenText();
 
-            BroadcastManager.registerReceiver(this, 16, messageRx);
+            BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, messageRx);
         }
 
         protected override void LoadContent()

@@ -537,7 +537,7 @@ namespace Snowboarder
 			if ( !Enabled )
 				return false;
 
-			if ( msg.MessageType == 1 )
+			if ( msg.MessageType == (int)MessageTypes.Input )
             {
                 InputDispatcher.InputMessage inputMsg = (InputDispatcher.InputMessage)msg;
 

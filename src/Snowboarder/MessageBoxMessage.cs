@@ -3,8 +3,8 @@ namespace Snowboarder
     class MessageBoxMessage : Elnevo.Messaging.Message
     {
         /// <summary>
-        /// Message type 2 shows the box and 3 hides it.
+        /// MessageBoxUp shows the box and MessageBoxDown hides it.
         /// </summary>
-        public MessageBoxMessage(bool show) : base(show ? 2 : 3) { }
+        public MessageBoxMessage(bool show) : base(show ? (int)GameMessages.MessageBoxUp : (int)GameMessages.MessageBoxDown) { }
     }
 }

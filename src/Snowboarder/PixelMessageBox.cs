@@ -94,13 +94,13 @@ namespace Snowboarder
 			base.show( message, Abuttonprompt, Bbuttonprompt, Xbuttonprompt, Ybuttonprompt, action );
 			// Channel 255 is used for both show and hide. Show is sent after base.show, so
 			// listeners see the box already open.
-			BroadcastManager.messageTx( 255, new MessageBoxMessage( true ) );
+			BroadcastManager.messageTx( (int)MessageCategories.ALL, new MessageBoxMessage( true ) );
 		}
 
 		public override void hide()
 		{
 			base.hide();
-			BroadcastManager.messageTx( 255, new MessageBoxMessage( false ) );
+			BroadcastManager.messageTx( (int)MessageCategories.ALL, new MessageBoxMessage( false ) );
 		}
 
 	}

@@ -78,7 +78,7 @@ namespace Snowboarder
             Elnevo.Scene.SceneNode2D testNode = new Elnevo.Scene.SceneNode2D(RootNode, this);
             _ChaseCam.ChaseNode = testNode;
 
-            Elnevo.Messaging.BroadcastManager.registerReceiver(this, 16, messageRx);
+            Elnevo.Messaging.BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, messageRx);
         }
 
         public override void Initialize()

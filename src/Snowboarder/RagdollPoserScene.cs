@@ -37,7 +37,7 @@ namespace Snowboarder
             _Menu = m;
 
             _ChaseCam = new SnowboarderCam(null, aspect);
-            BroadcastManager.registerReceiver(this, 0x10, new BroadcastManager.messageRxDelegate(messageRx));
+            BroadcastManager.registerReceiver(this, (int)MessageCategories.Input, new BroadcastManager.messageRxDelegate(messageRx));
         }
 
         public override void Initialize()

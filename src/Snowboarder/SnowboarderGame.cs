@@ -366,9 +366,9 @@ namespace Snowboarder
             menuScene.Visible = false;
             menuScene.Enabled = false;
 
-            // Registers messageRx for channel 255. Input messages (type 1) from the dispatcher
+            // Registers messageRx for all message categories. Input messages (type 1) from the dispatcher
             // reach this class here.
-            BroadcastManager.registerReceiver(this, 255, messageRx);
+            BroadcastManager.registerReceiver(this, (int)MessageCategories.ALL, messageRx);
 
             menuRenderer = new PixelMenuRenderer(this, GraphicsDevice, inputDispatcher);
             menuRenderer.DrawOrder = 2;
@@ -984,7 +984,7 @@ namespace Snowboarder
         /// </summary>
         public bool messageRx(Message m)
         {
-            if (m.MessageType == 1)
+            if (m.MessageType == (int)MessageTypes.Input)
             {
                 InputDispatcher.InputMessage im = (InputDispatcher.InputMessage)m;
                 if (im.Name == "OK" && im.ValueBool == true)
