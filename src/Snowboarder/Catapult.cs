@@ -71,19 +71,18 @@ namespace Snowboarder
             polyPlatformDef.Vertices[0] = new Vec2(_PlatformSize.X * 0.5f, -_PlatformThickness * 0.5f);       // Bottom right corner (side support contact).
             polyPlatformDef.Density = _Density;
             polyPlatformDef.Friction = _Friction;
-            // The platform uses category 0x0080 and collides only with categories 0x0001 and
-            // 0x0002.
-            polyPlatformDef.Filter.CategoryBits = 0x0080;
-            polyPlatformDef.Filter.MaskBits = 0x0003;
+            // The platform collides only with the rider's body and board.
+            polyPlatformDef.Filter.CategoryBits = (ushort)PhysicsCategories.Catapult;
+            polyPlatformDef.Filter.MaskBits = (ushort)(PhysicsCategories.BoarderBody | PhysicsCategories.BoarderBoard);
             polyPlatformDef.UserData = this;
 
             PolygonDef polyLiftSensorDef = new PolygonDef();
-            // Sensor is a 4.25 square sitting on the platform, used to detect category 0x0001
-            // bodies above it.
+            // Sensor is a 4.25 square sitting on the platform, used to detect the rider's body
+            // above it.
             polyLiftSensorDef.SetAsBox(_PlatformSize.X * 0.5f, _PlatformSize.X * 0.5f, new Vec2(0.0f, _PlatformSize.X * 0.5f), 0.0f);
             polyLiftSensorDef.Density = 1.0f;       // Lighten the sensor, or else it will weigh itself down at the free end.
-            polyLiftSensorDef.Filter.CategoryBits = 0x0020;
-            polyLiftSensorDef.Filter.MaskBits = 0x0001;
+            polyLiftSensorDef.Filter.CategoryBits = (ushort)PhysicsCategories.CatapultTrigger;
+            polyLiftSensorDef.Filter.MaskBits = (ushort)PhysicsCategories.BoarderBody;
             polyLiftSensorDef.IsSensor = true;
             polyLiftSensorDef.UserData = this;
 

@@ -319,8 +319,8 @@ namespace Snowboarder
 	    edgeChainDef.Restitution = PhysicsConstants.GroundRestitution;
 	    edgeChainDef.Friction = 1;
 	    edgeChainDef.IsALoop = false;
-	    // Ground is in category 4 and collides with the eight lowest categories.
-	    edgeChainDef.Filter.CategoryBits = 4;
+	    // Ground collides with the eight lowest categories.
+	    edgeChainDef.Filter.CategoryBits = (ushort)PhysicsCategories.Ground;
 	    edgeChainDef.Filter.MaskBits = 0xFF;
 
 	    // The physics ground is one straight edge from -9 to 9 that follows the slope only near

@@ -51,9 +51,8 @@ namespace Snowboarder
             eDef.Friction = friction;
             eDef.Restitution = PhysicsConstants.GroundRestitution;
             eDef.IsALoop = false;
-            // Category 0x0004 with a full low-byte mask, so the ground collides with every
-            // category in bits 0 to 7.
-            eDef.Filter.CategoryBits = 0x0004;
+            // Ground with a full low-byte mask, so it collides with every category in bits 0 to 7.
+            eDef.Filter.CategoryBits = (ushort)PhysicsCategories.Ground;
             eDef.Filter.MaskBits = 0xFF;
 
             int vertexCounter = 0;

@@ -961,11 +961,11 @@ namespace Snowboarder
                 pd.Density = _Density;
                 pd.Friction = 0.5f;
                 pd.Restitution = 0.0f;
-                // Ragdoll parts are in category 1, and the mask leaves out bits 0 and 1, so parts
-                // never collide with each other.
-                pd.Filter.CategoryBits = 0x0001;
+                // Ragdoll parts are in the rider's body category, and the mask leaves out bits 0
+                // and 1, so parts never collide with each other.
+                pd.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBody;
                 pd.Filter.MaskBits = 0x00FC;
-                // The restitution set two lines up is replaced by this one.
+                // The restitution set above is replaced by this one.
                 pd.Restitution = PhysicsConstants.RagdollRestitution;
                 BodyDef bdef = new BodyDef();
                 bdef.Position.Set( pos.X, pos.Y );

@@ -30,11 +30,10 @@ namespace Snowboarder
             SnowboardShapeDef.Density = density;
             SnowboardShapeDef.Friction = 0.0f;
             SnowboardShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
-            SnowboardShapeDef.Filter.CategoryBits = 0x0002;
-            // The board is category 0x0002 and collides only with categories 0x0004, 0x0008 and
-            // 0x0080; every shape below repeats the same filter so no part of the board passes
-            // through what the deck hits.
-            SnowboardShapeDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
+            SnowboardShapeDef.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBoard;
+            // The board collides only with the ground, triggers and catapults; every shape below
+            // repeats the same filter so no part of the board passes through what the deck hits.
+            SnowboardShapeDef.Filter.MaskBits = (ushort)(PhysicsCategories.Ground | PhysicsCategories.Trigger | PhysicsCategories.Catapult);
 
             CircleDef TailCircleDef = new CircleDef();
             // Radius is 0.51 of the width, so each end circle sticks out slightly past the deck's
@@ -44,8 +43,8 @@ namespace Snowboarder
             TailCircleDef.Density = density;
             TailCircleDef.Friction = 0.0f;
             TailCircleDef.Restitution = PhysicsConstants.SnowboardRestitution;
-            TailCircleDef.Filter.CategoryBits = 0x0002;
-            TailCircleDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
+            TailCircleDef.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBoard;
+            TailCircleDef.Filter.MaskBits = (ushort)(PhysicsCategories.Ground | PhysicsCategories.Trigger | PhysicsCategories.Catapult);
 
             // head
             CircleDef HeadCircleDef = new CircleDef();
@@ -54,8 +53,8 @@ namespace Snowboarder
             HeadCircleDef.Density = density;
             HeadCircleDef.Friction = 0.0f;
             HeadCircleDef.Restitution = PhysicsConstants.SnowboardRestitution;
-            HeadCircleDef.Filter.CategoryBits = 0x0002;
-            HeadCircleDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
+            HeadCircleDef.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBoard;
+            HeadCircleDef.Filter.MaskBits = (ushort)(PhysicsCategories.Ground | PhysicsCategories.Trigger | PhysicsCategories.Catapult);
 
             // Both lips tilt 25 degrees up from the deck ends; the left one uses minus this angle
             // so the board is mirror-symmetric.
@@ -72,8 +71,8 @@ namespace Snowboarder
             RightLipShapeDef.Density = density;
             RightLipShapeDef.Friction = 0.0f;
             RightLipShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
-            RightLipShapeDef.Filter.CategoryBits = 0x0002;
-            RightLipShapeDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
+            RightLipShapeDef.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBoard;
+            RightLipShapeDef.Filter.MaskBits = (ushort)(PhysicsCategories.Ground | PhysicsCategories.Trigger | PhysicsCategories.Catapult);
 
             float left_lipLengthScale = 0.25f;
 
@@ -84,8 +83,8 @@ namespace Snowboarder
             LeftLipShapeDef.Density = density;
             LeftLipShapeDef.Friction = 0.0f;
             LeftLipShapeDef.Restitution = PhysicsConstants.SnowboardRestitution;
-            LeftLipShapeDef.Filter.CategoryBits = 0x0002;
-            LeftLipShapeDef.Filter.MaskBits = 0x0004 + 0x0008 + 0x0080;
+            LeftLipShapeDef.Filter.CategoryBits = (ushort)PhysicsCategories.BoarderBoard;
+            LeftLipShapeDef.Filter.MaskBits = (ushort)(PhysicsCategories.Ground | PhysicsCategories.Trigger | PhysicsCategories.Catapult);
 
             BodyDef BodyDef = new BodyDef();
             BodyDef.Position.Set(pos.X, pos.Y);
