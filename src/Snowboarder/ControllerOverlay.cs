@@ -164,9 +164,9 @@ namespace Snowboarder
 
         public void saveReplay(BinaryWriter writer)
         {
-            // Format is int version 6, int count, then per keyframe float time, float LS, float RS
+            // Format is the int type tag, int count, then per keyframe float time, float LS, float RS
             // and one byte, 13 bytes each. loadReplay must read in the same order.
-            writer.Write(6);
+            writer.Write((int)ReplayObjectType.Controller);
             writer.Write(_Keyframes.Count);
             foreach (KeyValuePair<float, ControllerKeyframe> kvp in _Keyframes)
             {
@@ -178,10 +178,10 @@ namespace Snowboarder
         }
         public bool loadReplay(BinaryReader reader, ref float lastKey)
         {
-            int ver = reader.ReadInt32();
-            // Returns before clearing, so the current keyframes survive a version mismatch, though
-            // the version int has already been read from the stream.
-            if (ver != 6)
+            int objTypeFound = reader.ReadInt32();
+            // Returns before clearing, so the current keyframes survive a type mismatch, though
+            // the type int has already been read from the stream.
+            if (objTypeFound != (int)ReplayObjectType.Controller)
                 return false;
             int count = reader.ReadInt32();
             clearKeyframes();

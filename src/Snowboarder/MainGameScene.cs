@@ -844,7 +844,7 @@ namespace Snowboarder
 
 
                 int version = reader.ReadInt32();
-                if (version == 1)
+                if (version == (int)ReplayFileVersions.Version_1_0)
                     _loadReplayVersion1_0(reader);
                 reader.Close();
             }
@@ -1204,8 +1204,8 @@ namespace Snowboarder
 
             try
             {
-                // The leading 1 is the version that loadReplay checks before anything else.
-                writer.Write(1);
+                // The leading version is what loadReplay checks before anything else.
+                writer.Write((int)ReplayFileVersions.Version_1_0);
                 writer.Write(_ReplayName);
 
                 writer.Write(_SceneFile);

@@ -747,9 +747,9 @@ namespace Snowboarder
 
         public void saveReplay( BinaryWriter writer )
         {
-            // The version written here must match the check in loadReplay; the layout is count,
+            // The type tag written here must match the check in loadReplay; the layout is count,
             // then per keyframe a time and BP_SIZE + 1 triples of X, Y, angle.
-            writer.Write((int)2);   // version number
+            writer.Write((int)ReplayObjectType.Ragdoll);
             writer.Write( (int)_Keyframes.Count );
             foreach ( KeyValuePair<float, RagdollKeyframe> keyframe in _Keyframes )
             {
@@ -765,10 +765,10 @@ namespace Snowboarder
 
         public bool loadReplay( BinaryReader reader, ref float lastKey )
         {
-            int version = reader.ReadInt32();
-            // Any other version is rejected before anything is read past it, leaving the current
+            int objTypeFound = reader.ReadInt32();
+            // Any other type is rejected before anything is read past it, leaving the current
             // keyframes untouched.
-            if ( version != 2 )
+            if ( objTypeFound != (int)ReplayObjectType.Ragdoll )
                 return false;
             int keyframeCount = reader.ReadInt32();
             // Existing keyframes are dropped only after the header has been accepted.

@@ -385,17 +385,12 @@ namespace Snowboarder
         }
 
         /// <summary>
-        /// Bump this whenever the field layout below changes; loadReplay rejects any other version.
-        /// </summary>
-        private const int _SaveReplayVersion = 3;
-
-        /// <summary>
-        /// Layout: version, keyframe count, then per keyframe its time, particle count and each
+        /// Layout: type tag, keyframe count, then per keyframe its time, particle count and each
         /// particle's fields in this exact order; loadReplay reads them in the same order.
         /// </summary>
         public void saveReplay(BinaryWriter writer)
         {
-            writer.Write(_SaveReplayVersion);
+            writer.Write((int)ReplayObjectType.Particles);
             writer.Write(_keyframes.Count);
             foreach (KeyValuePair<float, List<SnowParticle>> kvp in _keyframes)
             {
@@ -434,20 +429,20 @@ namespace Snowboarder
         }
 
         /// <summary>
-        /// Returns false, leaving current keyframes untouched, when the version does not match;
+        /// Returns false, leaving current keyframes untouched, when the type tag does not match;
         /// otherwise replaces all keyframes and raises lastKey to the latest key time read.
         /// </summary>
         public bool loadReplay(BinaryReader reader, ref float lastKey)
         {
-            int version = reader.ReadInt32();
-            Console.WriteLine("objTypeFound: " + version + " filepos:" + reader.BaseStream.Position);
-            if (version != _SaveReplayVersion)
+            int objTypeFound = reader.ReadInt32();
+            Console.WriteLine("objTypeFound: " + objTypeFound + " filepos:" + reader.BaseStream.Position);
+            if (objTypeFound != (int)ReplayObjectType.Particles)
             {
                 return false;
             }
 
             int keyframes = reader.ReadInt32();
-            // Cleared only after the version check so a rejected file keeps the old recording.
+            // Cleared only after the type check so a rejected file keeps the old recording.
             clearKeyframes();
             for (int i = 0; i < keyframes; i++)
             {

@@ -330,9 +330,9 @@ namespace Snowboarder
         /// <param name="writer">The stream to write to</param>
         public void saveReplay(BinaryWriter writer)
         {
-            // Layout: version, count, then per key a time and six floats, 28 bytes each;
+            // Layout: type tag, count, then per key a time and six floats, 28 bytes each;
             // loadReplay must read the same order.
-            writer.Write(4);    //version number
+            writer.Write((int)ReplayObjectType.Camera);
             writer.Write(_Keyframes.Count);
 
             foreach (KeyValuePair<float, Keyframe> kvp in _Keyframes)
@@ -354,8 +354,8 @@ namespace Snowboarder
         /// <returns>Whether or not the targe number was loaded</returns>
         public bool loadReplay(BinaryReader reader, ref float lastKey)
         {
-            int vNum = reader.ReadInt32();
-            if (vNum != 4) return false;
+            int objTypeFound = reader.ReadInt32();
+            if (objTypeFound != (int)ReplayObjectType.Camera) return false;
             int numElements = reader.ReadInt32();
             // Existing keyframes are dropped only after the header is accepted.
             clearKeyframes();
