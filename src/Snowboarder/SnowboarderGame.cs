@@ -298,7 +298,7 @@ namespace Snowboarder
             Components.Add(storageManager);
 
             messageBox = new PixelMessageBox(this, "Content/Fonts/font_main.xml");
-            messageBox.DrawOrder = 4;
+            messageBox.DrawOrder = (int)ComponentDrawOrder.MessageBox;
 
             inputDispatcher = new Elnevo.Input.InputDispatcher(this);
 
@@ -311,7 +311,7 @@ namespace Snowboarder
             }
 
             // Input updates first, so every other component sees this frame's input.
-            inputDispatcher.UpdateOrder = 0;
+            inputDispatcher.UpdateOrder = (int)ComponentUpdateOrder.InputDispatcher;
             Components.Add(inputDispatcher);
 
             float aspectRatio = (float)GraphicsDevice.Viewport.Width / (float)GraphicsDevice.Viewport.Height;
@@ -319,13 +319,13 @@ namespace Snowboarder
             /// Load the "scenes" before adding them to components so load function
             /// is called!
             splashScene = new PrivaVikSplashScene(this, inputDispatcher, aspectRatio);
-            splashScene.DrawOrder = 1;
+            splashScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(splashScene);
             splashScene.Visible = true;
             splashScene.Enabled = true;
 
             splineScene = new MainGameScene(this, inputDispatcher, aspectRatio);
-            splineScene.DrawOrder = 1;
+            splineScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(splineScene);
             splineScene.Visible = false;
             splineScene.Enabled = false;
@@ -339,7 +339,7 @@ namespace Snowboarder
             splineScene.SaveHighScoreFunction = sceneSaveHighScore;
 
             tutorialScene = new TutorialScene(this, inputDispatcher, aspectRatio);
-            tutorialScene.DrawOrder = 1;
+            tutorialScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(tutorialScene);
             tutorialScene.Visible = false;
             tutorialScene.Enabled = false;
@@ -347,13 +347,13 @@ namespace Snowboarder
             tutorialScene.ShowHideMenuFunction = splineSceneShowMenu;
 
             poserScene = new RagdollPoserScene(this, inputDispatcher, aspectRatio, null);
-            poserScene.DrawOrder = 1;
+            poserScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(poserScene);
             poserScene.Visible = false;
             poserScene.Enabled = false;
 
             pixelScene = new PixelTestScene(this, inputDispatcher, aspectRatio);
-            pixelScene.DrawOrder = 1;
+            pixelScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(pixelScene);
             pixelScene.Visible = false;
             pixelScene.Enabled = false;
@@ -361,17 +361,17 @@ namespace Snowboarder
             pixelScene.ShowHideDebugMenuFunction = spriteSceneShowHideDebug;
 
             menuScene = new MenuSplineScene(this, inputDispatcher, aspectRatio);
-            menuScene.DrawOrder = 1;
+            menuScene.DrawOrder = (int)ComponentDrawOrder.Scene;
             Components.Add(menuScene);
             menuScene.Visible = false;
             menuScene.Enabled = false;
 
-            // Registers messageRx for all message categories. Input messages (type 1) from the dispatcher
+            // Registers messageRx for all message categories. Input messages from the dispatcher
             // reach this class here.
             BroadcastManager.registerReceiver(this, (int)MessageCategories.ALL, messageRx);
 
             menuRenderer = new PixelMenuRenderer(this, GraphicsDevice, inputDispatcher);
-            menuRenderer.DrawOrder = 2;
+            menuRenderer.DrawOrder = (int)ComponentDrawOrder.Menu;
             menuRenderer.Enabled = false;
             menuRenderer.Visible = false;
 
@@ -392,7 +392,7 @@ namespace Snowboarder
 
             // Add song player
             songPlayer = new SongPlayer(this);
-            songPlayer.DrawOrder = 3;
+            songPlayer.DrawOrder = (int)ComponentDrawOrder.MediaPlayer;
             songPlayer.PositionIN = ScreenCoord.toScreen(new ScreenCoord(0.05f, 0.95f, 0.0f, -116.0f));
             songPlayer.PositionOUT = ScreenCoord.toScreen(new ScreenCoord(-0.5f, 0.95f, 0.0f, -116.0f));
             Components.Add(songPlayer);
@@ -1232,7 +1232,7 @@ namespace Snowboarder
                     // other version is closed without applying settings.
                     switch (version)
                     {
-                        case 1:
+                        case (int)GamePreferencesVersion.Pref_v_1_0:
                             _loadPreferences_v_1_0(reader);
                             break;
                     }
@@ -1885,7 +1885,7 @@ namespace Snowboarder
                         File.Open(System.IO.Path.Combine(storageManager.Path, fileName), System.IO.FileMode.Create));
 
                     // our format version
-                    writer.Write((int)(1));
+                    writer.Write((int)GamePreferencesVersion.Pref_v_1_0);
 
                     // A null selection is written as "DNE", because BinaryWriter cannot write a
                     // null string.
