@@ -193,7 +193,7 @@ namespace Snowboarder
 		    _PB.draw(node);
 	    if (_Ragdoll != null)
 	    {
-		for (int i = 0; i < 11; ++i)
+		for (int i = 0; i < (int)BodyPartType.BP_SIZE; ++i)
 		{
 		    PixelSpriteNode node = _Ragdoll.pixelSpriteFor((BodyPartType)i);
 		    if (node != null) _PB.draw(node);
@@ -237,7 +237,7 @@ namespace Snowboarder
 		_PB.draw(node);
 	    if (_Ragdoll != null)
 	    {
-		for (int i = 0; i < 11; ++i)
+		for (int i = 0; i < (int)BodyPartType.BP_SIZE; ++i)
 		{
 		    PixelSpriteNode node = _Ragdoll.pixelSpriteFor((BodyPartType)i);
 		    if (node != null) _PB.draw(node);
@@ -407,7 +407,7 @@ namespace Snowboarder
     class TutorialPhysicsContactListener : Box2DX.Dynamics.ContactListener
     {
 	public int Count;
-	public Box2DX.Dynamics.ContactResult[] Contacts = new Box2DX.Dynamics.ContactResult[512];
+	public Box2DX.Dynamics.ContactResult[] Contacts = new Box2DX.Dynamics.ContactResult[MaxContacts];
 
 	public TutorialPhysicsContactListener()
 	{

@@ -116,31 +116,31 @@ namespace Snowboarder
                         bp.addJoint( new Vector2( 0.0f, -1.0f ), BodyPartType.BP_NONE );
                         break;
                     case BodyPartType.BP_FEMUR_L:
-                        bp.addJoint( kJointOffsets[0], BodyPartType.BP_CALF_L );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_CALF_L], BodyPartType.BP_CALF_L );
                         break;
 
                     case BodyPartType.BP_FEMUR_R:
-                        bp.addJoint( kJointOffsets[1], BodyPartType.BP_CALF_R );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_CALF_R], BodyPartType.BP_CALF_R );
                         break;
 
                     case BodyPartType.BP_PELVIS:
-                        bp.addJoint( kJointOffsets[2], BodyPartType.BP_FEMUR_L );
-                        bp.addJoint( kJointOffsets[3], BodyPartType.BP_FEMUR_R );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_FEMUR_L], BodyPartType.BP_FEMUR_L );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_FEMUR_R], BodyPartType.BP_FEMUR_R );
                         break;
 
                     case BodyPartType.BP_ARM_L:
-                        bp.addJoint( kJointOffsets[8], BodyPartType.BP_FOREARM_L );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_FOREARM_L], BodyPartType.BP_FOREARM_L );
                         break;
 
                     case BodyPartType.BP_ARM_R:
-                        bp.addJoint( kJointOffsets[9], BodyPartType.BP_FOREARM_R );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_FOREARM_R], BodyPartType.BP_FOREARM_R );
                         break;
 
                     case BodyPartType.BP_BODY:
-                        bp.addJoint( kJointOffsets[10], BodyPartType.BP_HEAD );
-                        bp.addJoint( kJointOffsets[5], BodyPartType.BP_ARM_L );
-                        bp.addJoint( kJointOffsets[6], BodyPartType.BP_ARM_R );
-                        bp.addJoint( kJointOffsets[4], BodyPartType.BP_PELVIS );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_HEAD], BodyPartType.BP_HEAD );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_ARM_L], BodyPartType.BP_ARM_L );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_ARM_R], BodyPartType.BP_ARM_R );
+                        bp.addJoint( kJointOffsets[(int)BodyPartType.BP_PELVIS], BodyPartType.BP_PELVIS );
                         break;
                 }
             }
@@ -176,11 +176,9 @@ namespace Snowboarder
 			//head
             {
                 PixelSpriteNode faceSpr = new PixelSpriteNode( Parent, _View, content, faceSprite,
-                                               Vector2.Zero, Vector3.Zero, _BodyParts[10].FullSize,
+                                               Vector2.Zero, Vector3.Zero, _BodyParts[(int)BodyPartType.BP_HEAD].FullSize,
                                                (float)game.GraphicsDevice.Viewport.Height );
-				// Index 10 is the head slot, matching the "head offset" entry and its sprite
-				// above.
-				_BodySprites[10] = faceSpr;
+				_BodySprites[(int)BodyPartType.BP_HEAD] = faceSpr;
             }
 			
 			//Snowboard

@@ -15,7 +15,7 @@ namespace Snowboarder
     {
         public delegate void TransitionDoneDelegate();
         private static Texture2D _Texture = null;
-        private static Color[] _MaskData = new Color[80 * 60];
+        private static Color[] _MaskData = new Color[_MaskWidth * _MaskHeight];
         private static Effect _Effect = null;
         /// <summary>
         /// Corners are already in clip space from -1 to 1, so the quad covers the screen when World
