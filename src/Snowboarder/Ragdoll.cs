@@ -169,7 +169,7 @@ namespace Snowboarder
                                            tex, depth,
                                            desc.Value.diffuseRect, desc.Value.specRect,
                                            _SpriteEffect, _BodyParts[(int)desc.Key].FullSize, spriteDesc.depth,
-                                           (float)game.GraphicsDevice.Viewport.Height );
+                                           game.GraphicsDevice.Viewport.Height );
                 _BodySprites[(int)desc.Key] = sprite;
             }
 			
@@ -177,7 +177,7 @@ namespace Snowboarder
             {
                 PixelSpriteNode faceSpr = new PixelSpriteNode( Parent, _View, content, faceSprite,
                                                Vector2.Zero, Vector3.Zero, _BodyParts[(int)BodyPartType.BP_HEAD].FullSize,
-                                               (float)game.GraphicsDevice.Viewport.Height );
+                                               game.GraphicsDevice.Viewport.Height );
 				_BodySprites[(int)BodyPartType.BP_HEAD] = faceSpr;
             }
 			
@@ -202,7 +202,7 @@ namespace Snowboarder
 				                                    board, boardSpec,	// diffuse, depth 
 				                                    new Rectangle( 0, 0, 48, 8 ), new Rectangle( 0, 8, 48, 8 ),
 				                                    _SpriteEffect, new Vector2( 1.9f, 0.25f ), 0.3f,
-				                                    (float)game.GraphicsDevice.Viewport.Height );
+				                                    game.GraphicsDevice.Viewport.Height );
 			}
         }
 
@@ -365,26 +365,26 @@ namespace Snowboarder
                 // The binding point is the first joint of each calf (the foot anchor), turned into
                 // world space. The board is then dropped midway between the two feet, slightly
                 // lower.
-                Vector2 offsetDreg = Vector2.Zero;
-                Vector2 offsetKategori = Vector2.Zero;
-                BodyPartType typeDreg = BodyPartType.BP_NONE;
-                BodyPart bpDreg = _BodyParts[(int)BodyPartType.BP_CALF_L];
-                BodyPart bpKategori = _BodyParts[(int)BodyPartType.BP_CALF_R];
-                bpDreg.getJointAt( 0, ref offsetDreg, ref typeDreg );
+                Vector2 offsetLeft = Vector2.Zero;
+                Vector2 offsetRight = Vector2.Zero;
+                BodyPartType partType = BodyPartType.BP_NONE;
+                BodyPart bpLeft = _BodyParts[(int)BodyPartType.BP_CALF_L];
+                BodyPart bpRight = _BodyParts[(int)BodyPartType.BP_CALF_R];
+                bpLeft.getJointAt( 0, ref offsetLeft, ref partType );
                 // The type from the second call is read into the same variable and never used.
-                bpKategori.getJointAt( 0, ref offsetKategori, ref typeDreg );
+                bpRight.getJointAt( 0, ref offsetRight, ref partType );
                 
-				Vector2 dregPos = Box2DHelpers.Vec2ToVector2( bpDreg.PhysicsBody.GetPosition() );
-				float dregAngle = bpDreg.PhysicsBody.GetAngle();
-                offsetDreg = MathHelpers.rotateVector( offsetDreg * (bpDreg.FullSize * 0.5f), dregAngle );
-                offsetDreg = dregPos + offsetDreg;
+				Vector2 leftPos = Box2DHelpers.Vec2ToVector2( bpLeft.PhysicsBody.GetPosition() );
+				float leftAngle = bpLeft.PhysicsBody.GetAngle();
+                offsetLeft = MathHelpers.rotateVector( offsetLeft * (bpLeft.FullSize * 0.5f), leftAngle );
+                offsetLeft = leftPos + offsetLeft;
 
-                Vector2 kategoriPos = Box2DHelpers.Vec2ToVector2( bpKategori.PhysicsBody.GetPosition() );
-                float kategoriAngle = bpKategori.PhysicsBody.GetAngle();
-                offsetKategori = MathHelpers.rotateVector( offsetKategori * (bpKategori.FullSize * 0.5f), kategoriAngle );
-                offsetKategori = kategoriPos + offsetKategori;
+                Vector2 rightPos = Box2DHelpers.Vec2ToVector2( bpRight.PhysicsBody.GetPosition() );
+                float rightAngle = bpRight.PhysicsBody.GetAngle();
+                offsetRight = MathHelpers.rotateVector( offsetRight * (bpRight.FullSize * 0.5f), rightAngle );
+                offsetRight = rightPos + offsetRight;
 
-                Vector2 spawnPos = (offsetDreg + offsetKategori) * 0.5f;
+                Vector2 spawnPos = (offsetLeft + offsetRight) * 0.5f;
                 spawnPos.Y -= 0.08f;
 				// Moving an existing board here, rather than rebuilding it, keeps it across reset;
 				// its speed is cleared so it does not keep momentum from before.
@@ -398,7 +398,7 @@ namespace Snowboarder
                 {
                     RevoluteJointDef rjDef = new RevoluteJointDef();
                     rjDef.Initialize( _BodyParts[(int)BodyPartType.BP_CALF_L].PhysicsBody, _Snowboard.PhysicsBody,
-                                        Box2DHelpers.Vector2ToVec2( offsetDreg ) );
+                                        Box2DHelpers.Vector2ToVec2( offsetLeft ) );
                     rjDef.EnableLimit = true;
                     rjDef.LowerAngle = MathHelper.ToRadians( -90.0f );
                     rjDef.UpperAngle = MathHelper.ToRadians( 90.0f );
@@ -413,7 +413,7 @@ namespace Snowboarder
                 {
                     RevoluteJointDef rjDef = new RevoluteJointDef();
                     rjDef.Initialize( _BodyParts[(int)BodyPartType.BP_CALF_R].PhysicsBody, _Snowboard.PhysicsBody,
-                                        Box2DHelpers.Vector2ToVec2( offsetKategori ) );
+                                        Box2DHelpers.Vector2ToVec2( offsetRight ) );
                     rjDef.EnableLimit = true;
                     rjDef.LowerAngle = MathHelper.ToRadians( -90.0f );
                     rjDef.UpperAngle = MathHelper.ToRadians( 90.0f );
@@ -428,25 +428,25 @@ namespace Snowboarder
 
         private void buildSnowboard( World world )
         {
-            Vector2 offsetDreg = Vector2.Zero;
-            Vector2 offsetKategori = Vector2.Zero;
-            BodyPartType typeDreg = BodyPartType.BP_NONE;
-            BodyPart bpDreg = _BodyParts[(int)BodyPartType.BP_CALF_L];
-            BodyPart bpKategori = _BodyParts[(int)BodyPartType.BP_CALF_R];
-            bpDreg.getJointAt( 0, ref offsetDreg, ref typeDreg );
-            bpKategori.getJointAt( 0, ref offsetKategori, ref typeDreg );
+            Vector2 offsetLeft = Vector2.Zero;
+            Vector2 offsetRight = Vector2.Zero;
+            BodyPartType partType = BodyPartType.BP_NONE;
+            BodyPart bpLeft = _BodyParts[(int)BodyPartType.BP_CALF_L];
+            BodyPart bpRight = _BodyParts[(int)BodyPartType.BP_CALF_R];
+            bpLeft.getJointAt( 0, ref offsetLeft, ref partType );
+            bpRight.getJointAt( 0, ref offsetRight, ref partType );
 
-            Vector2 dregPos = Box2DHelpers.Vec2ToVector2( bpDreg.PhysicsBody.GetPosition() );
-            float dregAngle = bpDreg.PhysicsBody.GetAngle();
-            offsetDreg = MathHelpers.rotateVector( offsetDreg * (bpDreg.FullSize * 0.5f), dregAngle );
-            offsetDreg = dregPos + offsetDreg;
+            Vector2 leftPos = Box2DHelpers.Vec2ToVector2( bpLeft.PhysicsBody.GetPosition() );
+            float leftAngle = bpLeft.PhysicsBody.GetAngle();
+            offsetLeft = MathHelpers.rotateVector( offsetLeft * (bpLeft.FullSize * 0.5f), leftAngle );
+            offsetLeft = leftPos + offsetLeft;
 
-            Vector2 kategoriPos = Box2DHelpers.Vec2ToVector2( bpKategori.PhysicsBody.GetPosition() );
-            float kategoriAngle = bpKategori.PhysicsBody.GetAngle();
-            offsetKategori = MathHelpers.rotateVector( offsetKategori * (bpKategori.FullSize * 0.5f), kategoriAngle );
-            offsetKategori = kategoriPos + offsetKategori;
+            Vector2 rightPos = Box2DHelpers.Vec2ToVector2( bpRight.PhysicsBody.GetPosition() );
+            float rightAngle = bpRight.PhysicsBody.GetAngle();
+            offsetRight = MathHelpers.rotateVector( offsetRight * (bpRight.FullSize * 0.5f), rightAngle );
+            offsetRight = rightPos + offsetRight;
 
-            Vector2 offset = (offsetDreg + offsetKategori) * 0.5f;
+            Vector2 offset = (offsetLeft + offsetRight) * 0.5f;
 			// The board is first made half a unit below the feet; physicalize then moves it to
 			// 0.08 below, in the same call chain.
 			offset.Y -= 0.5f;
@@ -469,15 +469,15 @@ namespace Snowboarder
             physicalize( w, pos, angle );
         }
 
-        public void setBodyPosAngle( Vector2 vector2, float p )
+        public void setBodyPosAngle( Vector2 pos, float angle )
         {
-            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetXForm( Box2DHelpers.Vector2ToVec2( vector2 ), p );
+            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetXForm( Box2DHelpers.Vector2ToVec2( pos ), angle );
         }
 
-        public void setBodyVelOmega( Vector2 vector2, float p )
+        public void setBodyVelOmega( Vector2 vel, float omega )
         {
-            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetLinearVelocity( Box2DHelpers.Vector2ToVec2( vector2 ) );
-            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetAngularVelocity( p );
+            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetLinearVelocity( Box2DHelpers.Vector2ToVec2( vel ) );
+            _BodyParts[(int)BodyPartType.BP_BODY].PhysicsBody.SetAngularVelocity( omega );
         }		
 		
 		public void immobilizeSnowboard()
@@ -584,14 +584,14 @@ namespace Snowboarder
                 BodyPartType bpt = (BodyPartType)i;
                 if ( bpt == BodyPartType.BP_BODY || _BodyParts[i].PhysicsParentJoint == null )
                     continue;
-                float x, y;
-                pose.getJointPose( bpt, out x, out y );
+                float val, mask;
+                pose.getJointPose( bpt, out val, out mask );
                 // The measured joint angle is relative to the base pose, so the base value is
                 // added back before comparing against an absolute target pose, in degrees.
-                x -= (_BasePose.getJointPoseValue( bpt ) + MathHelper.ToDegrees( _BodyParts[(int)bpt].PhysicsParentJoint.JointAngle ));
+                val -= (_BasePose.getJointPoseValue( bpt ) + MathHelper.ToDegrees( _BodyParts[(int)bpt].PhysicsParentJoint.JointAngle ));
                 // The second pose value weights the angle error; a zero weight makes that joint
                 // count for nothing.
-                float dev = Math.Abs( x * y );
+                float dev = Math.Abs( val * mask );
                 deviationAccumulator += dev;
                 ++jointCount;
             }
@@ -748,7 +748,7 @@ namespace Snowboarder
             // The type tag written here must match the check in loadReplay; the layout is count,
             // then per keyframe a time and BP_SIZE + 1 triples of X, Y, angle.
             writer.Write((int)ReplayObjectType.Ragdoll);
-            writer.Write( (int)_Keyframes.Count );
+            writer.Write( _Keyframes.Count );
             foreach ( KeyValuePair<float, RagdollKeyframe> keyframe in _Keyframes )
             {
                 writer.Write( keyframe.Key );
