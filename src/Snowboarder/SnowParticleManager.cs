@@ -474,10 +474,10 @@ namespace Snowboarder
                     // Reads the four packed colour bytes in stored order; the argument order below
                     // must stay paired with this read order.
                     byte r = reader.ReadByte();
-                    byte b = reader.ReadByte();
                     byte g = reader.ReadByte();
+                    byte b = reader.ReadByte();
                     byte a = reader.ReadByte();
-                    part.Color = new Color(r, b, g, a);
+                    part.Color = new Color(r, g, b, a);
 
                     part.Size = reader.ReadSingle();
 
