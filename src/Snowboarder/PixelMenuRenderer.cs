@@ -83,10 +83,10 @@ namespace Snowboarder
                 _StartElement = mHilightedMenu - (_MaxElements - 1);
             }
             Vector2 cur = _DrawPos;
-            // cur tracks where text is drawn, while size becomes the top-left corner of the frame
-            // after the title, marker and padding offsets are subtracted. The second pass restarts
-            // from cur, so the two must not share a value.
-            Vector2 size = _DrawPos; // keep these separate
+            // cur tracks where text is drawn, while frameCorner becomes the top-left corner of the
+            // frame after the title, marker and padding offsets are subtracted. The second pass
+            // restarts from cur, so the two must not share a value.
+            Vector2 frameCorner = _DrawPos; // keep these separate
 
             Menu m = mSelectedMenu;
 
@@ -97,11 +97,11 @@ namespace Snowboarder
             bool showElement = ((currMulti % _BlinkMultiplier) > _BlinkOn);
 
             Vector2 titleSize = _Font.stringSize(m.getDisplayText(), _TitleScale * ScreenCoord.ResConvertFactor);
-            // theTitle is the frame size, not the title. It starts as the title's measured size,
-            // then grows to the widest entry and the height of the visible rows.
-            Vector2 theTitle = titleSize;
+            // The frame starts as the title's measured size, then grows to the widest entry and the
+            // height of the visible rows.
+            Vector2 frameSize = titleSize;
 
-            size.Y -= titleSize.Y * 0.5f;
+            frameCorner.Y -= titleSize.Y * 0.5f;
 
             for (int i = 0; i < m.ChildCount; i++)
             {
@@ -110,11 +110,11 @@ namespace Snowboarder
 
                 if (m.getChildAt(i).UseDisplayWidth)
                 {
-                    theTitle.X = Math.Max(theTitle.X, thisElement.X);
+                    frameSize.X = Math.Max(frameSize.X, thisElement.X);
                 }
                 if (m.getChildAt(i).UsePixelWidth)
                 {
-                    theTitle.X = Math.Max(theTitle.X, pixelSize.X);
+                    frameSize.X = Math.Max(frameSize.X, pixelSize.X);
                 }
 
                 // Width takes every child into account, so the frame does not change width while
@@ -123,19 +123,19 @@ namespace Snowboarder
                 {
                     if (m.getChildAt(i).UseDisplayHeight)
                     {
-                        theTitle.Y += thisElement.Y * 0.8f;
+                        frameSize.Y += thisElement.Y * 0.8f;
 
                         if (m.getChildAt(i).GetType() == typeof(Menu_IconList))
                         {
                             // This must match the extra advance the draw loops give an icon list:
                             // a caption line at 2/3 scale plus three element-scale units.
                             // Otherwise the frame and the content drift apart.
-                            theTitle.Y += (thisElement.Y * 0.6667f * 0.8f + _ElementScale.Y * 3 * ScreenCoord.ResConvertFactor.Y);
+                            frameSize.Y += (thisElement.Y * 0.6667f * 0.8f + _ElementScale.Y * 3 * ScreenCoord.ResConvertFactor.Y);
                         }
                     }
                     if (m.getChildAt(i).UsePixelHeight)
                     {
-                        theTitle.Y += pixelSize.Y;
+                        frameSize.Y += pixelSize.Y;
                     }
                 }
             }
@@ -144,25 +144,25 @@ namespace Snowboarder
             float shift = _Font.stringWidth(ref str, _ElementScale.X * ScreenCoord.ResConvertFactor.X);
             // Room for the "== " marker on both sides, so the highlight marker drawn to the left
             // of the text stays inside the frame.
-            theTitle.X += shift * 2;
+            frameSize.X += shift * 2;
 
-            size.X -= shift;
+            frameCorner.X -= shift;
 
             Vector2 padding = _ElementScale * ScreenCoord.ResConvertFactor * 4;
-            size -= padding;
+            frameCorner -= padding;
             // The corner moves back by one padding while the size grows by two, so the padding is
             // equal on all four sides.
-            theTitle += padding * 2;
+            frameSize += padding * 2;
 
             _SpriteBatch.Begin();
             // A translucent black panel, followed by four white border strips one element-unit
             // thick and a rule under the title inset by three units on each side.
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)size.X, (int)size.Y, (int)theTitle.X, (int)theTitle.Y), new Color(0, 0, 0, 0.65f));
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)size.X, (int)size.Y, (int)(_ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)theTitle.Y), Color.White);
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)(size.X + theTitle.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)size.Y, (int)(_ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)theTitle.Y), Color.White);
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)size.X, (int)size.Y, (int)theTitle.X, (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)size.X, (int)(size.Y + theTitle.Y - _ElementScale.Y * ScreenCoord.ResConvertFactor.Y), (int)theTitle.X, (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
-            _SpriteBatch.Draw(_BackTex, new Rectangle((int)(size.X + _ElementScale.X * ScreenCoord.ResConvertFactor.X * 3), (int)(size.Y + titleSize.Y + _ElementScale.Y * ScreenCoord.ResConvertFactor.Y), (int)(theTitle.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 6), (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)frameCorner.X, (int)frameCorner.Y, (int)frameSize.X, (int)frameSize.Y), new Color(0, 0, 0, 0.65f));
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)frameCorner.X, (int)frameCorner.Y, (int)(_ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)frameSize.Y), Color.White);
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)(frameCorner.X + frameSize.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)frameCorner.Y, (int)(_ElementScale.X * ScreenCoord.ResConvertFactor.X), (int)frameSize.Y), Color.White);
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)frameCorner.X, (int)frameCorner.Y, (int)frameSize.X, (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)frameCorner.X, (int)(frameCorner.Y + frameSize.Y - _ElementScale.Y * ScreenCoord.ResConvertFactor.Y), (int)frameSize.X, (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
+            _SpriteBatch.Draw(_BackTex, new Rectangle((int)(frameCorner.X + _ElementScale.X * ScreenCoord.ResConvertFactor.X * 3), (int)(frameCorner.Y + titleSize.Y + _ElementScale.Y * ScreenCoord.ResConvertFactor.Y), (int)(frameSize.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 6), (int)(_ElementScale.Y * ScreenCoord.ResConvertFactor.Y)), Color.White);
             _SpriteBatch.End();
 
             _Font.begin();
@@ -225,11 +225,11 @@ namespace Snowboarder
                     // precedence.
                     if (i == _StartElement && i > 0)
                     {
-                        _Font.drawString("▲", new Vector2(size.X + theTitle.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 9, cur.Y), _ElementScale * ScreenCoord.ResConvertFactor, (showElement) ? Color.White : Color.Black);
+                        _Font.drawString("▲", new Vector2(frameCorner.X + frameSize.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 9, cur.Y), _ElementScale * ScreenCoord.ResConvertFactor, (showElement) ? Color.White : Color.Black);
                     }
                     else if (i == _StartElement + _MaxElements - 1 && i < m.ChildCount - 1)
                     {
-                        _Font.drawString("▼", new Vector2(size.X + theTitle.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 9, cur.Y), _ElementScale * ScreenCoord.ResConvertFactor, (showElement) ? Color.White : Color.Black);
+                        _Font.drawString("▼", new Vector2(frameCorner.X + frameSize.X - _ElementScale.X * ScreenCoord.ResConvertFactor.X * 9, cur.Y), _ElementScale * ScreenCoord.ResConvertFactor, (showElement) ? Color.White : Color.Black);
                     }
                     
                     // This vertical advance must stay identical to the one in the sprite pass
@@ -352,13 +352,12 @@ namespace Snowboarder
                             {
                                 if (iL.getIconItemAt(iconNumber).Icon != null)
                                 {
-                                    _SpriteBatch.Draw(iL.getIconItemAt(iconNumber).Icon, iconCur - iconSize * 0.5f, new Rectangle?(iL.getIconItemAt(iconNumber).IconRect), Color.White, 0, Vector2.Zero, iconSize / new Vector2(iL.getIconItemAt(iconNumber).IconRect.Width, iL.getIconItemAt(iconNumber).IconRect.Height), iL.IconEffects, 0);
+                                    _SpriteBatch.Draw(iL.getIconItemAt(iconNumber).Icon, iconCur - iconSize * 0.5f, iL.getIconItemAt(iconNumber).IconRect, Color.White, 0, Vector2.Zero, iconSize / new Vector2(iL.getIconItemAt(iconNumber).IconRect.Width, iL.getIconItemAt(iconNumber).IconRect.Height), iL.IconEffects, 0);
                                     if (iL.getIconItemAt(iconNumber).Locked)
                                     {
-                                        // The lock mark is centred on the icon's bottom-right
-                                        // corner. The half-size shift and the matching centre
-                                        // origin together place it half a lock-size further up and
-                                        // left.
+                                        // The lock mark's bottom-right corner sits on the
+                                        // icon's bottom-right corner: the half-size shift and the
+                                        // centre origin each move it half a lock-size up and left.
                                         _SpriteBatch.Draw(iL.LockTexture, iconCur + iconSize * 0.5f - new Vector2(iL.LockTexture.Width, iL.LockTexture.Height) * 0.5f, null, Color.White, 0, new Vector2(iL.LockTexture.Width * 0.5f, iL.LockTexture.Height * 0.5f), Vector2.One, SpriteEffects.None, 0);
                                     }
                                 }
@@ -367,7 +366,7 @@ namespace Snowboarder
                             {
                                 // Each colour swatch stretches the 2x2 white texture to the icon
                                 // size, tinted by the HSV values at that index.
-                                _SpriteBatch.Draw(_BackTex, iconCur - iconSize * 0.5f, new Rectangle?(new Rectangle(0, 0, 2, 2)), ColorExtensions.fromHSV(hSVL.HueAt(iconNumber), hSVL.SaturationAt(iconNumber), hSVL.ValueAt(iconNumber)), 0, Vector2.Zero, iconSize / new Vector2(_BackTex.Width, _BackTex.Height), SpriteEffects.None, 0);
+                                _SpriteBatch.Draw(_BackTex, iconCur - iconSize * 0.5f, new Rectangle(0, 0, 2, 2), ColorExtensions.fromHSV(hSVL.HueAt(iconNumber), hSVL.SaturationAt(iconNumber), hSVL.ValueAt(iconNumber)), 0, Vector2.Zero, iconSize / new Vector2(_BackTex.Width, _BackTex.Height), SpriteEffects.None, 0);
                             }
                         }
                         icon.Y += iconSize.Y * 0.5f;
