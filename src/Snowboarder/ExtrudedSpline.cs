@@ -386,39 +386,39 @@ namespace Snowboarder
                     // Normal generation has two parts
                     // The first is a "previous normal" ie
                     // a normal to the previous line segment, constructed
-                    // from the line lilly - 0.01, lilly
+                    // from the line t - 0.01, t
                     // The second is a "normals normal", ie
                     // a normal to the previous normal, constructed
-                    // from the line lilly, lilly + 0.01
+                    // from the line t, t + 0.01
 
                     // we take the previous normal to be the standard
                     // normal without anything in the way
-                    Vector2 prevSegAtLilly;
+                    Vector2 prevSample;
                     // The back sample falls into the previous segment at a segment start, and
                     // before t = 0 on the first segment.
                     if (j > 0)
-                        prevSegAtLilly = _Spline.calculatePointOnSegment(i, ratio - _NormalPad);
+                        prevSample = _Spline.calculatePointOnSegment(i, ratio - _NormalPad);
                     else if (i > 0)
-                        prevSegAtLilly = _Spline.calculatePointOnSegment(i - 1, 1 - _NormalPad);
+                        prevSample = _Spline.calculatePointOnSegment(i - 1, 1 - _NormalPad);
                     else
-                        prevSegAtLilly = _Spline.calculatePointOnSegment(i, 0 - _NormalPad);
+                        prevSample = _Spline.calculatePointOnSegment(i, 0 - _NormalPad);
 
                     // the next normal to this visible line
-                    Vector2 nextSegAtLilly;
+                    Vector2 nextSample;
                     // Likewise the forward sample moves into the next segment at the last
                     // division, or past t = 1 on the final segment.
                     if (j < _DivisionsPerSegment - 1)
-                        nextSegAtLilly = _Spline.calculatePointOnSegment(i, ratio + _NormalPad);
+                        nextSample = _Spline.calculatePointOnSegment(i, ratio + _NormalPad);
                     else if (i < _Spline.Points.Count - 2)
-                        nextSegAtLilly = _Spline.calculatePointOnSegment(i + 1, _NormalPad);
+                        nextSample = _Spline.calculatePointOnSegment(i + 1, _NormalPad);
                     else
-                        nextSegAtLilly = _Spline.calculatePointOnSegment(i, 1 + _NormalPad);
+                        nextSample = _Spline.calculatePointOnSegment(i, 1 + _NormalPad);
 
                     // Calculate normal to line
-                    Vector2 vect_perp = nextSegAtLilly - prevSegAtLilly;
+                    Vector2 vect_perp = nextSample - prevSample;
 
                     // find angle between prev and next normals
-                    float angle = Vector2.Dot(Vector2.Normalize(nextPoint - prevSegAtLilly), Vector2.Normalize(nextSegAtLilly - nextPoint));
+                    float angle = Vector2.Dot(Vector2.Normalize(nextPoint - prevSample), Vector2.Normalize(nextSample - nextPoint));
 
                     // The angle between these normals should be pretty small,
                     // but large values can occur during quick transitions
@@ -428,7 +428,7 @@ namespace Snowboarder
                     // plane that will link the pieces together without producing
                     // ridiculous astigmatic blend patterns.
                     if (angle < _NormalCutoff)
-                        vect_perp = nextPoint - prevSegAtLilly;
+                        vect_perp = nextPoint - prevSample;
 
                     // If the two samples coincide the length is zero and Normalize gives NaN.
                     vect_perp.Normalize();
@@ -441,11 +441,11 @@ namespace Snowboarder
                     normals[2] = Vector3.Cross(normals[0], normals[1]);
 
                     // Calculate tangent to line
-                    Vector2 tan_perp = nextSegAtLilly - prevSegAtLilly;
+                    Vector2 tan_perp = nextSample - prevSample;
                     if (angle < _NormalCutoff)
                     {
                         tan_perp = (
-                                    nextSegAtLilly - nextPoint
+                                    nextSample - nextPoint
                                     );
                     }
                     tan_perp.Normalize();
@@ -485,14 +485,14 @@ namespace Snowboarder
             }
 
             // auto generate last point
-            Vector2 end_lilly = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, 1);
+            Vector2 end_point = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, 1);
 
-            Vector2 end_below_lilly = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, System.Math.Max(0, 1.0f - _NormalPad));
+            Vector2 end_below = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, System.Math.Max(0, 1.0f - _NormalPad));
             // The upper sample is clamped to t = 1, so the end direction comes from just the back
             // half of the pad.
-            Vector2 end_above_lilly = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, System.Math.Min(1.0f + _NormalPad, 1.0f));
+            Vector2 end_above = _Spline.calculatePointOnSegment(_Spline.Points.Count - 2, System.Math.Min(1.0f + _NormalPad, 1.0f));
 
-            Vector2 last_normal_perp = end_above_lilly - end_below_lilly;
+            Vector2 last_normal_perp = end_above - end_below;
 
             last_normal_perp.Normalize();
 
@@ -504,19 +504,19 @@ namespace Snowboarder
             // The end sample uses a fixed Z of +/-3, not _StripHalfWidth, and the normal frame in
             // all four vertices.
             verts[vertexid * 4] = new VertexPositionTextureNormalTangent(
-                                                                       new Vector3(end_lilly, 3),
+                                                                       new Vector3(end_point, 3),
                                                                        new Vector2(lengthCovered, 1.0f),
                                                                        last_normals[1], last_normals[0], last_normals[2]);
             verts[vertexid * 4 + 1] = new VertexPositionTextureNormalTangent(
-                                                                       new Vector3(end_lilly, -3),
+                                                                       new Vector3(end_point, -3),
                                                                        new Vector2(lengthCovered, 0.0f),
                                                                        last_normals[1], last_normals[0], last_normals[2]);
             verts[vertexid * 4 + 2] = new VertexPositionTextureNormalTangent(
-                                                                       new Vector3(end_lilly, 3),
+                                                                       new Vector3(end_point, 3),
                                                                        new Vector2(lengthCovered, 1.0f),
                                                                        last_normals[1], last_normals[0], last_normals[2]);
             verts[vertexid * 4 + 3] = new VertexPositionTextureNormalTangent(
-                                                                       new Vector3(end_lilly, -3),
+                                                                       new Vector3(end_point, -3),
                                                                        new Vector2(lengthCovered, 0.0f),
                                                                        last_normals[1], last_normals[0], last_normals[2]);
         	
