@@ -229,7 +229,7 @@ namespace Snowboarder
             SignedInGamer sg = Gamer.SignedInGamers[(PlayerIndex)_FirstPlayer];
             if (!randomOnly && sg != null && sg.Avatar != null)
             {
-                _AvatarDesc = Microsoft.Xna.Framework.GamerServices.Gamer.SignedInGamers[(PlayerIndex)_FirstPlayer].Avatar;
+                _AvatarDesc = sg.Avatar;
             }
             else
             {

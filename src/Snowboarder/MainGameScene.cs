@@ -440,7 +440,7 @@ namespace Snowboarder
                 string scoreStr = _DisplayScore.ToString();
                 // The score is right-aligned to 80 percent of the screen width. A black copy 6
                 // scaled units to the right serves as its shadow.
-                Vector2 scorePos = ScreenCoord.toScreen(new ScreenCoord(0.8f, 0.2f)) - new Vector2((float)_Font.stringWidth(ref scoreStr, 6.0f * ScreenCoord.ResConvertFactor.X), 0.0f);
+                Vector2 scorePos = ScreenCoord.toScreen(new ScreenCoord(0.8f, 0.2f)) - new Vector2(_Font.stringWidth(ref scoreStr, 6.0f * ScreenCoord.ResConvertFactor.X), 0.0f);
 
                 _Font.drawString(ref scoreStr, scorePos + new Vector2(6.0f, 0.0f) * ScreenCoord.ResConvertFactor.X, new Vector2(6.0f, 6.0f) * ScreenCoord.ResConvertFactor, Color.Black);
                 _Font.drawString(ref scoreStr, scorePos, new Vector2(6.0f, 6.0f) * ScreenCoord.ResConvertFactor, Color.GreenYellow);

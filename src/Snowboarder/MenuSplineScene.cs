@@ -254,8 +254,8 @@ namespace Snowboarder
 	    // the rider; it stands 15 units back along the light direction, well inside the far plane
 	    // of 100.
 	    Vector3 lookAt = new Vector3(_ChaseCam.ChaseNode.Position, 0.0f) + _ChaseCam.LookOffset;
-	    Vector3 lightSourcePos = _BasicEffect.DirectionalLight0.Direction;
-	    _SunView = Matrix.CreateLookAt(lookAt - lightSourcePos * 15.0f, lookAt, Vector3.Up);
+	    Vector3 lightDirection = _BasicEffect.DirectionalLight0.Direction;
+	    _SunView = Matrix.CreateLookAt(lookAt - lightDirection * 15.0f, lookAt, Vector3.Up);
 	    _SunProjection = Matrix.CreateOrthographic(40.0f, 40.0f, 0.1f, 100.0f);
 	}
 

@@ -247,8 +247,7 @@ namespace Snowboarder
         /// </summary>
         void _sendNextPacket(LocalNetworkGamer gamer)
         {
-            HighScores hs;
-            lock (hs = HighScores.Instance)
+            lock (HighScores.Instance)
             {
                 Dictionary<string, List<HighScores.HighScoreTables.Entry>>.Enumerator keyenum = HighScores.Instance.GlobalScores.Tables.GetEnumerator();
                 bool gotone = true;
@@ -327,10 +326,9 @@ namespace Snowboarder
                     score = _PacketReader.ReadInt32();
                 }
                 catch (EndOfStreamException) { break; }//incomplete packet
-                HighScores hs;
                 // Holds the same lock as the sender so table changes do not interleave with
                 // enumeration on this thread.
-                lock (hs = HighScores.Instance)
+                lock (HighScores.Instance)
                 {
                     HighScores.Instance.AddScoreGlobal(sceneName,score,pname);
                 }

@@ -95,9 +95,9 @@ namespace Snowboarder
 
             _Body = _World.CreateBody(BodyDef);
 
-            Shape shape = _Body.CreateShape(SnowboardShapeDef);
-            shape = _Body.CreateShape(TailCircleDef);
-            shape = _Body.CreateShape(HeadCircleDef);
+            _Body.CreateShape(SnowboardShapeDef);
+            _Body.CreateShape(TailCircleDef);
+            _Body.CreateShape(HeadCircleDef);
 
             // Only the lip shapes are kept, because setFriction changes their friction every time
             // it runs; the deck and end circles stay frictionless.

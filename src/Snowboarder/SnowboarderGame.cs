@@ -480,7 +480,7 @@ namespace Snowboarder
             // Load Up our menu object .XTH
             base.LoadContent();
 
-            ((GameComponent)messageBox).Initialize(); // only the Visible is set in Init...
+            messageBox.Initialize(); // only the Visible is set in Init...
 
             // force a refresh of scenes any other scene objects
             splashScene.initScene(); // this starts a storage device check... and eventually goes to the start menu.
@@ -1273,7 +1273,7 @@ namespace Snowboarder
 
             {
                 // set graphic mode?
-                byte gm = (byte)reader.ReadByte();
+                byte gm = reader.ReadByte();
                 _setGraphicMode((GraphicMode)gm);
             }
 
@@ -1285,7 +1285,7 @@ namespace Snowboarder
             songPlayer.Volume = GameSettings.MusicVol;
 
             // physics constants...
-            byte pref = (byte)reader.ReadByte();
+            byte pref = reader.ReadByte();
             PhysicsConstants.PoseResponsiveness = (RagdollPoseResponsiveness)pref;
             PhysicsConstants.UprightAssist = reader.ReadBoolean();
 
@@ -2153,7 +2153,7 @@ namespace Snowboarder
 
                         // display positions
                         splinePos.Add(XmlValueParser.parseVector2(e, "Position"));
-                        splineRot.Add((float)XmlValueParser.parseFloat(e, "Angle"));
+                        splineRot.Add(XmlValueParser.parseFloat(e, "Angle"));
 
                         splineColors.Add(isRail == true ? Color.Red : Color.Black);
                     }
@@ -2865,7 +2865,7 @@ namespace Snowboarder
             if (ret == 0) // YES!!
             {
                 // delete the "replay" file as shown in the menu selection for the curren
-                string path = Path.Combine(storageManager.Path, menuFiles[ (int)menuRenderer.CurrentSelection.MenuID]);
+                string path = Path.Combine(storageManager.Path, menuFiles[menuRenderer.CurrentSelection.MenuID]);
 
                 if (System.IO.File.Exists(path) == true)
                 {

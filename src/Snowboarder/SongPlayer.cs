@@ -281,12 +281,12 @@ namespace Snowboarder {
             base.Draw(gameTime);
             if (_CurrentSong != -1) {
                 // The quoted title's width at scale 3 can widen the panel.
-                string floop = "'" + SongList[_CurrentSong, 2] + "'";
+                string quotedTitle = "'" + SongList[_CurrentSong, 2] + "'";
                 // The panel is at least 380 units wide and 116 units tall, both scaled by
                 // ScreenCoord.ResConvertFactor.
                 Rectangle drawRect = new Rectangle((int)_UpperLeft.X,
                                                    (int)_UpperLeft.Y,
-                                                   (int)Math.Max(380 * ScreenCoord.ResConvertFactor.X, _Font.stringWidth(ref floop, 3*ScreenCoord.ResConvertFactor.X)),
+                                                   (int)Math.Max(380 * ScreenCoord.ResConvertFactor.X, _Font.stringWidth(ref quotedTitle, 3*ScreenCoord.ResConvertFactor.X)),
                                                    (int)(116 * ScreenCoord.ResConvertFactor.Y));
 
                 _SpriteBatch.Begin();
@@ -308,8 +308,8 @@ namespace Snowboarder {
                 
                 // The translucent black copy is shifted 3 units right and drawn first, so it sits
                 // behind the yellow text as a shadow.
-                _Font.drawStringCentered(floop, new Vector2(drawRect.Center.X, drawRect.Top + 48 * ScreenCoord.ResConvertFactor.Y) + new Vector2(3 * ScreenCoord.ResConvertFactor.X, 0), (new Vector2(3f, 3f)*ScreenCoord.ResConvertFactor), new Color(0, 0, 0, 100), true);
-                _Font.drawStringCentered(floop, new Vector2(drawRect.Center.X, drawRect.Top + 48 * ScreenCoord.ResConvertFactor.Y), (new Vector2(3f, 3f)*ScreenCoord.ResConvertFactor), new Color(1f, 1f, 0f), true);
+                _Font.drawStringCentered(quotedTitle, new Vector2(drawRect.Center.X, drawRect.Top + 48 * ScreenCoord.ResConvertFactor.Y) + new Vector2(3 * ScreenCoord.ResConvertFactor.X, 0), (new Vector2(3f, 3f)*ScreenCoord.ResConvertFactor), new Color(0, 0, 0, 100), true);
+                _Font.drawStringCentered(quotedTitle, new Vector2(drawRect.Center.X, drawRect.Top + 48 * ScreenCoord.ResConvertFactor.Y), (new Vector2(3f, 3f)*ScreenCoord.ResConvertFactor), new Color(1f, 1f, 0f), true);
 
                 _Font.drawStringCentered("BY", new Vector2(drawRect.Center.X, drawRect.Top + 70 * ScreenCoord.ResConvertFactor.Y), (new Vector2(2f, 2f)*ScreenCoord.ResConvertFactor), new Color(1f, 1f, 1f), true);
                 

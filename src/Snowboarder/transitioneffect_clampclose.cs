@@ -42,7 +42,7 @@ namespace Snowboarder
             {
                 // Each row is measured from the center, so the bars close from the top and bottom
                 // at once.
-                float dist = (float)Math.Abs(y - centerY);
+                float dist = Math.Abs(y - centerY);
                 for (int x = 0; x < Transitioner.MaskWidth; ++x)
                 {
                     maskData[y * Transitioner.MaskWidth + x] = new Color(dist >= currentY ? 255 : 0, 255, 255, 255);

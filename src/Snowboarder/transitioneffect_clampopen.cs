@@ -41,7 +41,7 @@ namespace Snowboarder
             for (int y = 0; y < Transitioner.MaskHeight; ++y)
             {
                 // Rows whose distance from the center is below currentY stay open, with red 0.
-                float dist = (float)Math.Abs(y - centerY);
+                float dist = Math.Abs(y - centerY);
                 for (int x = 0; x < Transitioner.MaskWidth; ++x)
                 {
                     maskData[y * Transitioner.MaskWidth + x] = new Color( dist >= currentY ? 255 : 0, 255, 255, 255);
