@@ -115,6 +115,7 @@ namespace Snowboarder
                     Menu.Navigation[] acceptable = new Menu.Navigation[4];
                     acceptable[0] = Menu.Navigation.OK;
                     acceptable[1] = Menu.Navigation.Cancel;
+                    acceptable[2] = Menu.Navigation.Up;
                     acceptable[3] = Menu.Navigation.Down;
 
                     Menu m = XMLMenuLoader.loadFromXML(FileFinder.getFullPathTo("Content/Menus/GameOverMenu.menu"), gameOverMenuAction, acceptable, Content);
@@ -588,6 +589,7 @@ namespace Snowboarder
                             Menu.Navigation[] acceptable = new Menu.Navigation[4];
                             acceptable[0] = Menu.Navigation.OK;
                             acceptable[1] = Menu.Navigation.Cancel;
+                            acceptable[2] = Menu.Navigation.Up;
                             acceptable[3] = Menu.Navigation.Down;
 
                             Menu m = XMLMenuLoader.loadFromXML(FileFinder.getFullPathTo("Content/Menus/Replay.menu"), replayMenuAction, acceptable, Content);
@@ -716,6 +718,7 @@ namespace Snowboarder
 			Menu.Navigation[] acceptable = new Menu.Navigation[6];
             acceptable[0] = Menu.Navigation.OK;
             acceptable[1] = Menu.Navigation.Cancel;
+            acceptable[2] = Menu.Navigation.Up;
             acceptable[3] = Menu.Navigation.Down;
             acceptable[4] = Menu.Navigation.Left;
             acceptable[5] = Menu.Navigation.Right;
@@ -1125,6 +1128,7 @@ namespace Snowboarder
                         Menu.Navigation[] acceptable = new Menu.Navigation[4];
                         acceptable[0] = Menu.Navigation.OK;
                         acceptable[1] = Menu.Navigation.Cancel;
+                        acceptable[2] = Menu.Navigation.Up;
                         acceptable[3] = Menu.Navigation.Down;
 
                         Menu m2 = XMLMenuLoader.loadFromXML(FileFinder.getFullPathTo("Content/Menus/GameOverMenu.menu"), gameOverMenuAction, acceptable, Content);
