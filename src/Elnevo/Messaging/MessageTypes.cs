@@ -1,10 +1,10 @@
 namespace Elnevo.Messaging
 {
+    /// <summary>
+    /// Values start at 1.
+    /// </summary>
     public enum MessageTypes
     {
-        /// <summary>
-        /// Values start at 1.
-        /// </summary>
         Input=1,
     }
 }
