@@ -39,7 +39,7 @@ namespace Snowboarder
 
         private Body _Body;
         private PrismaticJoint _Joint;
-        private float _GoTimer;                 // Counter for keeping the launch count.
+        private float _GoTimer;                 // Seconds left of the launch's motor run.
 
         private PixelSpriteNode _NodeSide;          // The node holding the destructible side support sprite.
         private PixelSpriteNode _NodePlatform;      // The node of the actual platform.

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// The member order gives the draw order, from back to front.
+    /// </summary>
     enum ComponentDrawOrder
     {
-        /// <summary>
-        /// The member order gives the draw order, from back to front.
-        /// </summary>
         BG,
         Scene,
         Menu,

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// The member order gives the update order.
+    /// </summary>
     enum ComponentUpdateOrder
     {
-        /// <summary>
-        /// The member order gives the update order.
-        /// </summary>
         InputDispatcher,
     }
 }

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Values start at 2.
+    /// </summary>
     enum GameMessages
     {
-        /// <summary>
-        /// Values start at 2.
-        /// </summary>
         MessageBoxUp=2,
         MessageBoxDown=3
     }

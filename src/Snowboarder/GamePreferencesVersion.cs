@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// The number is the version written to the preferences file.
+    /// </summary>
     public enum GamePreferencesVersion
     {
-        /// <summary>
-        /// The number is the version written to the preferences file.
-        /// </summary>
         Pref_v_1_0=1,
     }
 }

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Stored in the network session properties.
+    /// </summary>
     public enum GameType
     {
-        /// <summary>
-        /// Stored in the network session properties.
-        /// </summary>
         ScoreShare,
     }
 }

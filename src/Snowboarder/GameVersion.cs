@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Used to match versions between networked sessions.
+    /// </summary>
     public enum GameVersion
     {
-        /// <summary>
-        /// Used to match versions between networked sessions.
-        /// </summary>
         VER_1_0,
     }
 }

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Names the colour depth per pixel.
+    /// </summary>
     public enum GraphicMode
     {
-        /// <summary>
-        /// Names the colour depth per pixel.
-        /// </summary>
         FourBit,
         EightBit,
         SixteenBit,

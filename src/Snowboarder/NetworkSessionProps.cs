@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Keys into the network session's property slots.
+    /// </summary>
     public enum NetworkSessionProps
     {
-        /// <summary>
-        /// Keys into the network session's property slots.
-        /// </summary>
         GameVersion=0,
         GameType=1,
     }

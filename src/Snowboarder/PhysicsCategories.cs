@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Each value is a separate bit, so categories can be combined into collision masks.
+    /// </summary>
     public enum PhysicsCategories
     {
-        /// <summary>
-        /// Each value is a separate bit, so categories can be combined into collision masks.
-        /// </summary>
         BoarderBody=0x0001,
         BoarderBoard=0x0002,
         Ground=0x0004,

@@ -51,8 +51,8 @@ namespace Snowboarder
 
         public static float[] PoseResponsivenessValues = { 0.2f, 0.5f, 0.8f };
         /// <summary>
-        /// PoseResponsiveness probably selects one entry of PoseResponsivenessValues. Its enum
-        /// values must then stay within that array's three entries.
+        /// PoseResponsiveness indexes PoseResponsivenessValues, so its enum values must stay
+        /// within that array's three entries.
         /// </summary>
         public static RagdollPoseResponsiveness PoseResponsiveness = RagdollPoseResponsiveness.Normal;
 

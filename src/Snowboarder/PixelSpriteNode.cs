@@ -92,8 +92,8 @@ namespace Snowboarder
 
 		private void _buildVertBuffer( Texture2D heightTex, Rectangle diffRect, Rectangle specRect )
 		{
-			// Textures are unbound first, presumably so GetData can read a texture that may still
-			// be set on the device.
+			// Textures are unbound first, because GetData can't read a texture that is still set on
+			// the device.
 			_SpriteTexture.GraphicsDevice.Textures[0] = null;
 			_SpriteTexture.GraphicsDevice.Textures[1] = null;
 			_SpriteTexture.GraphicsDevice.Textures[2] = null;

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// How closely the ragdoll follows the target pose.
+    /// </summary>
     public enum RagdollPoseResponsiveness
     {
-        /// <summary>
-        /// How closely the ragdoll follows the target pose.
-        /// </summary>
         Loose,
         Normal,
         Tight

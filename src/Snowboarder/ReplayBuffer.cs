@@ -14,11 +14,11 @@ namespace Snowboarder
         Version_1_0 = 1,
     }
 
+    /// <summary>
+    /// These values are written into replay data, so existing numbers must not change.
+    /// </summary>
     public enum ReplayObjectType
     {
-        /// <summary>
-        /// These values are written into replay data, so existing numbers must not change.
-        /// </summary>
         None = 1,
         Ragdoll = 2,
         Particles = 3,

@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// Which set of scores to show.
+    /// </summary>
     public enum ScoreFilter
     {
-        /// <summary>
-        /// Which set of scores to show.
-        /// </summary>
         Local,Global,Friends,
     }
 }

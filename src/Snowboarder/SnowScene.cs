@@ -2,11 +2,11 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Snowboarder
 {
+    /// <summary>
+    /// Values the scene provides for lighting and fog.
+    /// </summary>
     public interface SnowScene
     {
-        /// <summary>
-        /// Values the scene provides for lighting and fog.
-        /// </summary>
         Color AmbientColor { get; }
 
         float FogStart { get; }

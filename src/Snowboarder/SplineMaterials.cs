@@ -1,10 +1,10 @@
 namespace Snowboarder
 {
+    /// <summary>
+    /// The surface type of a track spline.
+    /// </summary>
     public enum SplineMaterials
     {
-        /// <summary>
-        /// The surface type of a track spline.
-        /// </summary>
         Snow,
         Metal,
         Wood
