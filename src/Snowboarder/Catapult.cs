@@ -63,8 +63,8 @@ namespace Snowboarder
         {
             PolygonDef polyPlatformDef = new PolygonDef();
             polyPlatformDef.VertexCount = 4;
-            // Trapezoid listed clockwise from the bottom right; the top edge is 80% of the bottom
-            // width (3.4 against 4.25).
+            // Trapezoid, counter-clockwise by index from the bottom right; the top edge is 80% of
+            // the bottom width (3.4 against 4.25).
             polyPlatformDef.Vertices[3] = new Vec2(-_PlatformSize.X * 0.5f, -_PlatformThickness * 0.5f);      // Bottom left corner.
             polyPlatformDef.Vertices[2] = new Vec2(-_PlatformSize.X * 0.5f * _PlatformAngleFactor, _PlatformThickness * 0.5f);   // Top left (connection to lift).
             polyPlatformDef.Vertices[1] = new Vec2(_PlatformSize.X * 0.5f * _PlatformAngleFactor, _PlatformThickness * 0.5f);   // Top right corner.

@@ -273,8 +273,7 @@ namespace Snowboarder
 	    spline.addSplinePoint(new BezierSpline2D.SplinePoint(new Vector2(-12.0f, 0), new Vector2(-9.0f, 0), new Vector2(-6.0f, -1)));
 	    spline.addSplinePoint(new BezierSpline2D.SplinePoint(new Vector2(6.0f, 0), new Vector2(9.0f, -1), new Vector2(12.0f, -2)));
 	    spline.addSplinePoint(new BezierSpline2D.SplinePoint(new Vector2(40.0f, -4), new Vector2(48.0f, -5), new Vector2(50.0f, -5)));
-	    // The four control points span -50 to 50 in x, which matches the ±100 physics world and
-	    // the skybox distance of 500.
+	    // The four control points span -50 to 50 in x.
 	    spline.endModifying(10);
 
 	    _BGSpline = new ExtrudedSpline(Game, RootNode, this, Content, spline, _SplineEffect, "Textures/snow_01", 10, 0.1f, true);

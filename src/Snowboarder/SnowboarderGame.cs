@@ -2185,7 +2185,7 @@ namespace Snowboarder
             RenderTarget2D previewRT = _ScenePreviewRT = new RenderTarget2D(GraphicsDevice, 160, 120, false, SurfaceFormat.Color, DepthFormat.Depth24);
             DepthStencilBuffer previewDB = new DepthStencilBuffer(GraphicsDevice, previewRT.Width, previewRT.Height, DepthFormat.Depth24);
 
-            // The current target (gameRT during Update) and the depth buffer are saved and
+            // The current target (the back buffer during Update) and the depth buffer are saved and
             // restored afterwards, so the main frame is not disturbed.
             RenderTarget2D oldRT = (RenderTarget2D)GraphicsDevice.GetRenderTarget(0);
             GraphicsDevice.SetRenderTarget(0, previewRT);

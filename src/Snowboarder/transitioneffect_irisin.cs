@@ -26,8 +26,8 @@ namespace Snowboarder
             // The limit here must match the one in the clamp below, or the effect never reports
             // done.
             if (_CurrentRadius >= (Transitioner.MaskWidth * 0.75f)) { return true; }
-            // The growth is clamped so the last frame draws exactly the full radius. For example,
-            // with a mask width of 100 the radius grows by 150 per second up to 75.
+            // The growth is clamped so the last frame draws exactly the full radius. With the mask
+            // width of 80 the radius grows by 120 per second up to 60.
             _CurrentRadius = Math.Min(Transitioner.MaskWidth * 0.75f, _CurrentRadius + _RadiusGrow * elapsed);
             float sqrR = _CurrentRadius * _CurrentRadius;
             for (int y = 0; y < Transitioner.MaskHeight; ++y)
